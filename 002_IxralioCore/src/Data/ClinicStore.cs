@@ -943,6 +943,19 @@ public sealed partial class ClinicStore(LocalDatabase db)
             ORDER BY v.visited_at DESC
             """, EarnedVisit, before);
 
+    /// <summary>A visit as an earnings line. One that has been through the counter with no amount
+    /// recorded was paid in full, as <see cref="CounterRecord"/> reads it.</summary>
+    private EarningVisit EarnedVisit(LocalDatabase.Row row)
+    {
+        int session = row.Int("charge_cents") ?? 0, medicine = row.Int("medicine_charge_cents") ?? 0;
+        return new EarningVisit(
+            row.TextOr("local_id", ""), row.TextOr("patient_local_id", ""),
+            (row.TextOr("first_name", "") + " " + row.TextOr("last_name", "")).Trim(), row.TextOr("reason", ""),
+            ServerDate(row.TextOr("visited_at", "")), session, medicine, row.Long("appointment_server_id") is not null,
+            row.Bool("pending"), null,
+            row.Text("counter_at") is null ? null : row.Int("counter_paid_cents") ?? session + medicine);
+    }
+
     /// <summary>Appointments booked for a day, of any status but Cancelled.</summary>
     public int CountAppointments(DateOnly day) => (int)db.Scalar<long>(
         "SELECT count(*) FROM appointments WHERE starts_at >= $1 AND starts_at < $2 AND status <> 'Cancelled'",

@@ -30,3 +30,17 @@ public sealed record PapersAdded(
     int Allergies,
     int Operations,
     int Readings);
+
+/// <summary>Where a paper reading's entry came from: the paper's number and the place on it, whether
+/// it was hard to read, and whether the record already holds the same thing.</summary>
+public sealed record PaperSource(int Paper, string Where, bool Unclear, bool Already);
+
+public sealed record PaperCondition(string Name, string SinceYear, PaperSource Source);
+
+public sealed record PaperMedicine(string Drug, string Dose, string Frequency, string Written, PaperSource Source);
+
+public sealed record PaperAllergy(string Substance, bool Medicine, string Reaction, PaperSource Source);
+
+public sealed record PaperOperation(string Name, string Year, PaperSource Source);
+
+public sealed record PaperReading(string Key, string Label, string Value, string Unit, string Date, PaperSource Source);

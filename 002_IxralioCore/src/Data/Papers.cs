@@ -64,7 +64,7 @@ public static class Papers
     /// <summary>
     /// Marks a reading's entries by what the record already holds of the same thing.
     /// </summary>
-    public static PapersReading MarkAlready(PapersReading reading, PapersHistory history,
+    public static PapersReading MarkAlready(this PapersReading reading, PapersHistory history,
         IEnumerable<string> medicineAllergies)
     {
         var diseases = Names(history.Diseases, HistoryEntries.DiseaseFields);
@@ -76,14 +76,14 @@ public static class Papers
         var allergies = medicineAllergies.Select(NameKey).ToHashSet();
         return reading with
         {
-            Conditions = new(reading.Conditions.Select(item => item with
-            { Source = Marked(item.Source, diseases.Contains(NameKey(item.Name))) })),
-            Medicines = new(reading.Medicines.Select(item => item with
-            { Source = Marked(item.Source, medicines.Contains(NameKey(item.Drug))) })),
-            Allergies = new(reading.Allergies.Select(item => item with
-            { Source = Marked(item.Source, (item.Medicine ? allergies : others).Contains(NameKey(item.Substance))) })),
-            Operations = new(reading.Operations.Select(item => item with
-            { Source = Marked(item.Source, surgeries.Contains(NameKey(item.Name))) }))
+            Conditions = [.. reading.Conditions.Select(item => item with
+            { Source = Marked(item.Source, diseases.Contains(NameKey(item.Name))) })],
+            Medicines = [.. reading.Medicines.Select(item => item with
+            { Source = Marked(item.Source, medicines.Contains(NameKey(item.Drug))) })],
+            Allergies = [.. reading.Allergies.Select(item => item with
+            { Source = Marked(item.Source, (item.Medicine ? allergies : others).Contains(NameKey(item.Substance))) })],
+            Operations = [.. reading.Operations.Select(item => item with
+            { Source = Marked(item.Source, surgeries.Contains(NameKey(item.Name))) })]
         };
     }
 
@@ -175,7 +175,7 @@ public static class Papers
     /// A printed name with no words to read is let through, since there is nothing to hold it against;
     /// when the patient's name has no words, nothing is refused.
     /// </remarks>
-    public static List<string> NamesNotMatching(IEnumerable<string> printed, string patientName)
+    public static List<string> NamesNotMatching(this IEnumerable<string> printed, string patientName)
     {
         var expected = NameWords(patientName).ToHashSet();
         // When the patient's name yields no words, nothing can be compared, so nothing is refused.

@@ -893,6 +893,38 @@ public static partial class SmartSearch
         return (min == null || number >= min) && (max == null || number <= max);
     }
 
+    /// <summary>Whether a visit meets every filter that stands. A pair "or higher" is met when any
+    /// figure it names is reached, "or lower" only when every figure it names is kept under.</summary>
+    private static bool Matches(SearchableVisit visit, VisitFilter filter)
+    {
+        if (filter.From != null && string.CompareOrdinal(visit.Day, filter.From) < 0
+            || filter.To != null && string.CompareOrdinal(visit.Day, filter.To) > 0
+            || filter.Status != null && visit.Status != filter.Status)
+        {
+            return false;
+        }
+        if (filter.BpAtLeast is { } up && !(up.Systolic is { } s1 && visit.Systolic >= s1 || up.Diastolic is { } d1 && visit.Diastolic >= d1))
+        {
+            return false;
+        }
+        if (filter.BpAtMost is { } down && !((down.Systolic is not { } s2 || visit.Systolic <= s2) && (down.Diastolic is not { } d2 || visit.Diastolic <= d2)
+            && (visit.Systolic != null || visit.Diastolic != null)))
+        {
+            return false;
+        }
+        if (filter.BloodPressure == "low" && !(visit.Systolic < 90 || visit.Diastolic < 60)
+            || filter.BloodPressure == "abnormal" && !visit.BpAbnormal)
+        {
+            return false;
+        }
+
+        return Within(visit.Pulse, filter.PulseMin, filter.PulseMax)
+            && Within(visit.Weight, filter.WeightMin, filter.WeightMax)
+            && Within(visit.Bmi, filter.BmiMin, filter.BmiMax)
+            && filter.Signs.All(visit.Signs.Contains)
+            && filter.Terms.All(group => group.Any(term => SearchText.HasAll([visit.Text, visit.Diagnosis], [term])));
+    }
+
     /// <summary>
     /// A visit as the filters read it: its readings, the signs ticked in its
     /// examination and everything written about it, as plain values.

@@ -115,10 +115,10 @@ public static partial class UsualMedicines
         for (int visitIndex = 0; visitIndex < youngest.Count; visitIndex++)
         {
             var seen = new HashSet<string>();
-            IReadOnlyList<UsualMedicine> medicines = youngest[visitIndex].Medicines;
-            for (int position = 0; position < medicines.Count; position++)
+            IReadOnlyList<UsualMedicine> given = youngest[visitIndex].Medicines;
+            for (int position = 0; position < given.Count; position++)
             {
-                UsualMedicine medicine = medicines[position];
+                UsualMedicine medicine = given[position];
                 string name = NameKey(medicine.Medication);
                 if (name == "" || !seen.Add(name))
                     continue;     // a medicine given twice on the same visit counts once

@@ -219,7 +219,7 @@ public static class DoseCheck
             return null;
 
         var parsed = Directions.ReadFrequency(frequency);
-        var each = parsed?.Each;
+        var each = parsed?.Amounts;
 
         double? times;
         if (each is not null)

@@ -59,7 +59,7 @@ internal sealed record PatientContext(
     public static PatientContext Build(SafetyPatient patient)
     {
         var searchable = string.Join(". ", new[] { patient.PastDiseases ?? "", patient.SocialHistory ?? "" }
-            .Concat(patient.Notes.Select(n => $"{n.Category} {n.Content}"))
+            .Concat(patient.Notes.Select(n => $"{n.Type} {n.Text}"))
             .Concat(patient.VisitDiagnoses.Select(d => d ?? "")));
 
         // Visit diagnoses carry no stage. Entries with blank names are dropped.

@@ -57,7 +57,7 @@ public static class SafetyAlternatives
             var substituted = medications
                 .Select(medication => medication.Id == replaceId ? medication with { Name = name } : medication)
                 .ToList();
-            var report = check.Run(substituted, patient, asOf: null, suggesterMaximumAge: null, preview: false);
+            var report = check.Run(substituted, patient, now: null);
 
             var unresolved = report["unresolved"] as JsonArray ?? [];
             if (unresolved.Any(drug => Text(drug?["id"]) == replaceId))

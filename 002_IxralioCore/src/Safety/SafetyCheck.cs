@@ -265,9 +265,9 @@ public sealed class SafetyCheck(SafetyData data)
 
         // Every installed dataset is listed, whether or not anything in it matched.
         IEnumerable<JsonNode> datasetsConsulted = _data.InteractionSources
-            .Select(s => (Source: s.Source, SourceVersionDate: s.SourceVersion))
-            .Concat(_data.RuleSources.Select(s => (Source: s.Source + " (" + Label(s.RuleType) + ")", SourceVersionDate: s.SourceVersion)))
-            .Concat(_data.DoseSources.Select(s => (Source: s.Source + " (doses)", SourceVersionDate: s.SourceVersion)))
+            .Select(s => (Source: s.Source, SourceVersionDate: s.Version))
+            .Concat(_data.RuleSources.Select(s => (Source: s.Source + " (" + Label(s.RuleType) + ")", SourceVersionDate: s.Version)))
+            .Concat(_data.DoseSources.Select(s => (Source: s.Source + " (doses)", SourceVersionDate: s.Version)))
             .OrderBy(s => s.Source, StringComparer.Ordinal)
             .Select(s => new JsonObject
             {
@@ -583,8 +583,8 @@ public sealed class SafetyCheck(SafetyData data)
                         string condition = conditionGroup.Key;
                         List<SafetyData.SafetyRule> rules = conditionGroup.ToList();
                         List<(string Term, string Stage)> matches = context.ConditionTerms
-                            .Where(entry => ConditionMatches(entry.Term, condition))
-                            .Select(entry => ("Patient record: “" + entry.Term + "”", entry.Stage))
+                            .Where(entry => ConditionMatches(entry.Name, condition))
+                            .Select(entry => ("Patient record: “" + entry.Name + "”", entry.Stage))
                             .ToList();
                         // Known stages are looked up by the condition in lower case.
                         HashSet<string>? knownStages = _data.KnownStages.GetValueOrDefault(condition.ToLowerInvariant());

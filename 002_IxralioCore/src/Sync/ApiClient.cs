@@ -27,5 +27,5 @@ public interface IIxralioApi
 
     /// <summary>The safety dataset and its version, or null when nothing newer than
     /// the version the client already has.</summary>
-    Task<(string Body, string Version)?> GetSafetyDataAsync(string? haveVersion, CancellationToken cancel);
+    Task<(string Version, string Json)?> GetSafetyDataAsync(string? haveVersion, CancellationToken cancel);
 }

@@ -161,7 +161,7 @@ public sealed class IxralioApi : IIxralioApi
     /// The current medication-safety dataset. Returns null when the caller's version still
     /// matches the server's.
     /// </summary>
-    public async Task<(string Version, string Content)?> GetSafetyDataAsync(string? haveVersion,
+    public async Task<(string Version, string Json)?> GetSafetyDataAsync(string? haveVersion,
         CancellationToken cancel)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, "safety-data");

@@ -66,7 +66,7 @@ public sealed class StaffApi
         }
         catch (Exception exception) when ((exception is HttpRequestException or TaskCanceledException) && !cancel.IsCancellationRequested)
         {
-            throw new StaffProblem("Ixralio couldn't be reached. Staff access needs an internet connection.", RetryNeeded: true, PinProblem: false, NotPresent: false, exception);
+            throw new StaffProblem("Ixralio couldn't be reached. Staff access needs an internet connection.", offline: true, wrongPin: false, unsupported: false, exception);
         }
         using (response)
         {
@@ -81,14 +81,14 @@ public sealed class StaffApi
             catch (JsonException) { }
             // A 404 is checked first and means the endpoint is absent, so the body is ignored.
             if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
-                throw new StaffProblem("Staff access from this app isn't switched on at ixralio.com yet.", RetryNeeded: false, PinProblem: false, NotPresent: true);
+                throw new StaffProblem("Staff access from this app isn't switched on at ixralio.com yet.", offline: false, wrongPin: false, unsupported: true);
             // A 401 means this PC's link is gone, not a wrong PIN. A wrong PIN comes back as
             // another failure whose code is "pin".
             if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                 throw new NotLinkedException("unlinked", Text(body2?["error"], "This PC is no longer linked."));
             // A success whose body isn't a JSON object is still reported as a failure.
             if (!response.IsSuccessStatusCode || body2 is null)
-                throw new StaffProblem(Text(body2?["error"], "Staff access couldn't be changed just now. Try again in a moment."), RetryNeeded: false, PinProblem: Text(body2?["code"]) == "pin", NotPresent: false);
+                throw new StaffProblem(Text(body2?["error"], "Staff access couldn't be changed just now. Try again in a moment."), offline: false, wrongPin: Text(body2?["code"]) == "pin", unsupported: false);
             return Read(body2);
         }
     }
