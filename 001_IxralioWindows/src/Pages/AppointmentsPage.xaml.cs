@@ -73,8 +73,11 @@ public sealed partial class AppointmentsPage : Page, IRefreshable
 	protected override async void OnNavigatedTo(NavigationEventArgs e)
 	{
 		// A date passed in by the caller resets the status filter, so the requested day is never
-		// hidden behind an old filter.
-		if (e.Parameter is DateOnly day)
+		// hidden behind an old filter. A search hit passes an appointment's local id: its day.
+		object? parameter = e.Parameter is string localId
+			? await App.Data((ClinicStore store) => store.GetAppointment(localId) is { } a ? DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(a.StartsAt, store.ServerTimeZone).DateTime) : (DateOnly?)null)
+			: e.Parameter;
+		if (parameter is DateOnly day)
 		{
 			this.day = day;
 			filter = "";

@@ -211,7 +211,7 @@ public sealed partial class EarningsPage : Page, IRefreshable
         var pounds = (int)Math.Min(int.MaxValue, Math.Round(headline.Total / 100.0));
         if (arrive)
         {
-            Motion.CountUp(amount, pounds, Whole(headline.Total), 1300, startMs: 200,
+            Motion.CountUp(amount, pounds, Whole(headline.Total), 1300, delayMs: 200,
                 format: n => currency + " " + n.ToString("#,##0", Culture));
         }
         else amount.Text = Whole(headline.Total);
@@ -222,7 +222,7 @@ public sealed partial class EarningsPage : Page, IRefreshable
             if (compared is not null) say.Children.Add(Win(compared, "trending-up"));
             if (record) say.Children.Add(Win("Best month yet", "trophy"));
             panel.Children.Add(say);
-            if (arrive) Motion.Rise(say, 6f, 420, startMs: 1100, settleFrom: 0.96f);
+            if (arrive) Motion.Rise(say, 6f, 420, delayMs: 1100, scaleFrom: 0.96f);
         }
         panel.Children.Add(new TextBlock
         {
@@ -291,7 +291,7 @@ public sealed partial class EarningsPage : Page, IRefreshable
             var badge = Win("Best day this month", "trophy", small: true);
             Grid.SetColumn(badge, 1);
             dayHead.Children.Add(badge);
-            if (arrive) Motion.Rise(badge, 6f, 420, startMs: 1100, settleFrom: 0.96f);
+            if (arrive) Motion.Rise(badge, 6f, 420, delayMs: 1100, scaleFrom: 0.96f);
         }
         aside.Children.Add(dayHead);
         if (todayTotal > 0 || todays.Count > 0)
@@ -304,7 +304,7 @@ public sealed partial class EarningsPage : Page, IRefreshable
             if (arrive)
             {
                 Motion.CountUp(amountToday, (int)Math.Round(todayTotal / 100.0), Whole(todayTotal),
-                    1300, startMs: 200, format: n => currency + " " + n.ToString("#,##0", Culture));
+                    1300, delayMs: 200, format: n => currency + " " + n.ToString("#,##0", Culture));
             }
             else amountToday.Text = Whole(todayTotal);
             aside.Children.Add(amountToday);

@@ -8,7 +8,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.Foundation;
-using Windows.System;
+using VirtualKey = Windows.System.VirtualKey;
 
 namespace Ixralio.Windows.Pages;
 
@@ -492,7 +492,7 @@ public sealed partial class GettingStarted : UserControl
     private void NextMove_Click(object sender, RoutedEventArgs e)
     {
         var page = (sender as FrameworkElement)?.Tag as string ?? "";
-        // Closing first leaves the chosen page unobstructed. The Tag is "Patients" or "Settings",
+        // Closing first leaves the chosen page unobstructed. The Tag is "patient" or "Settings",
         // or empty if missing.
         Close();
         Chosen?.Invoke(page);

@@ -246,7 +246,7 @@ public sealed partial class SettingsPage : Microsoft.UI.Xaml.Controls.Page, IRef
                 PractitionerRole = PractitionerRoleBox.Text,
                 CurrencyCode = (CurrencyBox.SelectedItem as string) ?? current.CurrencyCode,
             };
-            await App.Data(s => s.UpdateSettings(changed, updateLogo: false));
+            await App.Data(s => s.UpdateSettings(changed, gettingStarted: false));
             ShellPage.Current?.Changed();
             ProfileResult.Severity = InfoBarSeverity.Success;
             ProfileResult.Message = PageKit.Online ? "Saved." : "Saved on this PC. It goes to ixralio.com when you're back online.";

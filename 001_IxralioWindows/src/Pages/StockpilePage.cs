@@ -437,11 +437,11 @@ public sealed partial class StockpilePage : Page, IRefreshable
         // Trim drops the trailing space when no dose is recorded, which keeps accessible names
         // clean.
         var name = (item.Medication + " " + item.Dosage).Trim();
-        var edit = Ui.IconAction("pencil", "Edit medicine", description: "Edit " + name);
+        var edit = Ui.IconAction("pencil", "Edit medicine", name: "Edit " + name);
         edit.Click += async (_, _) => await EditAsync(item, currency);
-        var update = Ui.IconAction("arrow-up-down", "Update stock", tone: "primary", description: "Update " + name + " stock");
+        var update = Ui.IconAction("arrow-up-down", "Update stock", tone: "primary", name: "Update " + name + " stock");
         update.Click += async (_, _) => await MovementAsync(item, null);
-        var delete = Ui.IconAction("\ue74d", "Delete", tone: "danger", description: "Delete " + name);
+        var delete = Ui.IconAction("\ue74d", "Delete", tone: "danger", name: "Delete " + name);
         delete.Click += async (_, _) => await DeleteAsync(item);
         stack.Children.Add(edit);
         stack.Children.Add(update);
