@@ -3,7 +3,7 @@
 // web-session code. Everything lives in memory per account; "AI" answers are read from the text of
 // what is sent. Start: dotnet run --project stubs/ClinicServer -- --urls http://127.0.0.1:5123
 // Test controls (what the web site or a patient would do): POST /stub/link-codes, /stub/account,
-// /stub/patients/{pid}/reports, /stub/patients/{pid}/replies.
+// /stub/patients/{pid}/reports, /stub/patients/{pid}/replies, /stub/patients/{pid}/calls.
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -309,6 +309,17 @@ Api("POST", "/stub/patients/{pid}/replies", call =>
         ["answeredAt"] = Account.Now, ["answers"] = answers, ["files"] = new JsonArray(),
         ["concerning"] = answers.Any(answer => answer?["concerning"] is JsonValue flag && (bool)flag),
         ["reviewed"] = false, ["flag"] = null, ["doctorNote"] = null,
+    }).DeepClone();
+}, anonymous: true);
+
+Api("POST", "/stub/patients/{pid}/calls", call =>
+{
+    var account = hub.Find(Opt(call.Body["email"]));
+    return account.Keep("calls", new JsonObject
+    {
+        ["patientId"] = Records.Patient(account, call.Route("pid")), ["calledAt"] = Opt(call.Body["calledAt"]) ?? Account.Now,
+        ["direction"] = Str(call.Body["direction"]) == "OUT" ? "OUT" : "IN", ["spokeWith"] = Opt(call.Body["spokeWith"]),
+        ["reported"] = Opt(call.Body["reported"]), ["advice"] = Str(call.Body["advice"]), ["loggedByName"] = account.Name, ["loggedFrom"] = "pocket",
     }).DeepClone();
 }, anonymous: true);
 

@@ -42,7 +42,6 @@ static class Records
         api("DELETE", "patients/{pid}/reports/{id}", call =>
         {
             call.Account.Records("reports").Remove((int)Find(call, "reports")["id"]!);
-            call.Account.Records("files").Remove(call.Route("id"));
             return null;
         });
         api("POST", "patients/{pid}/reports/{id}/review", call =>
@@ -54,12 +53,12 @@ static class Records
         api("POST", "patients/{pid}/reports/{id}/read", call =>
         {
             var report = Find(call, "reports");
-            if (call.Account.Records("files").GetValueOrDefault(call.Route("id")) is not { } file)
+            if (Opt(report["file"]) is not { } file)
                 return new JsonObject { ["report"] = report.DeepClone(), ["outcome"] = "This report has no stored file to read." };
             if (((JsonArray)report["results"]!).Count > 0 && call.Body["again"] is JsonValue again && !(bool)again)
                 return new JsonObject { ["report"] = report.DeepClone(), ["outcome"] = "" };
             var credits = call.Account.Charge(1);
-            var values = Reader.Values(Str(file["text"]));
+            var values = Reader.Values(file);
             report["results"] = Array(values);
             if (values.Any(value => Str(value["flag"]) != "")) report["status"] = "ABNORMAL";
             return new JsonObject
