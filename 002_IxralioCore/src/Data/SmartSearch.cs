@@ -1108,7 +1108,7 @@ public static partial class SmartSearch
     /// date range; when other filters stand, each visit's record is read back
     /// and matched against them.
     /// </summary>
-    public static SmartSearchResult Find(LocalDatabase db, ClinicStore store, VisitFilter filter, bool ai)
+    public static SmartSearchResult Find(LocalDatabase db, ClinicStore store, VisitFilter filter, bool ai = false)
     {
         // This decides both the columns read and the row cap: 3000 with record filters, otherwise
         // 100000.

@@ -28,7 +28,7 @@ public sealed class AiApi
         http.DefaultRequestHeaders.UserAgent.ParseAdd("IxralioWindows/" + AppInfo.Version);
     }
 
-    public async Task<AiStatus> GetStatusAsync(CancellationToken cancel)
+    public async Task<AiStatus> GetStatusAsync(CancellationToken cancel = default)
     {
         var payload = await Send(() => http.GetAsync("credits", cancel),
             "The AI credits couldn't be read.", cancel);
@@ -40,7 +40,7 @@ public sealed class AiApi
 
     /// <summary>What the server has waiting for this PC: messages, reports, notices
     /// and tests.</summary>
-    public async Task<ServerAttention> GetAttentionAsync(CancellationToken cancel)
+    public async Task<ServerAttention> GetAttentionAsync(CancellationToken cancel = default)
     {
         // Relative to the base address this resolves to /api/native/v1/attention, one level above
         // the AI endpoints.

@@ -33,7 +33,7 @@ public sealed class IxralioApi : IIxralioApi
 
     /// <summary>Exchange a sign-in code for a device token. No auth needed.</summary>
     public static async Task<LinkResult> RedeemLinkAsync(Uri server, string code, string verifier,
-        string deviceName, CancellationToken cancel)
+        string deviceName, CancellationToken cancel = default)
     {
         // This client carries no bearer token, since linking happens before a token exists. A
         // timeout surfaces here as OfflineException, the same as no network.
@@ -134,7 +134,7 @@ public sealed class IxralioApi : IIxralioApi
     /// The name is escaped so spaces and "&amp;" stay inside the query value, e.g. "a b&amp;c"
     /// becomes "a%20b%26c".
     /// </summary>
-    public async Task<JsonObject?> GetDrugGuideAsync(string? name, CancellationToken cancel)
+    public async Task<JsonObject?> GetDrugGuideAsync(string? name = null, CancellationToken cancel = default)
     {
         var path = name is null ? "drug-guide" : "drug-guide?name=" + Uri.EscapeDataString(name);
         HttpResponseMessage response;

@@ -25,23 +25,23 @@ public sealed class StaffApi
         http.DefaultRequestHeaders.UserAgent.ParseAdd("IxralioWindows/" + AppInfo.Version);
     }
 
-    public Task<StaffAnswer> ListAsync(string pin, CancellationToken cancel) => SendAsync("list", pin, null, cancel);
+    public Task<StaffAnswer> ListAsync(string pin, CancellationToken cancel = default) => SendAsync("list", pin, null, cancel);
 
     /// <summary>The name and the three switches, sent whole. <paramref name="canDispense"/> travels only when it
     /// has a value.</summary>
-    public Task<StaffAnswer> AddAsync(string pin, string name, bool canAddPatients, bool canBookAppointments, bool? canDispense, CancellationToken cancel) =>
+    public Task<StaffAnswer> AddAsync(string pin, string name, bool canAddPatients, bool canBookAppointments, bool? canDispense, CancellationToken cancel = default) =>
         SendAsync("add", pin, new JsonObject { ["name"] = name, ["permissions"] = Permissions(canAddPatients, canBookAppointments, canDispense) }, cancel);
 
-    public Task<StaffAnswer> NewLinkAsync(string pin, int staffId, CancellationToken cancel) =>
+    public Task<StaffAnswer> NewLinkAsync(string pin, int staffId, CancellationToken cancel = default) =>
         SendAsync("link", pin, new JsonObject { ["staffId"] = staffId }, cancel);
 
-    public Task<StaffAnswer> SetPermissionsAsync(string pin, int staffId, bool canAddPatients, bool canBookAppointments, bool? canDispense, CancellationToken cancel) =>
+    public Task<StaffAnswer> SetPermissionsAsync(string pin, int staffId, bool canAddPatients, bool canBookAppointments, bool? canDispense, CancellationToken cancel = default) =>
         SendAsync("permissions", pin, new JsonObject { ["staffId"] = staffId, ["permissions"] = Permissions(canAddPatients, canBookAppointments, canDispense) }, cancel);
 
-    public Task<StaffAnswer> RemoveAsync(string pin, int staffId, CancellationToken cancel) =>
+    public Task<StaffAnswer> RemoveAsync(string pin, int staffId, CancellationToken cancel = default) =>
         SendAsync("remove", pin, new JsonObject { ["staffId"] = staffId }, cancel);
 
-    public Task<StaffAnswer> SignOutDeviceAsync(string pin, int deviceId, CancellationToken cancel) =>
+    public Task<StaffAnswer> SignOutDeviceAsync(string pin, int deviceId, CancellationToken cancel = default) =>
         SendAsync("remove-device", pin, new JsonObject { ["deviceId"] = deviceId }, cancel);
 
     private static JsonObject Permissions(bool canAddPatients, bool canBookAppointments, bool? canDispense)
