@@ -1,3 +1,6 @@
+using Ixralio.Core.Sync;
+using Ixralio.Windows.Services;
+using Microsoft.UI.Xaml.Controls;
 namespace Ixralio.Windows.Pages;
 
 public sealed partial class PatientPage : Page, IRefreshable

@@ -8,8 +8,8 @@ using System.Threading.Tasks;
 using Ixralio.Core.Data;
 using Ixralio.Core.Sync;
 using Ixralio.Windows.Services;
-using Ixralio.Windows.Services.Charts;
-using Ixralio.Windows.Services.History;
+using static Ixralio.Windows.Services.Charts;
+using static Ixralio.Windows.Services.History;
 using Ixralio.Windows.Services.Glance;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
@@ -58,7 +58,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         // to 120 characters.
         newReport = new ReportDraft { FileName = file.Name, Title = title.Length > 120 ? title[..120] : title, ReportDate = ReportsToday };
         SayReports(null);
-        Render(refetch: false);
+        Render(false);
     }
 
     /// <summary>
@@ -89,6 +89,6 @@ public sealed partial class PatientPage : Page, IRefreshable
         await ChangeTestsAsync(serverVisitId, waiting[0].Id, async (api, patientId) => message = await api.AskForResultsAsync(patientId, serverVisitId, CancellationToken.None), waiting.Select(each => each.Id));
         if (message is not null) { testsSaid = new(serverVisitId, true, message); }
         // Other tabs don't show tests, so they skip the redraw.
-        if (tab == "records") { Render(refetch: false); }
+        if (tab == "records") { Render(false); }
     }
 }

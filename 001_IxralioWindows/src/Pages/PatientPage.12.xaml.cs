@@ -116,7 +116,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         }
     }
 
-    private sealed class ReplyCard
+    private sealed class ReplyCardActions
     {
         public PatientPage page;
         public ThreadReply reply;
@@ -132,7 +132,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     private sealed class ReplyNote
     {
         public TextBox noteBox;
-        public ReplyCard card;
+        public ReplyCardActions card;
         public Func<RecordsApi, int, Task> reviewCall;
 
         internal void NoteChanged(object sender, TextChangedEventArgs e)

@@ -127,7 +127,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         callsSaid = null;
         // Only the overview shows calls, so other tabs skip the redraw. The render isn't awaited,
         // so this method returns without waiting for it.
-        if (tab == "overview") _ = Render(false);
+        if (tab == "overview") Render(false);
     }
 
     /// <summary>Opens the conversation with this patient, or says why it can't.</summary>

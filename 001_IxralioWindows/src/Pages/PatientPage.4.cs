@@ -213,7 +213,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
             // rendered, not reloaded on click.
             var editor = await MedicalHistoryEditor.CreateAsync(data.Patient, data.Allergies);
             historyEditor = editor;
-            Render(refreshSearch: true);
+            Render(true);
         };
         var readers = new Microsoft.UI.Xaml.Controls.StackPanel
         {
@@ -359,7 +359,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
         catch (InvalidOperationException) { serverReadsPapers = false; }
         // The page redraws only if the history is on screen and not being edited. Otherwise the
         // next render picks up the cached answer.
-        if (serverReadsPapers == true && tab == "overview" && overviewSection == "history" && historyEditor is null) Render(refreshSearch: false);
+        if (serverReadsPapers == true && tab == "overview" && overviewSection == "history" && historyEditor is null) Render(false);
     }
 
     /// <summary>Takes the reader's current view and redraws the history when it is on screen.</summary>
@@ -367,13 +367,13 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
     {
         // When the reader is closed the frame is dropped, so the next render leaves it out.
         papersFrame = papersReader is { Open: true } reader ? reader.View() : null;
-        if (tab == "overview" && overviewSection == "history" && historyEditor is null) Render(refreshSearch: false);
+        if (tab == "overview" && overviewSection == "history" && historyEditor is null) Render(false);
     }
 
     private Microsoft.UI.Xaml.Controls.StackPanel HistoryActions(MedicalHistoryEditor editor)
     {
         var cancel = new Microsoft.UI.Xaml.Controls.Button { Content = historyJustAdded ? "Skip for now" : "Cancel" };
-        cancel.Click += (_, _) => { historyEditor = null; Render(refreshSearch: true); };
+        cancel.Click += (_, _) => { historyEditor = null; Render(true); };
 
         var save = new Microsoft.UI.Xaml.Controls.Button
         {

@@ -96,7 +96,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
             else
                 visitTests.Remove(serverVisitId);
             // Only the records tab shows these rows, so other tabs are not redrawn.
-            if (tab == "records") Render(preserveScroll: false);
+            if (tab == "records") Render(false);
         }
         catch (Exception ex) when (ex is RecordsProblem or NotLinkedException) { }
     }
@@ -217,7 +217,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
         {
             // The message is tied to this visit so it appears under its own rows.
             testsSaid = (serverVisitId, false, "This needs a connection to Ixralio.");
-            if (tab == "records") Render(preserveScroll: false);
+            if (tab == "records") Render(false);
             return;
         }
 
@@ -231,7 +231,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
         testsSaid = null;
         // Renders now so the busy rows show dimmed and their buttons disabled while the request is
         // out.
-        if (tab == "records") Render(preserveScroll: false);
+        if (tab == "records") Render(false);
 
         try { await change(api, patientServerId); }
         catch (RecordsProblem ex) { testsSaid = (serverVisitId, false, ex.Message); }
@@ -244,7 +244,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
         // Renders again because the reload returns early without rendering when there is no
         // connection, the server does not take tests, the patient changed or the fetch failed, and
         // the cleared busy marks still need showing.
-        if (tab == "records") Render(preserveScroll: false);
+        if (tab == "records") Render(false);
     }
 
     /// <summary>Edit and delete, for a visit that is wrong — somewhere pressed too often, given to the wrong patient, a prescription added twice.</summary>
@@ -304,7 +304,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
         // Summary changes redraw only while the summary is on screen, keeping the scroll position.
         summaryPanel.HasSummaryChanged += () =>
         {
-            if (tab == "overview" && overviewSection == "summary") Render(preserveScroll: true);
+            if (tab == "overview" && overviewSection == "summary") Render(true);
         };
     }
 
@@ -332,7 +332,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
             overviewSection = "history";
             historyJustAdded = true;
             historyEditor = await MedicalHistoryEditor.CreateAsync(@record.Patient, @record.Allergies);
-            Render(preserveScroll: true);
+            Render(true);
         }
     }
 
@@ -387,7 +387,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
 
         ShowAlertChips();
         ShowTiles(found);
-        Render(preserveScroll: false);
+        Render(false);
         // Runs at low priority so the card is fitted after the page has laid out.
         DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, FitCard);
 

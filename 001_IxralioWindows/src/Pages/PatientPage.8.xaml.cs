@@ -256,7 +256,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         ToolTipService.SetToolTip(edit, "Edit this note");
         edit.Click += async (_, _) =>
         {
-            if (await NoteDialogAsync(chosen))
+            if (await EditNoteAsync(chosen))
             {
                 await RefreshAsync();
             }
@@ -344,7 +344,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         steppingBack = true;
         try
         {
-            Render(resetContent: true);
+            Render(true);
         }
         finally
         {
@@ -428,7 +428,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 
     private async void AddNote_Click(object sender, RoutedEventArgs e)
     {
-        if (await NoteDialogAsync(existing: null))
+        if (await EditNoteAsync(existing: null))
         {
             // Clearing the selection lets the refreshed list fall back to its first note.
             noteId = null;

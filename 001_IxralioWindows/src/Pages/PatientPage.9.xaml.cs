@@ -24,7 +24,7 @@ namespace Ixralio.Windows.Pages;
 public sealed partial class PatientPage : Page, IRefreshable
 {
     /// <summary>Everything the summary needs.</summary>
-    sealed record Record(
+    sealed partial record Record(
         Patient Patient,
         DateOnly Today,
         TimeZoneInfo Zone,
@@ -118,7 +118,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     void HistoryStore_Changed() {
         if (tab == "overview" && overviewSection == "summary")
         {
-            Render(keepScroll: true);
+            Render(true);
         }
     }
 

@@ -76,7 +76,7 @@ public sealed partial class PatientPage
         // new attempt.
         threadSaid = null;
         // Re-renders at once so the row shows as busy while the call is awaited.
-        Render(refreshFromStore: false);
+        Render(false);
         try
         {
             await change(api, id);
@@ -95,7 +95,7 @@ public sealed partial class PatientPage
             // Runs on failure too, so the button comes back after an error as well as after
             // success.
             threadBusy.Remove(requestId);
-            Render(refreshFromStore: false);
+            Render(false);
         }
         LoadServerAsync();
     }
@@ -171,7 +171,7 @@ public sealed partial class PatientPage
         bool history = historyColumnsShown != 0 && HistoryColumns != historyColumnsShown;
         if (!liveTrends && !history)
             return;
-        Render(refreshFromStore: false);
+        Render(false);
     }
 
     // The vitals and the results alongside one another. Where several vitals are shown they collapse into
@@ -198,7 +198,7 @@ public sealed partial class PatientPage
         toggle.Click += (_, _) =>
         {
             trendsAsTable = !trendsAsTable;
-            Render(refreshFromStore: false);
+            Render(false);
         };
 
         var header = new Grid { Margin = new Thickness(0, 10, 0, 0) };

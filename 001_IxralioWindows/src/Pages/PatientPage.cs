@@ -69,7 +69,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 				this.labGroupId = id;
 				// Clears any message left over from the previous category.
 				this.labSaid = null;
-				this.Render(focusBody: false);
+				this.Render(false);
 				this.WhenLaidOut(this.labFormAnchor!, this.labFormAnchor!.StartBringIntoView);
 			};
 			groups.Children.Add(button);
@@ -170,7 +170,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 						// before the list is rebuilt.
 						this.StashLabs();
 						this.labCustom.RemoveAt(at);
-						this.Render(focusBody: false);
+						this.Render(false);
 						this.WhenLaidOut(this.labFormAnchor!, this.labFormAnchor!.StartBringIntoView);
 					};
 					Grid.SetColumn(remove, 3);
@@ -189,7 +189,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 				if (this.labCustom.Count < 20)
 				{
 					this.labCustom.Add(("", "", ""));
-					this.Render(focusBody: false);
+					this.Render(false);
 					this.WhenLaidOut(this.labFormAnchor!, this.labFormAnchor!.StartBringIntoView);
 				}
 			};
@@ -303,7 +303,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 		if (this.Connection is not { } link || !this.labRemoving.Add(value.Id))
 			return;
 		this.labSaid = null;
-		this.Render(focusBody: false);
+		this.Render(false);
 
 		try
 		{
@@ -324,7 +324,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 		// Reached after success and after either handled failure, so the removing state ends in
 		// both cases.
 		this.labRemoving.Remove(value.Id);
-		this.Render(focusBody: false);
+		this.Render(false);
 	}
 
 	/// <summary>Whether <paramref name="localId"/> is the record being shown.</summary>
@@ -341,7 +341,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 		// mark.
 		this.ApplyPlace(place, mark: true);
 
-		this.Render(focusBody: true);
+		this.Render(true);
 	}
 
 	private void ApplyPlace(Place place, bool mark)
