@@ -166,7 +166,7 @@ public static class LetterDialog
 
         // SelectedIndex can be -1 while the selection is being cleared, so the first kind is used
         // then.
-        string KindId() => ClinicLetters.Kinds[Math.Max(kind.SelectedIndex, 0)].Id;
+        string KindId() => ClinicLetters.Kinds[Math.Max(kind.SelectedIndex, 0)].Kind;
         // A cleared picker has no date, and the letter then uses today.
         DateOnly Day(CalendarDatePicker picker) => picker.Date is { } date ? DateOnly.FromDateTime(date.Date) : today;
         // An empty box reads as NaN and gives null. A typed fraction is rounded, so 2.6 becomes 3.
@@ -176,7 +176,7 @@ public static class LetterDialog
         {
             switch (KindId())
             {
-                case ClinicLetters.SickLeaveId:
+                case ClinicLetters.SickLeave:
                     int? chosenDays = Days();
                     string sick = ClinicLetters.SickLeaveText(
                         patient.FullName, age, today, reasonBox.Text, Day(from), chosenDays ?? 1,
@@ -186,7 +186,7 @@ public static class LetterDialog
                     // This relies on SickLeaveText writing exactly "for 1 day, on" for a single
                     // day; if that wording changes, the swap silently stops happening.
                     return chosenDays is not null ? sick : sick.Replace("for 1 day, on", "for [number of] days, from");
-                case ClinicLetters.FitnessId:
+                case ClinicLetters.Fitness:
                     return ClinicLetters.FitnessText(
                         patient.FullName, age, today, Day(fitFrom), Normalised(fitFor, "work"), remarks.Text);
                 default:
@@ -224,13 +224,13 @@ public static class LetterDialog
         void ShowFields()
         {
             string id = KindId();
-            sickPanel.Visibility = id == ClinicLetters.SickLeaveId ? Visibility.Visible : Visibility.Collapsed;
-            fitPanel.Visibility = id == ClinicLetters.FitnessId ? Visibility.Visible : Visibility.Collapsed;
-            referPanel.Visibility = id == ClinicLetters.ReferralId ? Visibility.Visible : Visibility.Collapsed;
+            sickPanel.Visibility = id == ClinicLetters.SickLeave ? Visibility.Visible : Visibility.Collapsed;
+            fitPanel.Visibility = id == ClinicLetters.Fitness ? Visibility.Visible : Visibility.Collapsed;
+            referPanel.Visibility = id == ClinicLetters.Referral ? Visibility.Visible : Visibility.Collapsed;
             // Remarks are the same field under different pages, so the box moves, not the value.
             if (remarks.Parent is Panel parent) parent.Children.Remove(remarks);
-            if (id == ClinicLetters.SickLeaveId) sickPanel.Children.Add(remarks);
-            else if (id == ClinicLetters.FitnessId) fitPanel.Children.Add(remarks);
+            if (id == ClinicLetters.SickLeave) sickPanel.Children.Add(remarks);
+            else if (id == ClinicLetters.Fitness) fitPanel.Children.Add(remarks);
         }
 
         text.TextChanged += (_, _) =>
@@ -288,7 +288,7 @@ public static class LetterDialog
             try
             {
                 string id = KindId();
-                if (id == ClinicLetters.SickLeaveId && Days() is null)
+                if (id == ClinicLetters.SickLeave && Days() is null)
                     throw new ArgumentException("Choose how many days the certificate covers.");
                 // The checked, trimmed, LF-only text is what is printed and kept, not the raw box
                 // contents.
@@ -328,7 +328,7 @@ public static class LetterDialog
                     // rounds is kept as a new note.
                     if (keep.IsChecked != true || kept == chosen.text) return;
                     await App.Data(store => store.AddNote(patientLocalId,
-                        ClinicLetters.NoteTitle(chosen.kind, today), chosen.text, filesAsWritten: false));
+                        ClinicLetters.NoteTitle(chosen.kind, today), chosen.text));
                     kept = chosen.text;
                     ShellPage.Current?.Changed();
                 }))

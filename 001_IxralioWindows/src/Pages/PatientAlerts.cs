@@ -116,9 +116,9 @@ internal static class PatientAlerts
         {
             // Names with reactions next to them: "Peanut: anaphylaxis · Shellfish: swelling" says
             // more in one breath than three bullets.
-            var detail = otherAllergies.Any(entry => entry.Detail != "")
+            var detail = otherAllergies.Any(entry => entry.Reaction != "")
                 ? " " + string.Join(" · ", otherAllergies.Select(entry =>
-                    entry.Detail != "" ? entry.Name + ": " + entry.Detail : entry.Name))
+                    entry.Reaction != "" ? entry.Allergen + ": " + entry.Reaction : entry.Allergen))
                 : "";
 
             // The text names the allergies, while the detail adds reactions only when at least one
@@ -126,7 +126,7 @@ internal static class PatientAlerts
             alerts.Add(new RecordAlert(
                 "other-allergies",
                 "medium",
-                "Allergic to " + string.Join(", ", otherAllergies.Select(entry => entry.Name)),
+                "Allergic to " + string.Join(", ", otherAllergies.Select(entry => entry.Allergen)),
                 "Not medicines." + detail,
                 "history"));
         }

@@ -89,7 +89,7 @@ public static class PatientDialog
             Header = "Pregnancy / breastfeeding",
             ItemsSource = statuses.Select(option => option.Label).ToList(),
             PlaceholderText = "Not recorded",
-            SelectedIndex = Array.FindIndex(statuses, option => option.Id == existing?.ReproductiveStatus),
+            SelectedIndex = Array.FindIndex(statuses, option => option.Code == existing?.ReproductiveStatus),
         };
         void SyncStatus()
         {
@@ -98,7 +98,7 @@ public static class PatientDialog
             // Default an unrecorded female patient being registered to NONE;
             // a recorded value is left untouched.
             if (female && existing is null && status.SelectedIndex < 0)
-                status.SelectedIndex = Array.FindIndex(statuses, option => option.Id == "NONE");
+                status.SelectedIndex = Array.FindIndex(statuses, option => option.Code == "NONE");
         }
         // Attached after SelectedItem is set in the initializer, so the initial gender does not
         // raise this handler.
@@ -145,7 +145,7 @@ public static class PatientDialog
                 var details = new PatientDetails(
                     first.Text, last.Text, DateValue(), gender.SelectedItem as string ?? "",
                     gender.SelectedItem as string == "Female" && status.SelectedIndex >= 0
-                        ? statuses[status.SelectedIndex].Id : existing?.ReproductiveStatus,
+                        ? statuses[status.SelectedIndex].Code : existing?.ReproductiveStatus,
                     phone.Text, email.Text, address.Text);
                 // A new patient is created; an edited one is updated and reloaded.
                 saved = await App.Data<Patient>(store =>

@@ -29,10 +29,10 @@ public sealed partial class PatientPage : Page, IRefreshable
             if (thread is null) threadNote = "Messages are sent and kept by ixralio.com. They show here when this PC is online.";
             return;
         }
-        var reportsTask = GetAsync(() => api.PatientReportsAsync(serverId.Value));
-        var threadTask = GetAsync(() => api.PatientThreadAsync(serverId.Value));
-        var recordTask = GetAsync(() => api.PatientRecordAsync(serverId.Value));
-        var labsTask = GetAsync(() => api.EhrLabsAsync(serverId.Value));
+        var reportsTask = ReadQuietly(() => api.GetReportsAsync(serverId.Value));
+        var threadTask = ReadQuietly(() => api.GetMessagesAsync(serverId.Value));
+        var recordTask = ReadQuietly(() => api.GetVisitRecordAsync(serverId.Value, null));
+        var labsTask = ReadQuietly(() => api.GetLabValuesAsync(serverId.Value));
         var careTask = ReadCareAsync(api, serverId.Value);
         var dengueTask = ReadDengueAsync(api, serverId.Value);
         var callsTask = ReadCallsAsync(api, serverId.Value);
@@ -81,7 +81,7 @@ public sealed partial class PatientPage : Page, IRefreshable
             overviewSection = "summary";
         var watch = dengueTask.Result;
         // A failed read keeps the earlier watch. A successful read with no watch clears it.
-        if (watch.ok) dengue = watch.result;
+        if (watch.Item1) dengue = watch.Item2;
         if (dengue is null && overviewSection == "dengue-watch") overviewSection = "summary";
         var said = callsTask.Result;
         if (said is not null)

@@ -246,8 +246,11 @@ public sealed partial class PatientPage : Page, IRefreshable
     /// everything the record holds that the search can reach
     private List<Candidate> RecordCandidates(Record data)
     {
-        int id = data.Patient.LocalId;
+        string id = data.Patient.LocalId;
         List<Candidate> candidates = [];
+        CandidateScope scope = new() { id = id, list = candidates };
+        Place Place(string tab, string item, string mark) => Medical(tab, item, mark, ref scope);
+        void AddHistory(string card, string label, string title, params string[] fields) => Medical(card, label, title, fields, ref scope);
         foreach (Visit visit in data.Visits)
         {
             string when = Display.Date(visit.VisitDate);

@@ -144,7 +144,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         // Header cells follow FbcTests in its order, but the row cells are fixed as platelets,
         // PCV, then WBC. FbcTests must keep that order or the columns will not line up.
         var head1 = new[] { "Day of fever", "Date" }
-            .Concat(FbcTests.Select(test => test.Title + " " + test.Key))
+            .Concat(FbcTests.Select(test => test.Label + " " + test.Unit))
             .ToArray();
         var table = Charts.Table(head1, rows);
         AutomationProperties.SetName(table, "Blood counts by day of fever");

@@ -110,7 +110,7 @@ namespace Ixralio.Windows.Pages
         }
 
         /// <summary>The records server and the patient's identity there, when both are known.</summary>
-        private (RecordsApi api, int id)? Connection => PageKit.Online && AppServices.Current.Records is { } api && patient?.ServerId is { } id ? (api, id) : null;
+        private (RecordsApi Api, int ServerId)? Connection => PageKit.Online && AppServices.Current.Records is { } api && patient?.ServerId is { } id ? (api, id) : null;
 
         private ReportScanner Scanner()
         {

@@ -282,9 +282,9 @@ public sealed partial class PatientPage : Page, IRefreshable
     {
         List<(string, string, string)> filled = [];
         // Catalogue entries with a blank value are skipped. Values and units are saved trimmed.
-        filled.AddRange(from draft in labDrafts where draft.Value.Value.Trim() != "" select (draft.Key, draft.Value.Value.Trim(), draft.Value.Units.Trim()));
+        filled.AddRange(from draft in labDrafts where draft.Value.Value.Trim() != "" select (draft.Key, draft.Value.Value.Trim(), draft.Value.Unit.Trim()));
         // Custom rows need both a name and a value, and their key is built from the trimmed name.
-        filled.AddRange(from row in labCustom where row.Name.Trim() != "" && row.Value.Trim() != "" select (LabCatalogue.CustomKey(row.Name.Trim()), row.Value.Trim(), row.Units.Trim()));
+        filled.AddRange(from row in labCustom where row.Test.Trim() != "" && row.Value.Trim() != "" select (LabCatalogue.CustomKey(row.Test.Trim()), row.Value.Trim(), row.Unit.Trim()));
         return filled;
     }
 }

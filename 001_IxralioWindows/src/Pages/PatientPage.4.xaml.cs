@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
 using Windows.ApplicationModel.DataTransfer;
-using VisitYear = Ixralio.Windows.Services.VisitYear;
 
 namespace Ixralio.Windows.Pages;
 

@@ -3,10 +3,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Ixralio.Core.Data;
-using Ixralio.Core.Pdf;
-using Ixralio.Core.State;
 using Ixralio.Core.Sync;
-using Ixralio.Core.Util;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -190,7 +187,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 	{
 		// With no matching option, including a null status, the label is "Not recorded".
 		var label = ReproductiveStatus.Options
-			.FirstOrDefault(option => option.Value == person.ReproductiveStatus).Label ?? "Not recorded";
+			.FirstOrDefault(option => option.Code == person.ReproductiveStatus).Label ?? "Not recorded";
 		// Changing the status sits right where she reads it: a chevron on the
 		// value, the whole chip a menu with the choices.
 		var face = new StackPanel

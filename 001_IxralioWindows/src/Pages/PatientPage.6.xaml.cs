@@ -1,7 +1,6 @@
 using Ixralio.Core.Data;
 using Ixralio.Core.Security;
 using Ixralio.Core.Sync;
-using Ixralio.Windows.Dialogs;
 using Ixralio.Windows.Services;
 using Microsoft.UI;
 using Microsoft.UI.Text;

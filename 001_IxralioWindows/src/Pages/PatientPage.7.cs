@@ -1,6 +1,4 @@
 using System;
-using Ixralio.Core.Api;
-using Ixralio.Core.Clinic;
 using Ixralio.Core.Data;
 using Ixralio.Windows.Services;
 using Microsoft.UI;

@@ -1,7 +1,6 @@
 using Windows.Storage.Pickers;
 using Ixralio.Core;
 using Ixralio.Core.Data;
-using Ixralio.Core.Epj;
 using Ixralio.Core.Security;
 using Ixralio.Core.Sync;
 using Ixralio.Windows.Services;

@@ -1,12 +1,8 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Ixralio.Core.Cloud;
 using Ixralio.Core.Data;
-using Ixralio.Core.Merging;
-using Ixralio.Core.Notes;
 using Ixralio.Core.Sync;
 using Ixralio.Windows.Services;
-using Ixralio.Windows.Windows;
 
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
@@ -226,7 +222,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 				});
 				// Drafts are keyed by test key, not by text box, so they outlive the boxes when
 				// the category changes.
-				var draft = this.labDrafts.GetValueOrDefault(test.Key, ("", ""));
+				var draft = this.labDrafts.GetValueOrDefault(test.Key, (Value: "", Unit: ""));
 				var value = new TextBox { Text = draft.Value, MaxLength = 40, FontSize = 14, PlaceholderText = "Value" };
 				var unit = new TextBox { Text = draft.Unit, MaxLength = 30, FontSize = 14, PlaceholderText = test.Unit == "" ? "no unit" : test.Unit };
 				ToolTipService.SetToolTip(unit, "Type a unit only if it is different from the one shown");
@@ -307,7 +303,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 
 		try
 		{
-			await link.Api.DeleteLabValueAsync(link.Org, value.Id, CancellationToken.None);
+			await link.Api.DeleteLabValueAsync(link.ServerId, value.Id, CancellationToken.None);
 			// The value leaves the local list only after the service accepts the delete. If the
 			// list was never loaded it stays null.
 			this.profileLabValues = this.profileLabValues?.Where(item => item.Id != value.Id).ToList();

@@ -4,10 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Ixralio.Core.Abx;
-using Ixralio.Core.Clinical;
 using Ixralio.Core.Data;
-using Ixralio.Core.QrPrescription;
 using Ixralio.Core.Sync;
 using Ixralio.Windows.Services;
 using Microsoft.UI.Text;
@@ -45,8 +42,8 @@ public sealed partial class PatientPage : Page, IRefreshable
     private bool labEntryOpen;
     private string? labGroupId;
     private DateOnly? labMeasuredOn;
-    private readonly Dictionary<string, (string Value, string Detail)> labDrafts = [];
-    private readonly List<(string Test, string Value, string Detail)> labCustom = [];
+    private readonly Dictionary<string, (string Value, string Unit)> labDrafts = [];
+    private readonly List<(string Test, string Value, string Unit)> labCustom = [];
     private string? labSaid;
     private bool labBusy;
     private readonly HashSet<int> labRemoving = [];
@@ -65,7 +62,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     private string? testsCannotMessage;
     private readonly HashSet<int> testsTried = [];
     private readonly HashSet<int> testsBusy = [];
-    private (int Test, bool Done, string Message)? testsSaid;
+    private (int VisitId, bool Worked, string Text)? testsSaid;
 
     private string? patientLocalId;
     private Patient? patient;

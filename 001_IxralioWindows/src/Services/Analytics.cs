@@ -1,5 +1,4 @@
 using Ixralio.Core;
-using Ixralio.Core.Models;
 
 namespace Ixralio.Windows.Services;
 

@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Ixralio.Core.Data;
 using Windows.Foundation;
-using TrendPoint = Ixralio.Core.Models.TrendPoint;
 
 namespace Ixralio.Windows.Services;
 
