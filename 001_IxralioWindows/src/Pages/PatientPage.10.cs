@@ -148,13 +148,13 @@ public sealed partial class PatientPage : Page, IRefreshable
     }
 
     /// <summary>Add the typed allergy and draw the chart again.</summary>
-    internal async Task addAllergyAsync(TextBox box)
+    internal async Task AddAllergyAsync(TextBox box)
     {
         var name = box.Text;
         if (string.IsNullOrWhiteSpace(name)) return;
         try
         {
-            await App.Data(store => store.AddAllergy(patientId, name));
+            await App.Data(store => store.AddAllergy(patientLocalId!, name));
             ShellPage.Current?.Changed();
             await RefreshAsync();
         }
@@ -165,7 +165,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     }
 
     /// <summary>Ask which day the fever began on, and tell the server if it changed.</summary>
-    private async Task changeDengueAsync(Core.Sync.DengueWatch watch)
+    private async Task ChangeOnsetAsync(Core.Sync.DengueWatch watch)
     {
         // If the server's today can't be read, nothing is asked.
         if (Core.Data.Dengue.ParseDay(watch.Today) is not { } today) return;
@@ -173,19 +173,16 @@ public sealed partial class PatientPage : Page, IRefreshable
         var picker = new CalendarDatePicker
         {
             Header = "The fever began on",
-            Date = asDate(Core.Data.Dengue.ParseDay(watch.OnsetDay) ?? today),
+            Date = AsOffset(Core.Data.Dengue.ParseDay(watch.OnsetDay) ?? today),
             MinWidth = 240,
             // Two weeks back at most; days ahead of today are not days of fever.
-            MinDate = asDate(today.AddDays(-13)),
-            MaxDate = asDate(today),
+            MinDate = AsOffset(today.AddDays(-13)),
+            MaxDate = AsOffset(today),
             DateFormat = "{dayofweek.abbreviated} {day.integer} {month.abbreviated} {year.full}",
         };
 
         var then = new TextBlock { Style = Ui.Style("Muted") };
-        void showNote() => then.Text = onsetNote(picker.Date is { } onset
-            ? DateOnly.FromDateTime(onset.Date) : today);
-        picker.DateChanged += (_, _) => showNote();
-        showNote();
+        ShowFeverDayPreview(then, picker, today);
 
         var panel = new StackPanel { Spacing = 8, Width = 320 };
         panel.Children.Add(picker);
@@ -209,8 +206,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         // Same day as before: nothing to change.
         if (day == watch.OnsetDay) return;
 
-        await ChangeDengueAsync("onset", async (api, owner)
-            => (await api.SetDengueOnsetAsync(owner, day)).Onset);
+        await ChangeDengueAsync("onset", OnsetChange(day));
     }
 
     /// <summary>Ask before removing something; true if they said yes.</summary>

@@ -52,7 +52,7 @@ public sealed partial class PatientPage
         };
         ToolTipService.SetToolTip(close, "The patient phoned or came in: stop waiting for an answer");
         // clearNote is left false here, so any reply note kept for this request stays.
-        close.Click += async (_, _) => await ChangeReplyAsync(request.Id, (api, id) => api.CloseReplyRequestAsync(id));
+        close.Click += async (_, _) => await ChangeReplyAsync(request.Id, (api, id) => api.CloseRequestAsync(id, request.Id));
         Grid.SetColumn(close, 3);
         grid.Children.Add(close);
 

@@ -61,7 +61,6 @@ public sealed partial class PatientPage : Page, IRefreshable
 				// Changing the category must not wipe what was typed. Each value lives in its
 				// own text box, and a box that leaves the screen saves nothing on its own, so
 				// what is there now is copied aside first.
-				this.StashLabs();
 				this.labGroupId = id;
 				// Clears any message left over from the previous category.
 				this.labSaid = null;
@@ -147,9 +146,9 @@ public sealed partial class PatientPage : Page, IRefreshable
 				var unit = new TextBox { Text = this.labCustom[at].Unit, MaxLength = 30, FontSize = 14, PlaceholderText = "Unit" };
 				// The rows are value tuples held in a list, so one field cannot be set in place.
 				// The whole tuple is replaced and the other two fields are carried over.
-				test.TextChanged += (_, _) => this.labCustom[at] = (test.Text, this.labCustom[at].Value, this.labCustom[at].Unit);
-				value.TextChanged += (_, _) => this.labCustom[at] = (this.labCustom[at].Test, value.Text, this.labCustom[at].Unit);
-				unit.TextChanged += (_, _) => this.labCustom[at] = (this.labCustom[at].Test, this.labCustom[at].Value, unit.Text);
+				test.TextChanged += (_, _) => this.labRowChanged(at, test, value, unit, add);
+				value.TextChanged += (_, _) => this.labRowChanged(at, test, value, unit, add);
+				unit.TextChanged += (_, _) => this.labRowChanged(at, test, value, unit, add);
 				Grid.SetColumn(value, 1);
 				Grid.SetColumn(unit, 2);
 				row.Children.Add(test);
@@ -164,7 +163,6 @@ public sealed partial class PatientPage : Page, IRefreshable
 					{
 						// Leaving a text box saves nothing, so what was typed is carried across
 						// before the list is rebuilt.
-						this.StashLabs();
 						this.labCustom.RemoveAt(at);
 						this.Render(false);
 						this.WhenLaidOut(this.labFormAnchor!, this.labFormAnchor!.StartBringIntoView);
@@ -180,7 +178,6 @@ public sealed partial class PatientPage : Page, IRefreshable
 			more.HorizontalAlignment = HorizontalAlignment.Left;
 			more.Click += (_, _) =>
 			{
-				this.StashLabs();
 				// Checked again after StashLabs so the list never grows past 20 rows.
 				if (this.labCustom.Count < 20)
 				{
@@ -234,6 +231,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 						this.labDrafts.Remove(test.Key);
 					else
 						this.labDrafts[test.Key] = (value.Text, unit.Text);
+					this.refreshAddButton(add);
 				};
 				unit.TextChanged += (_, _) =>
 				{
@@ -257,8 +255,8 @@ public sealed partial class PatientPage : Page, IRefreshable
 		bottom.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 		if (this.labSaid is { } said)
 			bottom.Children.Add(new TextBlock { Text = said, FontSize = 14, Foreground = Ui.Brush("#B91C1C"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
-		SyncSaveButton();
-		add.Click += async (_, _) => await this.SaveLabsAsync();
+		this.refreshAddButton(add);
+		add.Click += (_, _) => this.addLab(add);
 		Grid.SetColumn(add, 1);
 		bottom.Children.Add(add);
 		grid.Children.Add(bottom);
