@@ -19,8 +19,8 @@ public sealed partial class PatientPage : Page, IRefreshable
     /// Chart and Table are built only when invoked; Legend is null unless supplied.
     /// </summary>
     private sealed record TrendView(string Key, string Title, string Value, string Caption,
-        Func<FrameworkElement> Chart,
-        Func<FrameworkElement> Table,
         Action Expand,
+        Func<FrameworkElement> Table,
+        Func<FrameworkElement> Chart,
         (string Color, string Name)[] Legend = null);
 }

@@ -17,6 +17,9 @@ public sealed partial class PatientPage : Page, IRefreshable
 {
     private sealed partial class ServerLoads
     {
+        public RecordsApi api;
+        public int serverId;
+
         internal Task<PatientThread> ThreadAsync()
         {
             // CancellationToken.None means these loads run to completion once started.
@@ -283,7 +286,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 
         internal void ShowDetail()
         {
-            TrendDetail.ShowLineAsync(cards.page.XamlRoot, "Blood pressure", PatientPage.ReadingCount(cards.trends.BloodPressure.Count) + " from visits, in mmHg", pressure, "mmHg");
+            TrendDetail.ShowLineAsync(cards.page.XamlRoot, "Blood pressure", PatientPage.Readings(cards.trends.BloodPressure.Count) + " from visits, in mmHg", pressure, "mmHg");
         }
     }
 
@@ -299,7 +302,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 
         internal void ShowDetail()
         {
-            TrendDetail.ShowLineAsync(cards.page.XamlRoot, "Pulse", PatientPage.ReadingCount(cards.trends.Pulse.Count) + " from visits, in beats per minute", pulse, "");
+            TrendDetail.ShowLineAsync(cards.page.XamlRoot, "Pulse", PatientPage.Readings(cards.trends.Pulse.Count) + " from visits, in beats per minute", pulse, "");
         }
     }
 
@@ -317,7 +320,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         {
             // BMI is added to the caption only when the trends carry a value.
             string bmi = cards.trends.Bmi is { } value ? " · BMI " + value.Item1 : "";
-            TrendDetail.ShowLineAsync(cards.page.XamlRoot, "Weight", PatientPage.ReadingCount(cards.trends.Weight.Count) + " from visits" + bmi, weight, "");
+            TrendDetail.ShowLineAsync(cards.page.XamlRoot, "Weight", PatientPage.Readings(cards.trends.Weight.Count) + " from visits" + bmi, weight, "");
         }
     }
 
@@ -459,6 +462,15 @@ public sealed partial class PatientPage : Page, IRefreshable
         {
             // Confirming none sends an empty list through the same path as a checked confirm.
             await ConfirmAsync(new List<string>());
+        }
+
+        /// <summary>Keeps the chosen reported allergies and drops the rest, then shows the chart again.</summary>
+        internal async Task ConfirmAsync(List<string> chosen)
+        {
+            confirm.IsEnabled = none.IsEnabled = false;
+            await App.Data(store => store.SettleReportedAllergies(patientLocalId, chosen));
+            ShellPage.Current?.Changed();
+            await page.RefreshAsync();
         }
     }
 }

@@ -30,9 +30,9 @@ public sealed partial class PatientPage : Page, IRefreshable
         // future.
         var day = new CalendarDatePicker
         {
-            Date = ToOffset(now),
-            MinDate = ToOffset(now.AddDays(-14)),
-            MaxDate = ToOffset(now),
+            Date = AsOffset(now),
+            MinDate = AsOffset(now.AddDays(-14)),
+            MaxDate = AsOffset(now),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             DateFormat = "{dayofweek.abbreviated} {day.integer} {month.abbreviated} {year.full}",
         };
@@ -217,7 +217,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         dialog.PrimaryButtonText = existing == null ? "Add note" : "Save";
         dialog.CloseButtonText = "Cancel";
         dialog.DefaultButton = ContentDialogButton.Primary;
-        dialog.PrimaryButtonClick += (_, args) => SaveNote(args, existing, title, content, important, error);
+        dialog.PrimaryButtonClick += SaveNoteHandler(existing, title, content, important, error);
 
         return await dialog.ShowAsync() == ContentDialogResult.Primary;
     }

@@ -124,15 +124,6 @@ public sealed partial class PatientPage : Page, IRefreshable
             // A report cannot be dated after today.
             MaxDate = new DateTimeOffset(ReportsToday.ToDateTime(TimeOnly.MinValue)),
         };
-        at.DateChanged += (_, e) =>
-        {
-            // A cleared picker gives no date, and the draft keeps its previous one.
-            if (e.NewDate is { } picked)
-            {
-                draft.ReportDate = DateOnly.FromDateTime(picked.Date);
-            }
-        };
-
         Grid fields = new() { ColumnSpacing = 12 };
         fields.ColumnDefinitions.Add(new ColumnDefinition());
         fields.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -144,12 +135,13 @@ public sealed partial class PatientPage : Page, IRefreshable
 
         // Normal or abnormal is all that is asked.
         Choice? result = null;
+        (Action StatusChosen, Action ConditionsChanged) wired = default;
         result = new Choice("Result",
         [
             new("Normal", "NORMAL", "#D1FAE5", "#065F46", "#6EE7B7"),
             new("Abnormal", "ABNORMAL", "#FEE2E2", "#991B1B", "#FCA5A5"),
         ],
-        () => Render(true), "solid");
+        () => wired.StatusChosen(), "solid");
         // An empty status means no result has been chosen yet, so the choice starts unselected.
         if (draft.Status != "")
         {
@@ -162,7 +154,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         {
             column.Children.Add(ReportScanner.ConditionsBlock(
                 draft.Conditions, listedConditions,
-                "Which condition does it show?", "Medicines to avoid for it will be flagged.", true, () => Render(true)));
+                "Which condition does it show?", "Medicines to avoid for it will be flagged.", true, () => wired.ConditionsChanged()));
         }
 
         TextBox note = new()
@@ -175,46 +167,11 @@ public sealed partial class PatientPage : Page, IRefreshable
             FontSize = 14,
             PlaceholderText = "e.g. creatinine 2.1, eGFR 32",
         };
-        // The note is stored trimmed on every keystroke. The title is copied into the draft only
-        // when Save is clicked.
-        note.TextChanged += (_, _) => draft.Note = note.Text.Trim();
         column.Children.Add(VisitUi.Field("Note", note, "exam", "(optional)"));
 
-        Button save = new() { Content = report == null ? "Save report" : "Save changes", Style = Ui.Style("PrimaryButton"), Padding = new Thickness(20, 7, 20, 8), IsEnabled = ReportReady() };
-        void Recheck()
-        {
-            save.IsEnabled = ReportReady();
-        }
-        title.TextChanged += (_, _) =>
-        {
-            Recheck();
-        };
-        save.Click += async (_, _) =>
-        {
-            // Readiness is checked again at click time, and the button is brought back in line if
-            // it was stale.
-            if (!ReportReady())
-            {
-                Recheck();
-                return;
-            }
-            if (draft.Title != title.Text.Trim())
-            {
-                draft.Title = title.Text.Trim();
-            }
-            (bool ok, _) = await (report == null ? SaveReportAsync() : UpdateReportAsync(report));
-            if (ok)
-            {
-                Render(true);
-            }
-        };
+        Button save = new() { Content = report == null ? "Save report" : "Save changes", Style = Ui.Style("PrimaryButton"), Padding = new Thickness(20, 7, 20, 8), IsEnabled = draft.Title.Trim() != "" && draft.Status != "" };
         Button cancel = new() { Content = "Cancel", Padding = new Thickness(16, 7, 16, 8) };
-        cancel.Click += (_, _) =>
-        {
-            // Dropping the draft closes the form and enables the add-file button again.
-            newReport = null;
-            Render(true);
-        };
+        wired = WireReportEditor(draft, report, result, title, note, at, save, cancel);
         StackPanel n = new() { Orientation = Orientation.Horizontal, Spacing = 12 };
         n.Children.Add(save);
         n.Children.Add(cancel);
@@ -243,38 +200,10 @@ public sealed partial class PatientPage : Page, IRefreshable
         }
         // An unreviewed report first needs its result.
         HyperlinkButton edit = WordLink(report.Unreviewed ? "Mark normal or abnormal" : "Edit");
-        edit.Click += (_, _) =>
-        {
-            // The edit form is opened with a draft copied from the saved report. While that draft
-            // exists, the add-file button is disabled.
-            newReport = new ReportDraft(report.Title, report.ReportDate, report.FileName, report.Status, report.BodyJson, report.Note);
-            Render(true);
-        };
         actions.Children.Add(edit);
         HyperlinkButton delete = WordLink("Delete", true);
-        delete.Click += async (_, _) =>
-        {
-            ConfirmDialog confirm = new()
-            {
-                XamlRoot = XamlRoot,
-                Title = "Delete this report?",
-                PrimaryButtonText = "Delete",
-                DefaultButton = ContentDialogButton.Close,
-            };
-            Ui.Readable(confirm);
-            StackPanel detail = new() { Spacing = 8 };
-            detail.Children.Add(new TextBlock { Text = $"\u201C{report.Title}\u201D will be taken off the record.", TextWrapping = TextWrapping.Wrap });
-            if (ReportShown(report))
-            {
-                detail.Children.Add(new TextBlock { Text = ReportScanner.ShownOrMissing, Foreground = Ui.Brush(Ui.Secondary), TextWrapping = TextWrapping.Wrap });
-            }
-            confirm.Content = detail;
-            if ((await Ui.ShowAsync(confirm)) == ContentDialogResult.Primary)
-            {
-                await RemoveReportAsync(report);
-            }
-        };
         actions.Children.Add(delete);
+        WireReportRow(report, edit, delete);
     }
 
     /// <summary>Every lab field that has a result typed.</summary>

@@ -93,16 +93,16 @@ public sealed partial class PatientPage : Page, IRefreshable
                 var confirmed = checks.Where(c => c.IsChecked == true)
                     .Select(c => ((string)c.Content).Trim())
                     .ToArray();
-                await Ctx.Api.AllergiesDecided(patientLocalId, Identity.IdToken, confirmed);
-                Toaster.Success(confirmed.Length == 0 ? "Reported allergies dismissed." : "Confirmed.");
-                await LoadAsync(true);
+                await App.Data(store => store.SettleReportedAllergies(patientLocalId, confirmed));
+                ShellPage.Current?.Changed();
+                await RefreshAsync();
             }
             catch (Exception error)
             {
-                var message = error is ApiError api ? api.Message : "Could not do that.";
+                var message = error is ArgumentException or InvalidOperationException ? error.Message : "Could not do that.";
                 // Only ApiError messages of 160 characters or fewer are shown as they are. A
                 // 161-character message, or any other exception, shows the fixed fallback text.
-                Toaster.Error(message.Length > 160 ? "Could not do that." : message);
+                App.Current?.Window?.ShowError("Could not do that", message.Length > 160 ? "Could not do that." : message);
                 confirm.IsEnabled = none.IsEnabled = true;
             }
         };
@@ -159,7 +159,7 @@ public sealed partial class PatientPage : Page, IRefreshable
                 {
                     XamlRoot = XamlRoot,
                     Title = "Remove this allergy?",
-                    Content = $"“{allergy.Substance}” is marked as an allergy on this patient's record. "
+                    Content = $"“{allergy.Medication}” is marked as an allergy on this patient's record. "
                         + "If they are not, remove it — otherwise every prescription for them will warn "
                         + "that it conflicts. Anything that has already been issued stays as it is.",
                     PrimaryButtonText = "Remove allergy",
@@ -174,14 +174,14 @@ public sealed partial class PatientPage : Page, IRefreshable
                 }
                 try
                 {
-                    await Ctx.Api.RemoveAllergy(allergy.LocalId, Identity.IdToken);
-                    Toaster.Success($"Removed “{allergy.Substance}”.");
-                    await LoadAsync(true);
+                    await App.Data(store => store.RemoveAllergy(allergy.LocalId));
+                    ShellPage.Current?.Changed();
+                    await RefreshAsync();
                 }
                 catch (Exception error)
                 {
-                    var message = error is ApiError api ? api.Message : "Could not remove that.";
-                    Toaster.Error(message.Length > 160 ? "Could not remove that." : message);
+                    var message = error is ArgumentException or InvalidOperationException ? error.Message : "Could not remove that.";
+                    App.Current?.Window?.ShowError("Could not remove that", message.Length > 160 ? "Could not remove that." : message);
                 }
             };
             row.Children.Add(remove);
@@ -227,13 +227,19 @@ public sealed partial class PatientPage : Page, IRefreshable
         {
             Heading("Visit records", "Every visit you record for this patient is kept here.");
             // The action is hidden because Start visit is already in the side navigation above.
-            Empty(
-                icon: "\uE9F9",
-                title: "No visits recorded yet",
-                body: "Choose Start visit to write up the first one.",
-                showAction: false);
+            Empty("\uE9F9", "No visits recorded yet", "Choose Start visit to write up the first one.");
             return;
         }
         ShowVisit(current, data.Currency);
+    }
+}
+
+internal static class PageExtensions
+{
+    /// <summary>Does something to a new element and hands it on, for building in one expression.</summary>
+    internal static T Also<T>(this T item, Action<T> act)
+    {
+        act(item);
+        return item;
     }
 }

@@ -252,7 +252,7 @@ public sealed partial class PatientPage : Page, IRefreshable
                 Padding = new Thickness(0, 2, 6, 2),
             };
             link.Click += (_, _) => ShellPage.Current?.Open(typeof(WebPage),
-                new WebArea($"/files/{reply.Id}", Shell.Reported, typeof(PatientPage),
+                new WebArea($"/files/{reply.Id}", "Reports", typeof(PatientPage),
                     patientLocalId, patient?.FullName));
             inner.Children.Add(link);
         }

@@ -46,7 +46,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         if (visit.Prescriptions.Count > 0 || visit.TestsRequested.Count > 0)
         {
             var print = WordLink("Print prescription", false, "printer");
-            print.Click += (_, _) => PrintPrescription(visit, null);
+            print.Click += async (_, _) => await PrescriptionPrinter.PrintAsync(XamlRoot, patient!, visit);
             // Index 0 puts the print link ahead of the existing visit actions. It is offered only
             // when there is something to print: prescriptions or requested tests.
             menu.Children.Insert(0, print);
@@ -77,7 +77,7 @@ public sealed partial class PatientPage : Page, IRefreshable
             };
             // Closing the bar is the only way this review is acknowledged. Closed fires only when
             // the user dismisses the bar, because IsClosable is true.
-            warning.Closed += (_, _) => SafetyReviews.Acknowledge(visit);
+            warning.Closed += async (_, _) => await App.Data(store => store.DismissSafetyReview(visit.LocalId));
             Body.Children.Add(warning);
         }
 

@@ -230,7 +230,7 @@ public sealed partial class PatientPage : Page, IRefreshable
             if (lab.Points.Count > 1)
             {
                 var line = Charts.Line([new Charts.Series(lab.Label, colour, lab.Points)],
-                    height: 30, markLast: true, guide: false, axis: false);
+                    height: 30, compact: true, lastDotOnly: true);
                 line.VerticalAlignment = VerticalAlignment.Center;
                 Microsoft.UI.Xaml.Controls.Grid.SetColumn(line, 1);
                 row.Children.Add(line);

@@ -130,7 +130,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         // Past is whatever upcoming did not take, not a second date test. No appointment can
         // appear in both lists, and none drops out of both.
         var past = data.Appointments.Except(upcoming).OrderByDescending(a => a.StartsAt).ToList();
-        SubNav.Children.Add(NavAction("Schedule appointment", primary: false, Book_Click));
+        SubNav.Children.Add(NavAction("Schedule appointment", false, Book_Click));
         SubNav.Children.Add(NavItem("Upcoming", null, upcoming.Count, appointmentGroup == "upcoming", () => { appointmentGroup = "upcoming"; Render(); }));
         SubNav.Children.Add(NavItem("Past", null, past.Count, appointmentGroup == "past", () => { appointmentGroup = "past"; Render(); }));
         bool showingPast = appointmentGroup == "past";
@@ -248,11 +248,11 @@ public sealed partial class PatientPage : Page, IRefreshable
             Empty("\uE70B", "No clinical notes recorded", "Choose Add clinical note to write the first one.");
             return;
         }
-        var delete = WordLink("Delete", destructive: true);
+        var delete = WordLink("Delete", true);
         ToolTipService.SetToolTip(delete, "Delete this note");
         // The delete task is discarded, so the click returns before the delete finishes.
         delete.Click += (_, _) => _ = DeleteNoteAsync(chosen);
-        var edit = WordLink("Edit", destructive: false);
+        var edit = WordLink("Edit", false);
         ToolTipService.SetToolTip(edit, "Edit this note");
         edit.Click += async (_, _) =>
         {
@@ -359,7 +359,7 @@ public sealed partial class PatientPage : Page, IRefreshable
             return;
         }
         // A null result means the dialog closed without saving, so nothing is reloaded.
-        string? saved = await PatientDialog.ShowAsync(XamlRoot, patient);
+        Patient? saved = await PatientDialog.ShowAsync(XamlRoot, patient);
         if (saved is not null)
         {
             await RefreshAsync();

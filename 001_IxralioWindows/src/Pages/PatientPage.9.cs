@@ -22,7 +22,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     /// or updates the one being edited. A rejected note keeps the dialog
     /// open with the reason shown.</summary>
     private TypedEventHandler<ContentDialog, ContentDialogButtonClickEventArgs> SaveNoteHandler(
-        PatientNote? existing, TextBox title, TextBox content, CheckBox important, InfoBar error) =>
+        ClinicalNote? existing, TextBox title, TextBox content, CheckBox important, InfoBar error) =>
         async (_, args) =>
         {
             // The deferral holds the dialog open while the save runs. It is completed in finally,

@@ -211,6 +211,7 @@ public sealed partial class PatientPage
         Body.Children.Add(header);
 
         CultureInfo british = CultureInfo.GetCultureInfo("en-GB");
+        var trendCards = new TrendCards { page = this, trends = trends, british = british };
 
         var views = new List<TrendView>();
 
@@ -223,22 +224,24 @@ public sealed partial class PatientPage
                 new Charts.Series("Systolic", "#1D70C2", [.. trends.BloodPressure.Select(entry => new TrendPoint(entry.Date, entry.Systolic, entry.Systolic.ToString(), ""))]),
                 new Charts.Series("Diastolic", "#D9792B", [.. trends.BloodPressure.Select(entry => new TrendPoint(entry.Date, entry.Diastolic, entry.Diastolic.ToString(), ""))]),
             ];
+            var bp = new PressureTrend { pressure = pressure, cards = trendCards };
             views.Add(new("bp", "Blood pressure", $"{latest.Systolic}/{latest.Diastolic}", "mmHg · " + Charts.ShortDate(latest.Date),
-                ShowBloodPressure, () => TrendsTable("Blood pressure", pressure[0], pressure[1]),
-                () => Charts.Grouped(british, pressure), [("Systolic", "#1D70C2"), ("Diastolic", "#D9792B")]));
+                bp.ShowDetail, trendCards.PressureTable, bp.Chart, [("Systolic", "#1D70C2"), ("Diastolic", "#D9792B")]));
         }
         if (trends.Pulse.Count > 0)
         {
             List<Charts.Series> pulse = [new Charts.Series("Pulse", "#C2417A", trends.Pulse)];
+            var pulseTrend = new PulseTrend { pulse = pulse, cards = trendCards };
             views.Add(new("pulse", "Pulse", trends.Pulse[^1].Label, Charts.ShortDate(trends.Pulse[^1].Date),
-                ShowSinglePoint("Pulse", () => pulse), () => PointsTable("Pulse", trends.Pulse), () => Charts.Single(pulse[0], british)));
+                pulseTrend.ShowDetail, trendCards.PulseTable, pulseTrend.Chart));
         }
         if (trends.Weight.Count > 0)
         {
             // The BMI, where the record had both the weight and the height, unit and all.
             List<Charts.Series> weight = [new Charts.Series("Weight", "#6150C8", trends.Weight)];
+            var weightTrend = new WeightTrend { weight = weight, cards = trendCards };
             views.Add(new("weight", "Weight", trends.Weight[^1].Label, Charts.ShortDate(trends.Weight[^1].Date) + (trends.Bmi is { } bmi ? $" · BMI {bmi.Value}" : ""),
-                ShowSinglePoint("Weight", () => weight), () => PointsTable("Weight", trends.Weight), () => Charts.Single(weight[0], british)));
+                weightTrend.ShowDetail, trendCards.WeightTable, weightTrend.Chart));
         }
 
         var counting = new List<TrendView>();
@@ -251,7 +254,7 @@ public sealed partial class PatientPage
             int thisYear = trends.VisitsByMonth.Sum(entry => entry.Count);
             string visitsCaption = "in the last 12 months" + (trends.TotalVisits > thisYear ? $" · {trends.TotalVisits} in all" : "");
             counting.Add(new TrendView("visits", "Per month", thisYear.ToString(), visitsCaption,
-                ShowVisits, () => VisitsTable(trends.VisitsByMonth), () => Charts.Bars(trends.VisitsByMonth.Select(entry => new Charts.Slice(entry.Month, entry.Count)).ToList(), british)));
+                new VisitTrend { thisYear = thisYear, visitsCaption = visitsCaption, cards = trendCards }.ShowDetail, trendCards.VisitTable, trendCards.VisitChart));
         }
         (string Key, string Title, string Caption, (string Singular, string Plural) Unit, List<Share> Counts)[] groups =
         [
@@ -265,17 +268,17 @@ public sealed partial class PatientPage
                 continue;
             // Two straggling slivers among the cards are no more readable than a table two rows long,
             // which is what stopping at three already decides for everything else the page can chart.
-            int named = 0;
-            counting.Add(new TrendView(group.Key, group.Title, null!, group.Caption, ShowDonut(group.Key, group.Title, named, group.Unit),
-                () => TrendDonut.Table(named, group.Counts, group.Unit),
-                () => this.Mark(group.Key, TrendDonut.Paint(named, group.Counts))));
+            var share = new ShareTrend { unit = group.Unit, title = group.Title, caption = group.Caption, cards = trendCards };
+            share.slices = group.Counts.Select(share.ToSlice).ToList();
+            counting.Add(new TrendView(group.Key, group.Title, null!, group.Caption, share.ShowDetail,
+                share.Table, () => this.Mark(group.Key, share.Chart())));
         }
 
         var cards = new List<FrameworkElement>();
         if (views.Count > 0)
-            cards.Add(SwitchCard("\uE95E", "Vitals", views, vitalShown, key => vitalShown = key, summary: true));
+            cards.Add(SwitchCard("\uE95E", "Vitals", views, vitalShown, key => { vitalShown = key; Render(false); }, true));
         if (counting.Count > 0)
-            cards.Add(SwitchCard("\uE787", "Visits", counting, historyShown, key => historyShown = key));
+            cards.Add(SwitchCard("\uE787", "Visits", counting, historyShown, key => { historyShown = key; Render(false); }, false));
         // The vitals and visits cards sit two across only when the width allows at least two trend
         // columns, and never more columns than there are cards.
         if (cards.Count > 0)
@@ -291,7 +294,7 @@ public sealed partial class PatientPage
 
             List<(FrameworkElement Card, int Span)> sized = [.. trends.Labs
                 .GroupBy(lab => lab.Group)
-                .Select(group => (LabTrendCard(group.Key, [.. group]), group.First().TileWidth))];
+                .Select(trendCards.LabCard)];
             // The lab panels go two across only at the three-column width, which is 980 or more.
             // Below that they stack in one column.
             Body.Children.Add(PanelColumns(sized, Math.Min(sized.Count, trendColumnsShown >= 3 ? 2 : 1)));

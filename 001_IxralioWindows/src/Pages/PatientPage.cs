@@ -308,11 +308,11 @@ public sealed partial class PatientPage : Page, IRefreshable
 		}
 		catch (RecordsProblem problem)
 		{
-			this.SayReports(problem.Message, error: false);
+			this.SayReports(problem.Message, false);
 		}
 		catch (NotLinkedException)
 		{
-			this.SayReports("This PC is no longer linked to Ixralio.", error: false);
+			this.SayReports("This PC is no longer linked to Ixralio.", false);
 		}
 
 		// Reached after success and after either handled failure, so the removing state ends in

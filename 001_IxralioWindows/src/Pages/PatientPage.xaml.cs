@@ -53,7 +53,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     private string? flashingMark;
     private DateTimeOffset flashingUntil;
     private string? placedAppointment;
-    private readonly SearchResults recordResults = new();
+    private readonly SearchResults recordResults = new(384);
     private readonly TextBlock recordFoot = new() { FontSize = 12.5, Foreground = Ui.Brush("#64748B"), Margin = new Thickness(16, 3, 16, 7), TextWrapping = TextWrapping.Wrap };
     private Border? recordPanel;
     private (string Query, bool Wanted, bool Complete)? recordSearched;
@@ -70,7 +70,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     private bool counterInUse;
     private bool stockpileInUse;
     /// <summary>Which section of the page is shown.</summary>
-    private string tab = "overview", overviewSection = Body5Status.OverviewCardsSection;
+    private string tab = "overview", overviewSection = "summary";
     internal string? appointmentGroup;
     private string? visitId, noteId;
     private bool trendsAsTable;
