@@ -68,7 +68,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     {
         // A null list counts as empty. Tests already being changed are left out, and only OPEN or
         // TAKEN ones are asked for.
-        List<TestRequestRow> waiting = (testsList ?? new()).Where(each => !testsBusy.Contains(each.Id)).Where(each => each.Status is "OPEN" or "TAKEN").ToList();
+        List<TestRequestRow> waiting = (visitTests.GetValueOrDefault(serverVisitId)?.Tests ?? []).Where(each => !testsBusy.Contains(each.Id)).Where(each => each.Status is "OPEN" or "TAKEN").ToList();
         if (waiting.Count == 0) { return; }
 
         AppDialog dialog = new AppDialog()

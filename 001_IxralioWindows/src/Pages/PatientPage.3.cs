@@ -210,7 +210,9 @@ namespace Ixralio.Windows.Pages
                     fill.VerticalAlignment = VerticalAlignment.Top;
                     row.Children.Add(fill);
                 }
-                row.Children.Add(AddReportFileButton());
+                var add = AddReportFileButton();
+                add.Click += OnBrowseFile;
+                row.Children.Add(add);
                 action = row;
             }
             Heading("Reports", "Lab results and files, including what the patient sent with a message.", action);
@@ -331,6 +333,7 @@ namespace Ixralio.Windows.Pages
             }
 
             var busy = profileReportsBusy.Contains(report.Id);
+            var rowActions = new ReportRow { busy = busy, report = report, page = this };
             var row = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -340,18 +343,19 @@ namespace Ixralio.Windows.Pages
             // Viewing and reading need a stored file and the patient's server id.
             if (report.SizeBytes > 0 && patient?.ServerId is { } serverId)
             {
-                row.Children.Add(RowButton("View", () => ViewReportFileAsync(report.Id), primary: false));
+                rowActions.serverId = serverId;
+                row.Children.Add(rowActions.Action("View", rowActions.OpenFileAsync, false));
                 if (report.FromPatient && AiService.Ready)
                 {
                     // Passing whether values already exist makes this a re-read rather than a
                     // first read.
-                    row.Children.Add(RowButton(busy ? "Reading…" : report.Results.Count > 0 ? "Read again" : "Read values", () => ChangeReportAsync(report, api => ReadAsync(api, serverId, report)), primary: false));
+                    row.Children.Add(rowActions.Action(busy ? "Reading…" : report.Results.Count > 0 ? "Read again" : "Read values", () => ChangeReportAsync(report, api => ReadAsync(api, serverId, report)), false));
                 }
             }
             if (report.Unreviewed && patient?.ServerId is { } id)
             {
-                row.Children.Add(RowButton("Mark normal", () => ChangeReportAsync(report, api => api.ReviewAsync(id, report.Id, false)), primary: true));
-                row.Children.Add(RowButton("Mark abnormal", () => ChangeReportAsync(report, api => api.ReviewAsync(id, report.Id, true)), primary: false));
+                row.Children.Add(rowActions.Action("Mark normal", () => ChangeReportAsync(report, api => api.ReviewAsync(id, report.Id, false)), true));
+                row.Children.Add(rowActions.Action("Mark abnormal", () => ChangeReportAsync(report, api => api.ReviewAsync(id, report.Id, true)), false));
             }
             AddReportLinks(row, report);
             if (row.Children.Count > 0) { stack.Children.Add(row); }

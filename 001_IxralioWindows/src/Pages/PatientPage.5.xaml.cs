@@ -33,7 +33,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 		// while they are written with the most significant part first.
 		var lastVisit = data.Visits.OrderByDescending(visit => visit.VisitDate, StringComparer.Ordinal)
 			.FirstOrDefault();
-		var lastYear = data.Visits.Count(visit => VisitDay(visit.VisitDate) >= data.Today.AddYears(-1));
+		var lastYear = data.Visits.Count(visit => ParseStored(visit.VisitDate) >= data.Today.AddYears(-1));
 		var next = data.Appointments.Where(appointment => appointment.Status == "Scheduled")
 			.OrderBy(appointment => appointment.StartsAt).FirstOrDefault();
 		// Casting the first term makes both the per-visit addition and the running total long, so
@@ -46,7 +46,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 		var count = data.Visits.Count == 1 ? "1 visit" : $"{data.Visits.Count:N0} visits";
 		var lastTile = lastVisit is null
 			? Glance.StatTile("Last visit", "Not yet", "No visit recorded", "stethoscope", "blue")
-			: Glance.StatTile("Last visit", Sentence(Glance.TimeAgo(VisitDay(lastVisit.VisitDate), data.Today)),
+			: Glance.StatTile("Last visit", Sentence(Glance.TimeAgo(ParseStored(lastVisit.VisitDate), data.Today)),
 				$"{lastVisit.Reason} · {count}, {lastYear:N0} this year", "stethoscope", "blue",
 				() => { visitId = lastVisit.LocalId; Show("records"); });
 		// Someone with no appointment gets a way to book the next one instead of

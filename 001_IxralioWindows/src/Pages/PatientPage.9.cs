@@ -64,7 +64,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     private void WireDengueButtons(ButtonBase changeOnset, ButtonBase endDengue, DengueWatch watch)
     {
         changeOnset.Click += async (_, _) => await ChangeOnsetAsync(watch);
-        endDengue.Click += async (_, _) => await EndDengueAsync();
+        endDengue.Click += async (_, _) => await EndDengueWatchAsync();
     }
 
     /// <summary>One FBC day: a chosen day is removed from the recorded
