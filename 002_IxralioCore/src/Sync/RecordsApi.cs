@@ -125,6 +125,12 @@ public sealed class RecordsApi
     public Task DeleteCallAsync(int patientId, int callId, CancellationToken cancel = default) =>
         Send(HttpMethod.Delete, $"patients/{patientId}/calls/{callId}", null, cancel);
 
+    /// <summary>Logs a call (direction IN or OUT); the server answers with the call as kept.</summary>
+    public async Task<PhoneCall> AddCallAsync(int patientId, string calledAt, string direction, string spokeWith,
+        string reported, string advice, CancellationToken cancel = default) =>
+        PhoneCall.Read(Object((await Send(HttpMethod.Post, $"patients/{patientId}/calls",
+            new { calledAt, direction, spokeWith, reported, advice }, cancel))["call"]));
+
     // MARK: - Care
 
     public async Task<PatientCare> GetCareAsync(int patientId, CancellationToken cancel = default)
