@@ -36,7 +36,7 @@ public static class DengueDialogs
 
         string Html() => BuildPlan(settings, setup, read.Watch, read.Sheet, patient.FullName, zoom);
 
-        var view = Preview(Html, flyout: false);
+        var view = Preview(Html, false);
         view.Width = PreviewWidth;
         view.Height = 540;
 
@@ -152,7 +152,7 @@ public static class DengueDialogs
             Guardian = form.Guardian == null ? null : guardian.Text,
         };
         string Html() => BuildNotice(settings, setup, Assembled(), zoom);
-        var view = Preview(Html, flyout: false);
+        var view = Preview(Html, false);
         view.Width = PreviewWidth; view.Height = 400;
 
         // Two to a row where that reads better (the disease and the MOH area); the guardian and the lab findings on

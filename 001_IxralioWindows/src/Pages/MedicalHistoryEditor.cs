@@ -186,7 +186,7 @@ public sealed class MedicalHistoryEditor
                 var outcome = await SafetyService.CheckAsync(patient.LocalId,
                     [.. names.Select((name, index) => new Ixralio.Core.Safety.SafetyCheck.Medication(
                         $"history-{index + 1}", name, doses[name].Item1, doses[name].Item2, "", ""))],
-                    sync.Api, !sync.WorkOffline, patient.ServerId, informationOnly: true);
+                    sync.Api, !sync.WorkOffline, patient.ServerId, historyList: true);
                 if (run != checkRun)
                 {
                     return;

@@ -122,7 +122,7 @@ internal sealed class PapersReader
     {
         // The orb thinks while reading and is ready once there is a result. "Saving" falls to
         // idle.
-        AiKit.Orb orb = new(42, leafless: true) { State = stage == "reading" ? AiKit.OrbState.Thinking : stage is "review" or "saved" ? AiKit.OrbState.Ready : AiKit.OrbState.Idle };
+        AiKit.Orb orb = new(42, true) { State = stage == "reading" ? AiKit.OrbState.Thinking : stage is "review" or "saved" ? AiKit.OrbState.Done : AiKit.OrbState.Idle };
         StackPanel body = new();
         body.Children.Add(AiKit.Header(orb, "Read the patient's papers", new TextBlock
         {
@@ -249,7 +249,7 @@ internal sealed class PapersReader
         {
             body.Children.Add(ReportScanner.Notice(
                 $"{(namesOtherPeople.Count == 1 ? "A paper names" : "The papers name")} {string.Join(", ", namesOtherPeople.Select(name => "“" + name + "”"))}, not {patient}. " +
-                "Make sure they belong to this patient before keeping anything.", "#FFFBEB", "#78350F", bold: true));
+                "Make sure they belong to this patient before keeping anything.", "#FFFBEB", "#78350F", true));
         }
 
 

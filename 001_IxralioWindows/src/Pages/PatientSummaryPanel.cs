@@ -153,10 +153,10 @@ public sealed partial class PatientSummaryPanel : UserControl
         {
             // Unreachable gets a fixed message stating no credits were used. Other kinds show the
             // problem's own message.
-            error = problem.Kind == AiProblemKind.Unreachable
+            error = problem.Kind == AiProblemKind.Offline
                 ? "Ixralio couldn't be reached, so no summary was made and no credits were used. Check the internet connection and try again."
                 : problem.Message;
-            if (problem.Kind == AiProblemKind.NotEnoughCredits) AiService.OutOfCredits();
+            if (problem.Kind == AiProblemKind.NoCredits) AiService.OutOfCredits();
         }
         catch (NotLinkedException ex) { error = ex.Message; }
         finally { loading = false; Render(); }
@@ -670,7 +670,7 @@ public sealed partial class PatientSummaryPanel : UserControl
         }
         else note.Children.Add(NoteText("One reading so far"));
 
-        var chart = Charts.Line(lines, SparkHeight, animate: arriving, delay: 360 + index * 110);
+        var chart = Charts.Line(lines, SparkHeight, draw: arriving, delayMs: 360 + index * 110);
         // The count comes from the first line only.
         int shown = measure.Lines[0].Values.Count;
         // TrimEnd drops the trailing space when the unit is empty, e.g. "Pulse: 1 reading, the
@@ -704,7 +704,7 @@ public sealed partial class PatientSummaryPanel : UserControl
         // gives the overall figure.
         int total = record.VisitsByMonth.Sum(month => month.Count);
         var chart = Charts.Columns(record.VisitsByMonth, "#0F9A9E", SparkHeight,
-            animate: arriving, delay: 360 + index * 110);
+            draw: arriving, delayMs: 360 + index * 110);
         AutomationProperties.SetName(chart, $"Visits each month over the last 12 months: {total} in all");
         return Tile("Visits", "12 months", total.ToString(),
             total == 1 ? "visit" : "visits", null, chart,

@@ -727,7 +727,7 @@ internal sealed class ReportScanner
         var note = new TextBox { Text = review.Note, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap,
             MinHeight = 60, MaxLength = 1000, FontSize = 14 };
         note.TextChanged += (_, _) => review.Note = note.Text;
-        form.Children.Add(VisitUi.Field("Note", note, hint: "(optional)"));
+        form.Children.Add(VisitUi.Field("Note", note, optional: "(optional)"));
         if (saveError is not null) form.Children.Add(Notice(saveError, "#FFFBEB", "#78350F", false));
         form.Children.Add(footer);
 

@@ -4,7 +4,7 @@ namespace Ixralio.Windows.Services;
 
 public sealed record SummaryMeasure(string Key, string Label, string Tone,
     string Value, string Unit, string Date, string Flag,
-    (double Value, string Dir)? Change, List<(string Window, List<TrendPoint> Series)>? Lines);
+    (double Delta, string Date)? Change, List<(string Name, List<TrendPoint> Values)>? Lines);
 
 public sealed record LabTrend(string Label, string Group, List<TrendPoint> Points)
 {

@@ -100,7 +100,7 @@ public sealed record PatientTrends(
         // second OrderBy puts the survivors back in set order: blood pressure, labs in catalogue
         // order, weight, pulse.
         return found
-            .OrderBy(e => e.Measure.Lines[0].Points.Count <= 1 ? 1 : 0)
+            .OrderBy(e => e.Measure.Lines[0].Values.Count <= 1 ? 1 : 0)
             .ThenBy(e => e.Rank)
             .ThenByDescending(e => e.Measure.Date, StringComparer.Ordinal)
             .ThenBy(e => e.Order)
