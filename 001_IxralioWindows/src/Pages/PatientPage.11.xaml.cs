@@ -10,7 +10,7 @@ using Ixralio.Core.Sync;
 using Ixralio.Windows.Services;
 using static Ixralio.Windows.Services.Charts;
 using static Ixralio.Windows.Services.History;
-using Ixralio.Windows.Services.Glance;
+using static Ixralio.Windows.Services.Glance;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
