@@ -33,7 +33,7 @@ public sealed class IxralioApi : IIxralioApi
 
     /// <summary>Exchange a sign-in code for a device token. No auth needed.</summary>
     public static async Task<LinkResult> RedeemLinkAsync(Uri server, string code, string verifier,
-        string deviceName, CancellationToken cancel)
+        string deviceName, CancellationToken cancel = default)
     {
         // This client carries no bearer token, since linking happens before a token exists. A
         // timeout surfaces here as OfflineException, the same as no network.
