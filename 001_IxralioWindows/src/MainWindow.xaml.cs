@@ -3,7 +3,7 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Hosting;
 using Microsoft.UI.Xaml.Navigation;
-using Ixralio.Core.Services;
+using Microsoft.UI.Dispatching;
 using Ixralio.Windows.Pages;
 using Ixralio.Windows.Services;
 using WinRT.Interop;

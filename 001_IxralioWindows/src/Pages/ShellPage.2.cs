@@ -1,4 +1,4 @@
-using GettingStarted;
+using static Ixralio.Windows.Pages.GettingStarted;
 using Ixralio.Core.Data;
 using Ixralio.Core.Sync;
 using Ixralio.Windows.Services;
@@ -78,7 +78,7 @@ public sealed partial class ShellPage : Page
         App.Current?.Window?.SetTitleBar(TitleDrag);
         // The dashboard is opened before the credits load and the guide, so the guide appears over
         // it.
-        Go(typeof(DashboardPage));
+        Go(typeof(TodayPage));
 
         // Wire the credits and show what was saved on the last run.
         AiService.Changed += OnCreditsChanged;
@@ -96,8 +96,8 @@ public sealed partial class ShellPage : Page
         };
         Guide.Chosen += choice =>
         {
-            // Only "patient" opens a new patient. Any other choice goes to prescription setup.
-            if (choice == "patient") AddPatient_Click(this, new RoutedEventArgs());
+            // Only "Patients" opens a new patient. Any other choice goes to prescription setup.
+            if (choice == "Patients") AddPatient_Click(this, new RoutedEventArgs());
             else Go(typeof(PrescriptionSetupPage));
         };
         await OfferGettingStartedAsync();
@@ -122,7 +122,7 @@ public sealed partial class ShellPage : Page
     public void ReplayTour()
     {
         // The tour starts from the dashboard, whatever page was showing.
-        Go(typeof(DashboardPage));
+        Go(typeof(TodayPage));
         Guide.ShowTour(null);
     }
 
@@ -253,9 +253,9 @@ public sealed partial class ShellPage : Page
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 Margin = new Thickness(0, 2, 0, 10),
             });
-            menu.Children.Add(AccountRow("user-round", "Switch account", () => _ = LeaveAccountAsync(switching: true)));
+            menu.Children.Add(AccountRow("user-round", "Switch account", () => _ = ConfirmSignOut(switching: true)));
             menu.Children.Add(AccountRow("lock", "Lock", () => App.Current?.Window?.Lock()));
-            menu.Children.Add(AccountRow("log-out", "Sign out", () => _ = LeaveAccountAsync(switching: false)));
+            menu.Children.Add(AccountRow("log-out", "Sign out", () => _ = ConfirmSignOut(switching: false)));
             flyout.Content = menu;
         };
         AccountButton.Flyout = flyout;
@@ -291,30 +291,6 @@ public sealed partial class ShellPage : Page
             act();
         };
         return row;
-    }
-
-    // Switching and signing out both ask first when there are unsent changes or unsaved
-    // edits, then retire this PC from sync before leaving. (DoD-unsent)
-    private async Task LeaveAccountAsync(bool switching)
-    {
-        var store = AppServices.Current.Store;
-        var pending = store is null ? 0 : App.Data(_ => store.UnsentChangeCount()).GetAwaiter().GetResult();
-        // Ask only when something would be lost. A dismissed dialog, which is not true, cancels
-        // just like an explicit no.
-        if ((pending > 0 || App.Current?.Window?.IsModified == true)
-            && await Dialogs.ConfirmAsync(switching ? "Switch account?" : "Sign out?",
-                Notice.BeforeLeaving(pending, switching ? "switch accounts" : "sign out"),
-                switching ? "Switch account" : "Sign out") != true)
-            return;
-
-        // Retire the device before wiping it, or it lingers in the account's sync count
-        // until the server happens to notice and time it out.
-        var sync = AppServices.Current.Sync;
-        if (sync is not null) await sync.RetireAsync();
-
-        // Both paths receive Notifier.Show to report their outcome.
-        if (switching) await AccountAccess.SwitchAccountAsync(Notifier.Show);
-        else await AccountAccess.SignOutAsync(Notifier.Show);
     }
 
     // The credits flyout: today's allowance and the extras, a note when offline, and a way

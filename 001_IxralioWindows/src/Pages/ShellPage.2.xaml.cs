@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Hosting;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
-using Ixralio.Core.Api;
 using Ixralio.Core.Data;
 using Ixralio.Windows.Services;
 using Windows.Foundation;
@@ -231,6 +230,8 @@ public sealed partial class ShellPage : Page
         updateSetAside = Updater.Current.Version;
         ShowUpdate();
     }
+
+    void UpdateRestart_Click(object sender, RoutedEventArgs e) => ConfirmRestart();
 
     #endregion
     async Task ShowSyncAsync()

@@ -6,24 +6,6 @@ namespace Ixralio.Windows.Pages;
 
 public sealed partial class ShellPage : Page
 {
-    private sealed partial record SearchAnswer
-    {
-        public List<ClinicSearchHit> Hits { get; init; }
-        public bool Failed { get; init; }
-        public SmartSearchResult? Smart { get; init; }
-
-        /// <summary>
-        /// Unpacks in the order query, hits, failed, smart.
-        /// </summary>
-        public void Deconstruct(out string Query, out List<ClinicSearchHit> Hits, out bool Failed, out SmartSearchResult? Smart)
-        {
-            Query = this.Query;
-            Hits = this.Hits;
-            Failed = this.Failed;
-            Smart = this.Smart;
-        }
-    }
-
     private sealed record AiReading(string Query, string Status, SmartSearchResult? Smart = null, string? Message = null);
 
     // Signing out (or switching account) erases this PC's copy, so say what unsynced work would go.

@@ -38,25 +38,24 @@ public sealed partial class ShellPage : Page
             // is passed on.
             var web = tag.Substring("web:".Length).Split('|');
             var area = web[0];
-            var messages = Ixralio.Core.App.AppSettings.Instance;
             var attention = AiService.Attention;
             // Unread messages take precedence over reports. With Messages 0 and Reports 2 the
             // reports view opens; with Messages 1 and Reports 2 the attention list opens.
             if (area == "/messages" && attention is not null && attention.Messages + attention.Reports > 0)
                 area = attention.Messages > 0
                     ? "/messages?show=attention"
-                    : $"/messages?view=reports&report={messages.ServerDeadLetterId}";
+                    : "/messages?view=reports";
             Go(typeof(WebPage), new WebArea(area, web[1]));
             return;
         }
         switch (tag)
         {
-            case "Dashboard": Go(typeof(DashboardPage)); break;
+            case "Dashboard": Go(typeof(TodayPage)); break;
             case "Patients": Go(typeof(PatientsPage)); break;
             case "Appointments": Go(typeof(AppointmentsPage)); break;
             case "Earnings": Go(typeof(EarningsPage)); break;
             // The page opens with "restock" only while the Stockpile tab's count is above zero.
-            case "Stockpile": Go(typeof(StockpilePage), navCounts.GetValueOrDefault(StockpileLink).Count > 0 ? "restock" : null); break;
+            case "Stockpile": Go(typeof(StockpilePage), navCounts.GetValueOrDefault(StockpileLink).Number > 0 ? "restock" : null); break;
             case "Prescription": Go(typeof(PrescriptionSetupPage)); break;
             case "Subscription": Go(typeof(SettingsPage), "subscription"); break;
             case "Settings": Go(typeof(SettingsPage)); break;
@@ -168,7 +167,7 @@ public sealed partial class ShellPage : Page
         // SettingsPage.
         return page.Name switch
         {
-            nameof(DashboardPage) => DashboardLink,
+            nameof(TodayPage) => DashboardLink,
             nameof(PatientsPage) or nameof(PatientPage) or nameof(VisitPage) => PatientsLink,
             nameof(AppointmentsPage) => AppointmentsLink,
             nameof(EarningsPage) => EarningsLink,

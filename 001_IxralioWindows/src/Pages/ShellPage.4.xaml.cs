@@ -14,7 +14,7 @@ namespace Ixralio.Windows.Pages;
 public sealed partial class ShellPage : Page
 {
     /// <summary>Refreshes the counts on the tabs and the news under the bell.</summary>
-    private async Task RefreshAsync()
+    private async Task ShowNotificationsAsync()
     {
         if (AppServices.Current.Store is null) return; // still setting up
         // The low list is ordered by quantity over threshold, with a threshold of 0 read as 1 to
@@ -59,7 +59,7 @@ public sealed partial class ShellPage : Page
                 (problems == 1 ? "1 change wasn't saved" : $"{problems} changes weren't saved",
                  "ixralio.com turned them down. See what they were and enter them again.",
                  "red",
-                 () => Content = new ProblemsPage(() => Content = new PatientsPage())));
+                 () => _ = ProblemsDialog.ShowAsync(XamlRoot)));
         // The clinic's notices, each opening where it points. Release notices are left out, so they
         // never appear twice.
         shownNotices = attention?.Notices.Where(notice => !notice.Id.StartsWith("release:", StringComparison.Ordinal)).ToList() ?? [];
@@ -68,8 +68,8 @@ public sealed partial class ShellPage : Page
         foreach (var notice in shownNotices)
             notifications.Add((notice.Title, notice.Description, "blue", notice.Href switch
             {
-                "/billing" => () => Content = new BillingPage(() => Content = new SettingsPage()),
-                "/prescription" => () => Content = new PrescriptionSettingsPage(() => Content = new SettingsPage()),
+                "/billing" => () => Go(typeof(SubscriptionPage)),
+                "/prescription" => () => Go(typeof(PrescriptionSetupPage)),
                 _ => () => { }
             }));
 

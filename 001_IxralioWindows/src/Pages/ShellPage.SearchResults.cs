@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Ixralio.Core.App;
 using Ixralio.Core.Data;
 using Ixralio.Windows.Services;
 
@@ -30,10 +29,10 @@ namespace Ixralio.Windows.Pages
         private static string VisitCount(int count, IFormatProvider english)
             => count.ToString("N0", english) + " " + (count == 1 ? "visit" : "visits");
 
-        internal static SearchResults.Entry AppPage(string title, string icon, Action open)
+        internal static SearchResults.Entry New(string title, string icon, Action open)
             => new("Go to", icon, title, null, null, open, "blue");
 
-        SearchResults.Entry AppPanel(string title, string section)
+        SearchResults.Entry Setting(string title, string section)
             => new("Panels", "app-window", title, "Settings", null, () => Go(typeof(SettingsPage), section), "blue");
 
         private sealed partial record SearchAnswer(string Query, List<ClinicSearchHit> Hits, bool Failed, SmartSearchResult? Smart);

@@ -9,6 +9,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Ixralio.Windows.Services;
 using Ixralio.Core.Data;
+using Ixralio.Core.Sync;
 using Windows.System;
 
 namespace Ixralio.Windows.Pages;
@@ -159,7 +160,7 @@ public sealed partial class ShellPage
                     // then Smart stays null.
                     var filter = SmartSearch.Read(query, store.Today);
                     return new SearchAnswer(query, hits, false,
-                        filter is { } ? SmartSearch.Find(database, store, filter) : null);
+                        filter is { } ? SmartSearch.Find(database, store, filter, false) : null);
                 });
             }
             catch (Exception ex) when (ex is System.Data.Common.DbException or InvalidOperationException)
@@ -440,10 +441,10 @@ public sealed partial class ShellPage
     // ranking here; the order they arrive in (date, newest first) is the
     // answer to "when".
     private SearchResults.Entry FoundVisit(ClinicSearchHit hit) => new(
-        "", "stethoscope", hit.Title, hit.Subtitle,
-        Run: () => OpenRecord(new PatientPage.Place(
+        "", "stethoscope", hit.Title, hit.Subtitle, null,
+        Open: () => OpenRecord(new PatientPage.Place(
             hit.PatientLocalId ?? "", "records", hit.ItemLocalId, hit.Key)),
-        Glyph: "blue");
+        Tone: "blue");
 
     /// <summary>
     /// Any kind not listed here falls through to Medicines.
@@ -453,33 +454,67 @@ public sealed partial class ShellPage
         var entry = hit.Kind switch
         {
             "patient" => new SearchResults.Entry(
-                "Patients", "users", hit.Title, hit.Subtitle,
-                Run: () => OpenPatient(hit.ItemLocalId, ActionStart.None),
-                Glyph: "blue",
-                Action: ("Start visit", () => OpenPatient(hit.ItemLocalId, ActionStart.Consult))),
+                "Patients", "users", hit.Title, hit.Subtitle, null,
+                Open: () => OpenPatient(hit.ItemLocalId, ActionStart.None),
+                Tone: "blue",
+                Extra: ("Start visit", () => OpenPatient(hit.ItemLocalId, ActionStart.Consult))),
             "appointment" => new SearchResults.Entry(
-                "Appointments", "calendar", hit.Title, hit.Subtitle,
-                Run: () => Go(typeof(AppointmentsPage), hit.ItemLocalId), Glyph: "blue"),
+                "Appointments", "calendar", hit.Title, hit.Subtitle, null,
+                Open: () => Go(typeof(AppointmentsPage), hit.ItemLocalId), Tone: "blue"),
             "visit" => new SearchResults.Entry(
-                "Visits", "stethoscope", hit.Title, hit.Subtitle,
-                Run: () => OpenRecord(new PatientPage.Place(
+                "Visits", "stethoscope", hit.Title, hit.Subtitle, null,
+                Open: () => OpenRecord(new PatientPage.Place(
                     hit.PatientLocalId ?? "", "records", hit.ItemLocalId, hit.Key)),
-                Glyph: "blue"),
+                Tone: "blue"),
             "prescription" => new SearchResults.Entry(
-                "Prescriptions", "pill", hit.Title, hit.Subtitle,
-                Run: () => OpenRecord(new PatientPage.Place(
+                "Prescriptions", "pill", hit.Title, hit.Subtitle, null,
+                Open: () => OpenRecord(new PatientPage.Place(
                     hit.PatientLocalId ?? "", "records", hit.ItemLocalId, hit.Key)),
-                Glyph: "blue"),
+                Tone: "blue"),
             "note" => new SearchResults.Entry(
-                "Notes", "sticky-note", hit.Title, hit.Subtitle,
-                Run: () => OpenRecord(new PatientPage.Place(
+                "Notes", "sticky-note", hit.Title, hit.Subtitle, null,
+                Open: () => OpenRecord(new PatientPage.Place(
                     hit.PatientLocalId ?? "", "records", hit.ItemLocalId, hit.Key)),
-                Glyph: "blue"),
+                Tone: "blue"),
             _ => new SearchResults.Entry(
-                "Medicines", "pill", hit.Title, hit.Subtitle, Run: () => Go(typeof(StockpilePage)),
-                Glyph: "blue")
+                "Medicines", "pill", hit.Title, hit.Subtitle, null, Open: () => Go(typeof(StockpilePage)),
+                Tone: "blue")
         };
         return entry;
+    }
+
+    private enum ActionStart { None, Consult }
+
+    // Consult goes straight into a new visit, the way the patient page's own Start visit does.
+    private void OpenPatient(string localId, ActionStart start) =>
+        Go(start == ActionStart.Consult ? typeof(VisitPage) : typeof(PatientPage), localId);
+
+    // A search that found nothing, in words the rules could not place, is read by the AI: only
+    // the words are sent, and the visits are then searched here with the filter it read.
+    private async void AskAiIfWorthIt(SearchAnswer answer, int turn)
+    {
+        if (!AiService.Ready || AiService.Api is not { } api || AppServices.Current.Database is not { } database
+            || !SmartSearch.WorthAskingAi(answer.Query, answer.Hits.Count > 0, answer.Smart)) return;
+        var cancel = searchAiCancel = new System.Threading.CancellationTokenSource();
+        searchAi = new AiReading(answer.Query, "Reading");
+        ShowSearchResults();
+        AiReading read;
+        try
+        {
+            if (!searchAiReadings.TryGetValue(answer.Query, out var filter))
+                searchAiReadings[answer.Query] = filter = SmartSearch.Clean(await api.ReadSearchAsync(answer.Query, cancel.Token));
+            read = new AiReading(answer.Query, "Done",
+                SmartSearch.IsEmpty(filter) ? null : await App.Data(store => SmartSearch.Find(database, store, filter, true)));
+        }
+        catch (OperationCanceledException) { return; }
+        catch (Exception ex) when (ex is AiProblem or NotLinkedException or System.Data.Common.DbException or InvalidOperationException)
+        {
+            read = new AiReading(answer.Query, "Failed", Message: ex.Message);
+        }
+        // A newer keystroke or a close has moved the turn on; this reading belongs to another query.
+        if (turn != searchTurn) return;
+        searchAi = read;
+        ShowSearchResults();
     }
 
     // The record opens on the matching patient itself when it is already
@@ -499,7 +534,7 @@ public sealed partial class ShellPage
 
     private IEnumerable<SearchResults.Entry> Places()
     {
-        yield return New("Dashboard", "layout-grid", () => Go(typeof(DashboardPage)));
+        yield return New("Dashboard", "layout-grid", () => Go(typeof(TodayPage)));
         yield return New("Patients", "users", () => Go(typeof(PatientsPage)));
         yield return New("Appointments", "calendar", () => Go(typeof(AppointmentsPage)));
         yield return New("Earnings", "chart-line", () => Go(typeof(EarningsPage)));

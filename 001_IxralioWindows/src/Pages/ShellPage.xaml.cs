@@ -28,7 +28,7 @@ public sealed partial class ShellPage : Page
 
     // While the box holds someone opened and not yet linked, the list is waiting
     // for a person rather than wrong.
-    private (string Text, Core.Data.SmartSearchResult Data)? searchEdited;
+    private (string Text, Core.Data.SmartSearchResult? Data)? searchEdited;
     private bool searchEditing;
     private System.Threading.CancellationTokenSource? searchAiCancel;
 

@@ -17,7 +17,7 @@ namespace Ixralio.Windows.Pages;
 /// The page listens while it's showing, because the link doesn't always come back
 /// through the sign-in it started. Whichever gets it first finishes the sign-in.
 /// </remarks>
-public sealed partial class SignInPage
+public sealed partial class SignInPage : Page
 {
     public SignInPage()
     {

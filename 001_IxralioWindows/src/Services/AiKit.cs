@@ -239,7 +239,7 @@ public static class AiKit
         box.Child = new TextBlock { Text = text, FontSize = 13, Foreground = Ui.Brush("#991B1B"), TextWrapping = TextWrapping.Wrap };
         // The notice rises as soon as it is created, so it is meant to be built at the moment it
         // is shown.
-        Motion.Rise(box, dy: 6, ms: 300);
+        Motion.Rise(box, rise: 6, ms: 300);
         return box;
     }
 
@@ -269,7 +269,7 @@ public static class AiKit
             CornerRadius = new CornerRadius(5), Padding = new Thickness(14, 11, 14, 12), Margin = new Thickness(20, 0, 20, 16),
             Child = grid,
         };
-        Motion.Rise(box, dy: 6, ms: 300);
+        Motion.Rise(box, rise: 6, ms: 300);
         return box;
     }
 
@@ -731,5 +731,6 @@ public static class AiKit
             string Colour, float Opacity, float Size, float Phase, float Orbit, float Blur, int Across, int Down);
     }
 
-    public enum OrbState { Idle, Thinking, Done }
+    // Ready and Working are the names some panels give Done and Thinking.
+    public enum OrbState { Idle, Thinking, Done, Ready = Done, Working = Thinking }
 }

@@ -89,7 +89,7 @@ public static class Display
     {
         "BY_MOUTH" => "By mouth",
         "UNSPECIFIED" => "",
-        _ => Clinical.Routes.FirstOrDefault(option => option.value == route).label
+        _ => Clinical.Routes.FirstOrDefault(option => option.Value == route).Label
             ?? Culture.TextInfo.ToTitleCase(route.Replace('_', ' ').ToLowerInvariant()),
     };
 

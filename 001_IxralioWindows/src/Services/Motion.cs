@@ -704,4 +704,13 @@ public static class Motion
     }
 
     public static void Swap(UIElement element) => Rise(element, rise: 6, ms: Normal);
+
+    /// <summary>A storyboard step from one value to another, eased out.</summary>
+    public static DoubleAnimation Animation(double from, double to, TimeSpan time) => new()
+    {
+        From = from,
+        To = to,
+        Duration = time,
+        EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
+    };
 }

@@ -1,5 +1,3 @@
-using Ixralio.Core.Models;
-using Ixralio.Core.Services;
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;

@@ -82,7 +82,7 @@ public sealed class SyncCoordinator : IDisposable {
                 State = SyncState.Offline;
                 LastMessage = "No connection to Ixralio. Changes are kept on this PC.";
             } else {
-                State = report.NewProblems > 0 ? SyncState.Attention : SyncState.UpToDate;
+                State = report.NewProblems > 0 ? SyncState.Problem : SyncState.Idle;
                 if (report.Sent + report.Received + report.NewProblems > 0) {
                     Revision++;
                 }
