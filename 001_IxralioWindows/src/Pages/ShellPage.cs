@@ -160,7 +160,7 @@ public sealed partial class ShellPage
                     // then Smart stays null.
                     var filter = SmartSearch.Read(query, store.Today);
                     return new SearchAnswer(query, hits, false,
-                        filter is { } ? SmartSearch.Find(database, store, filter, false) : null);
+                        filter is { } ? SmartSearch.Find(database, store, filter) : null);
                 });
             }
             catch (Exception ex) when (ex is System.Data.Common.DbException or InvalidOperationException)
