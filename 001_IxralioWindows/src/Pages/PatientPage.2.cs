@@ -369,7 +369,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     private static string Capital(string text)
         => text is "" ? text : char.ToUpperInvariant(text[0]) + text[1..];
 
-    private static List<RecordHit> MatchRecord(List<Candidate> candidates, string[] words)
+    internal static List<RecordHit> MatchRecord(List<Candidate> candidates, string[] words)
     {
         // With no words there is nothing to match, and words[0] below would fail on an empty
         // array.

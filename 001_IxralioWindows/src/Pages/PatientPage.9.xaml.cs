@@ -34,9 +34,9 @@ public sealed partial class PatientPage : Page, IRefreshable
         List<Appointment> Appointments);
 
     /// <summary>An entry of the record that the search can match, and where it lives.</summary>
-    sealed record Candidate(string Kind, string Title, string Where, Place Place, IReadOnlyList<string> Fields);
+    internal sealed record Candidate(string Kind, string Title, string Where, Place Place, IReadOnlyList<string> Fields);
 
-    sealed record RecordHit(Candidate Candidate, string Snippet);
+    internal sealed record RecordHit(Candidate Candidate, string Snippet);
 
     /// <summary>The patient and the list that the candidate helpers add to.</summary>
     struct CandidateScope
