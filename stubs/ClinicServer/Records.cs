@@ -147,6 +147,24 @@ static class Records
                     .OrderByDescending(each => Str(each["calledAt"]))),
             };
         });
+        api("POST", "patients/{pid}/calls", call =>
+        {
+            if (!DateTimeOffset.TryParse(Str(call.Body["calledAt"]), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at)
+                || at < DateTimeOffset.UtcNow.AddDays(-14) || at > DateTimeOffset.UtcNow.AddMinutes(5))
+                throw new Refusal(400, "Give the call's date and time, within the last 14 days.");
+            if (Str(call.Body["direction"]) is not ("IN" or "OUT")) throw new Refusal(400, "Say who called whom.");
+            if (Str(call.Body["spokeWith"]).Length > 60 || Str(call.Body["reported"]).Length > 2000 || Str(call.Body["advice"]).Length > 2000)
+                throw new Refusal(400, "The call's notes are too long.");
+            return new JsonObject
+            {
+                ["call"] = call.Account.Keep("calls", new JsonObject
+                {
+                    ["patientId"] = Pid(call), ["calledAt"] = at.UtcDateTime.ToString("o", CultureInfo.InvariantCulture),
+                    ["direction"] = Str(call.Body["direction"]), ["spokeWith"] = Opt(call.Body["spokeWith"]), ["reported"] = Opt(call.Body["reported"]),
+                    ["advice"] = Str(call.Body["advice"]), ["loggedByName"] = call.Account.Name, ["loggedFrom"] = "windows",
+                }).DeepClone(),
+            };
+        });
         api("DELETE", "patients/{pid}/calls/{id}", call => call.Account.Records("calls").Remove((int)Find(call, "calls")["id"]!) ? null : null);
 
         // MARK: Care of long-term conditions

@@ -72,12 +72,13 @@ public class RecordsTests
     }
 
     [Fact]
-    public async Task Calls_of_the_last_two_weeks_are_listed_and_deleted()
+    public async Task Calls_are_logged_listed_for_two_weeks_and_deleted()
     {
         using var pc = await Linked.OpenAsync();
         var (_, pid) = await pc.PatientAsync();
         var calledAt = DateTimeOffset.UtcNow.AddDays(-1).ToString("o");
-        await Linked.Control($"/stub/patients/{pid}/calls", new { email = pc.Email, calledAt, direction = "OUT", spokeWith = "Nurse", advice = "Rest" });
+        var logged = await pc.Records.AddCallAsync(pid, calledAt, "OUT", "Nurse", "", "Rest");
+        Assert.Equal("windows", logged.LoggedFrom);
         await Linked.Control($"/stub/patients/{pid}/calls", new { email = pc.Email, calledAt = DateTimeOffset.UtcNow.AddDays(-30).ToString("o"), advice = "Old" });
 
         var call = (await pc.Records.GetCallsAsync(pid)).Single();
