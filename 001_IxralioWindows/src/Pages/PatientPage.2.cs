@@ -246,8 +246,11 @@ public sealed partial class PatientPage : Page, IRefreshable
     /// everything the record holds that the search can reach
     private List<Candidate> RecordCandidates(Record data)
     {
-        int id = data.Patient.LocalId;
+        string id = data.Patient.LocalId;
         List<Candidate> candidates = [];
+        CandidateScope scope = new() { id = id, list = candidates };
+        Place Place(string tab, string item, string mark) => Medical(tab, item, mark, ref scope);
+        void AddHistory(string card, string label, string title, params string[] fields) => Medical(card, label, title, fields, ref scope);
         foreach (Visit visit in data.Visits)
         {
             string when = Display.Date(visit.VisitDate);
@@ -366,7 +369,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     private static string Capital(string text)
         => text is "" ? text : char.ToUpperInvariant(text[0]) + text[1..];
 
-    private static List<RecordHit> MatchRecord(List<Candidate> candidates, string[] words)
+    internal static List<RecordHit> MatchRecord(List<Candidate> candidates, string[] words)
     {
         // With no words there is nothing to match, and words[0] below would fail on an empty
         // array.

@@ -1,12 +1,8 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Ixralio.Core.Cloud;
 using Ixralio.Core.Data;
-using Ixralio.Core.Merging;
-using Ixralio.Core.Notes;
 using Ixralio.Core.Sync;
 using Ixralio.Windows.Services;
-using Ixralio.Windows.Windows;
 
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
@@ -65,11 +61,10 @@ public sealed partial class PatientPage : Page, IRefreshable
 				// Changing the category must not wipe what was typed. Each value lives in its
 				// own text box, and a box that leaves the screen saves nothing on its own, so
 				// what is there now is copied aside first.
-				this.StashLabs();
 				this.labGroupId = id;
 				// Clears any message left over from the previous category.
 				this.labSaid = null;
-				this.Render(focusBody: false);
+				this.Render(false);
 				this.WhenLaidOut(this.labFormAnchor!, this.labFormAnchor!.StartBringIntoView);
 			};
 			groups.Children.Add(button);
@@ -151,9 +146,9 @@ public sealed partial class PatientPage : Page, IRefreshable
 				var unit = new TextBox { Text = this.labCustom[at].Unit, MaxLength = 30, FontSize = 14, PlaceholderText = "Unit" };
 				// The rows are value tuples held in a list, so one field cannot be set in place.
 				// The whole tuple is replaced and the other two fields are carried over.
-				test.TextChanged += (_, _) => this.labCustom[at] = (test.Text, this.labCustom[at].Value, this.labCustom[at].Unit);
-				value.TextChanged += (_, _) => this.labCustom[at] = (this.labCustom[at].Test, value.Text, this.labCustom[at].Unit);
-				unit.TextChanged += (_, _) => this.labCustom[at] = (this.labCustom[at].Test, this.labCustom[at].Value, unit.Text);
+				test.TextChanged += (_, _) => this.labRowChanged(at, test, value, unit, add);
+				value.TextChanged += (_, _) => this.labRowChanged(at, test, value, unit, add);
+				unit.TextChanged += (_, _) => this.labRowChanged(at, test, value, unit, add);
 				Grid.SetColumn(value, 1);
 				Grid.SetColumn(unit, 2);
 				row.Children.Add(test);
@@ -168,9 +163,8 @@ public sealed partial class PatientPage : Page, IRefreshable
 					{
 						// Leaving a text box saves nothing, so what was typed is carried across
 						// before the list is rebuilt.
-						this.StashLabs();
 						this.labCustom.RemoveAt(at);
-						this.Render(focusBody: false);
+						this.Render(false);
 						this.WhenLaidOut(this.labFormAnchor!, this.labFormAnchor!.StartBringIntoView);
 					};
 					Grid.SetColumn(remove, 3);
@@ -184,12 +178,11 @@ public sealed partial class PatientPage : Page, IRefreshable
 			more.HorizontalAlignment = HorizontalAlignment.Left;
 			more.Click += (_, _) =>
 			{
-				this.StashLabs();
 				// Checked again after StashLabs so the list never grows past 20 rows.
 				if (this.labCustom.Count < 20)
 				{
 					this.labCustom.Add(("", "", ""));
-					this.Render(focusBody: false);
+					this.Render(false);
 					this.WhenLaidOut(this.labFormAnchor!, this.labFormAnchor!.StartBringIntoView);
 				}
 			};
@@ -226,7 +219,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 				});
 				// Drafts are keyed by test key, not by text box, so they outlive the boxes when
 				// the category changes.
-				var draft = this.labDrafts.GetValueOrDefault(test.Key, ("", ""));
+				var draft = this.labDrafts.GetValueOrDefault(test.Key, (Value: "", Unit: ""));
 				var value = new TextBox { Text = draft.Value, MaxLength = 40, FontSize = 14, PlaceholderText = "Value" };
 				var unit = new TextBox { Text = draft.Unit, MaxLength = 30, FontSize = 14, PlaceholderText = test.Unit == "" ? "no unit" : test.Unit };
 				ToolTipService.SetToolTip(unit, "Type a unit only if it is different from the one shown");
@@ -238,6 +231,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 						this.labDrafts.Remove(test.Key);
 					else
 						this.labDrafts[test.Key] = (value.Text, unit.Text);
+					this.refreshAddButton(add);
 				};
 				unit.TextChanged += (_, _) =>
 				{
@@ -261,8 +255,8 @@ public sealed partial class PatientPage : Page, IRefreshable
 		bottom.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 		if (this.labSaid is { } said)
 			bottom.Children.Add(new TextBlock { Text = said, FontSize = 14, Foreground = Ui.Brush("#B91C1C"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
-		SyncSaveButton();
-		add.Click += async (_, _) => await this.SaveLabsAsync();
+		this.refreshAddButton(add);
+		add.Click += (_, _) => this.addLab(add);
 		Grid.SetColumn(add, 1);
 		bottom.Children.Add(add);
 		grid.Children.Add(bottom);
@@ -303,28 +297,28 @@ public sealed partial class PatientPage : Page, IRefreshable
 		if (this.Connection is not { } link || !this.labRemoving.Add(value.Id))
 			return;
 		this.labSaid = null;
-		this.Render(focusBody: false);
+		this.Render(false);
 
 		try
 		{
-			await link.Api.DeleteLabValueAsync(link.Org, value.Id, CancellationToken.None);
+			await link.Api.DeleteLabValueAsync(link.ServerId, value.Id, CancellationToken.None);
 			// The value leaves the local list only after the service accepts the delete. If the
 			// list was never loaded it stays null.
 			this.profileLabValues = this.profileLabValues?.Where(item => item.Id != value.Id).ToList();
 		}
 		catch (RecordsProblem problem)
 		{
-			this.SayReports(problem.Message, error: false);
+			this.SayReports(problem.Message, false);
 		}
 		catch (NotLinkedException)
 		{
-			this.SayReports("This PC is no longer linked to Ixralio.", error: false);
+			this.SayReports("This PC is no longer linked to Ixralio.", false);
 		}
 
 		// Reached after success and after either handled failure, so the removing state ends in
 		// both cases.
 		this.labRemoving.Remove(value.Id);
-		this.Render(focusBody: false);
+		this.Render(false);
 	}
 
 	/// <summary>Whether <paramref name="localId"/> is the record being shown.</summary>
@@ -341,7 +335,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 		// mark.
 		this.ApplyPlace(place, mark: true);
 
-		this.Render(focusBody: true);
+		this.Render(true);
 	}
 
 	private void ApplyPlace(Place place, bool mark)

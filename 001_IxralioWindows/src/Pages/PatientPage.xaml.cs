@@ -4,10 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Ixralio.Core.Abx;
-using Ixralio.Core.Clinical;
 using Ixralio.Core.Data;
-using Ixralio.Core.QrPrescription;
 using Ixralio.Core.Sync;
 using Ixralio.Windows.Services;
 using Microsoft.UI.Text;
@@ -45,8 +42,8 @@ public sealed partial class PatientPage : Page, IRefreshable
     private bool labEntryOpen;
     private string? labGroupId;
     private DateOnly? labMeasuredOn;
-    private readonly Dictionary<string, (string Value, string Detail)> labDrafts = [];
-    private readonly List<(string Test, string Value, string Detail)> labCustom = [];
+    private readonly Dictionary<string, (string Value, string Unit)> labDrafts = [];
+    private readonly List<(string Test, string Value, string Unit)> labCustom = [];
     private string? labSaid;
     private bool labBusy;
     private readonly HashSet<int> labRemoving = [];
@@ -56,7 +53,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     private string? flashingMark;
     private DateTimeOffset flashingUntil;
     private string? placedAppointment;
-    private readonly SearchResults recordResults = new();
+    private readonly SearchResults recordResults = new(384);
     private readonly TextBlock recordFoot = new() { FontSize = 12.5, Foreground = Ui.Brush("#64748B"), Margin = new Thickness(16, 3, 16, 7), TextWrapping = TextWrapping.Wrap };
     private Border? recordPanel;
     private (string Query, bool Wanted, bool Complete)? recordSearched;
@@ -65,7 +62,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     private string? testsCannotMessage;
     private readonly HashSet<int> testsTried = [];
     private readonly HashSet<int> testsBusy = [];
-    private (int Test, bool Done, string Message)? testsSaid;
+    private (int VisitId, bool Worked, string Text)? testsSaid;
 
     private string? patientLocalId;
     private Patient? patient;
@@ -73,7 +70,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     private bool counterInUse;
     private bool stockpileInUse;
     /// <summary>Which section of the page is shown.</summary>
-    private string tab = "overview", overviewSection = Body5Status.OverviewCardsSection;
+    private string tab = "overview", overviewSection = "summary";
     internal string? appointmentGroup;
     private string? visitId, noteId;
     private bool trendsAsTable;
