@@ -18,7 +18,7 @@ namespace Ixralio.Windows.Pages;
 
 public sealed partial class AppointmentsPage : Page, IRefreshable
 {
-	private sealed record MissedRow(FollowUps.MissedReview Review, Patient Patient);
+	internal sealed record MissedRow(FollowUps.MissedReview Review, Patient Patient);
 
 	private sealed record RecallRow(RecallPatient Recall, Patient Patient);
 
@@ -351,7 +351,7 @@ public sealed partial class AppointmentsPage : Page, IRefreshable
 	/// storage, so the stored list never outgrows the current reviews. Reviews whose patient is not
 	/// in the local store are dropped.
 	/// </summary>
-	private static List<MissedRow> LoadMissed(ClinicStore store)
+	internal static List<MissedRow> LoadMissed(ClinicStore store)
 	{
 		LocalDatabase database = AppServices.Current.Database;
 		List<FollowUps.MissedReview> all = FollowUps.Find(store);
@@ -1019,7 +1019,7 @@ public sealed partial class AppointmentsPage : Page, IRefreshable
 		return status == "Visited" || status == "Completed";
 	}
 
-	private static bool Matches(string status, string wanted)
+	internal static bool Matches(string status, string wanted)
 	{
 		// An empty filter value is the "All" chip and matches every status.
 		if (wanted == "")

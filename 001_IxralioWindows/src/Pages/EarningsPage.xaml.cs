@@ -507,7 +507,7 @@ public sealed partial class EarningsPage : Page, IRefreshable
     /// Monday-based: Sunday ((0 + 6) % 7 = 6) goes back six days; Wednesday ((3 + 6) % 7 = 2) goes
     /// back two.
     /// </summary>
-    static DateOnly WeekStart(DateOnly date) => date.AddDays(-(((int)date.DayOfWeek + 6) % 7));
+    internal static DateOnly WeekStart(DateOnly date) => date.AddDays(-(((int)date.DayOfWeek + 6) % 7));
 
     /// <summary>Every visit recorded between two days, oldest first.</summary>
     List<EarningVisit> Between(DateOnly from, DateOnly to) =>

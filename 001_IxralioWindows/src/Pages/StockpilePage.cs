@@ -32,14 +32,14 @@ public sealed partial class StockpilePage : Page, IRefreshable
     /// to the warning level itself is "low". With a level of 10, 10 left is low and 11 is ok. With
     /// a level of 0, any positive quantity is ok.
     /// </summary>
-    private static string Level(StockItem item) =>
+    internal static string Level(StockItem item) =>
         item.Quantity <= 0 ? "out" : item.Quantity > item.LowStockThreshold ? "ok" : "low";
 
     /// <summary>
     /// "restock" is the union of "low" and "out", and "all" matches everything. Count in
     /// RefreshAsync repeats this rule, so change both together.
     /// </summary>
-    private static bool Matches(StockItem item, string level) =>
+    internal static bool Matches(StockItem item, string level) =>
         level == "all" ? true
         : level == "restock" ? Level(item) != "ok"
         : Level(item) == level;

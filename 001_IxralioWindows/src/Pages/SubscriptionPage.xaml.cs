@@ -99,7 +99,7 @@ public sealed partial class SubscriptionPage : Page, IRefreshable
         return cards;
     }
 
-    private static (string Title, string Summary, string Tint) Describe(AccountSummary account)
+    internal static (string Title, string Summary, string Tint) Describe(AccountSummary account)
     {
         // The order of these checks matters: an exempt account never shows its status, and a null
         // status means no subscription at all.
