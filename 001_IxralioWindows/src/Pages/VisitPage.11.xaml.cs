@@ -36,7 +36,7 @@ public sealed partial class VisitPage
         pressed.IsEnabled = false;
         try
         {
-            await records.Api.DeleteReportAsync(records.PatientId, report.Id, default);
+            await records.Api.DeleteReportAsync(records.Id, report.Id, default);
             // The local list only changes after the server accepts the delete, so a failed delete
             // leaves the report listed.
             reports = reports.Where(item => item.Id != report.Id).ToList();
@@ -382,7 +382,7 @@ public sealed partial class VisitPage
         {
             // Nothing is asked for when the server does not take "care".
             if (!await App.Data(store => store.ServerTakes("care"))) return;
-            var care = await records.Api.GetCareAsync(records.PatientId, default);
+            var care = await records.Api.GetCareAsync(records.Id, default);
             // Only due checks whose key the app knows are kept, but the label comes from the
             // server. The state must be exactly "overdue" to be marked as overdue.
             careDueTests = care.Checks

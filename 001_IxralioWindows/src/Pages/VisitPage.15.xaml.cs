@@ -9,7 +9,6 @@ using Ixralio.Core.Safety;
 using Ixralio.Windows.Services;
 using Windows.Globalization.NumberFormatting;
 using Windows.UI;
-using Windows.Win32;
 using WinColor = Windows.UI.Color;
 
 namespace Ixralio.Windows.Pages;
@@ -347,7 +346,7 @@ public sealed partial class VisitPage
 
     string testResults = "";
     bool labOpen = true;
-    readonly Dictionary<string, (string Name, string Advice)> labDrafts = new();
+    readonly Dictionary<string, (string Value, string Unit)> labDrafts = new();
     readonly List<LabEntry> labEntries = new();
     /// <summary>
     /// Starts with one blank custom lab.
@@ -375,7 +374,7 @@ public sealed partial class VisitPage
     string lastSeenDate = "";
     readonly HashSet<int> readingReports = new();
     List<RequestedTest> requestedTests = new();
-    List<(string Name, string Since, bool Due)> careDueTests = new();
+    List<(string Key, string Label, bool Overdue)> careDueTests = new();
 
     string checkStatus = "idle";
     string checkError = "";
@@ -398,18 +397,16 @@ public sealed partial class VisitPage
     /// "unchecked" marks a usual-regimen check that failed or returned nothing.
     /// </summary>
     string usualCheckKey = "";
-    (string diagnosis, List<(MedicineRow Row, MedicineValues Values)> rows)? usualFor;
     string usualState = "";
     string usualError = "";
     Dictionary<string, AlternativeResult>? usualChecks;
-    (string slot, List<(MedicineRow Row, MedicineValues Values)> rows)? usualAdded; // the last regimen added here
+    (string Key, List<(MedicineRow Row, MedicineValues Values)> Entries)? usualAdded; // the last regimen added here
     string usualLastKey = "";
 
     string patientLocalId = "";
     List<Allergy> allergies = new();
     string currency = "";
     List<StockItem> stock = new();
-    VisitServices? services;
 
     int step = 1;
     string part = "complaint";

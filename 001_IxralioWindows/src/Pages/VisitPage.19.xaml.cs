@@ -3,7 +3,6 @@ using System.Buffers;
 using System.Collections.Generic;
 using System.Linq;
 using Ixralio.Core.Data;
-using Ixralio.Windows.Modals;
 using Ixralio.Windows.Services;
 using Microsoft.UI;
 using Microsoft.UI.Text;
@@ -16,7 +15,7 @@ public sealed partial class VisitPage
     /// <summary>
     /// Being a record, two entries are equal only if every field matches, ServerId included.
     /// </summary>
-    private sealed record LabEntry(string Key, string Name, string Value, string Unit, string MeasuredOn, int? ServerId)
+    private sealed partial record LabEntry
     {
         public string Text => VisitText.EnteredValueText(Name, Value, Unit);
     }
@@ -141,7 +140,7 @@ public sealed partial class VisitPage
     /// Record equality compares the lists by reference, so two drafts holding equal items in
     /// different list instances are not equal.
     /// </summary>
-    private sealed record Draft(
+    private sealed partial record Draft(
                 int Step,
                 string Part,
                 bool Reviewed,

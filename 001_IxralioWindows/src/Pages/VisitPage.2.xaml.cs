@@ -19,9 +19,6 @@ public sealed partial class VisitPage : Microsoft.UI.Xaml.Controls.Page
     // open watch is shown instead in a yellow strip: the day of fever and the
     // latest counts, a tap away from the patient's record.
 
-    private (RecordsApi Api, int Patient)? Records => patient is { RecordsId: > 0 and var id }
-        ? (App.Records, id) : null;
-
     private async Task LoadDengueAsync()
     {
         if (editing is not null || Records is not var (api, child)) return;

@@ -1,10 +1,9 @@
 using Ixralio.Core.Data;
 using Ixralio.Core.Safety;
 using Ixralio.Core.Sync;
-using Ixralio.Core.Updater;
 using Ixralio.Windows.Services;
-using Ixralio.Windows.Services.Clinical;
-using Ixralio.Windows.Services.History;
+using static Ixralio.Windows.Services.Clinical;
+using static Ixralio.Windows.Services.History;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -20,7 +19,6 @@ public sealed partial class VisitPage : Page
 {
     private sealed partial record Draft
     {
-        public long? EditedVersion { get; init; }
         public List<RequestedTest> Requested { get; init; }
         /// <summary>
         /// Callers deconstruct by position in this order. Several outputs share the type string or

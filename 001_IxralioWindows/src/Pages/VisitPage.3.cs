@@ -336,7 +336,7 @@ public partial class VisitPage
             save.IsEnabled = false;
             try
             {
-                var updated = await loaded.Api.UpdateReportAsync(loaded.PatientId, report.Id, draft.Title.Trim(), draft.ReportDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), draft.Status, draft.Conditions, draft.Note);
+                var updated = await loaded.Api.UpdateReportAsync(loaded.Id, report.Id, draft.Title.Trim(), draft.ReportDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), draft.Status, draft.Conditions, draft.Note);
                 // The updated report replaces the old one in its place, keeping the list order.
                 reports = reports.Select(item => item.Id == report.Id ? updated : item).ToList();
                 editingReport = null;

@@ -345,7 +345,7 @@ public sealed partial class VisitPage : Page
             return store.GetPatient(picker.page.patientLocalId);
         }
     }
-    private sealed class AllergyEditor
+    private sealed class AllergyEditorState
     {
         public TextBlock status;
         public VisitPage page;
@@ -448,7 +448,7 @@ public sealed partial class VisitPage : Page
             {
                 await App.Data(delegate(ClinicStore store)
                 {
-                    store.AddAllergy(page.patientLocalId, name, null, null, null);
+                    store.AddAllergy(page.patientLocalId, name);
                 });
                 box.Text = "";
                 ((ItemsControl)box).ItemsSource = null;
@@ -498,7 +498,7 @@ public sealed partial class VisitPage : Page
     private sealed partial class AllergyChip
     {
         public Allergy allergy;
-        public AllergyEditor editor;
+        public AllergyEditorState editor;
         public Action<ClinicStore> removeAction;
         /// <summary>Removes this allergy and redraws the list.</summary>
         public async void OnRemoveClick(object a, RoutedEventArgs b)
