@@ -50,7 +50,7 @@ public sealed partial class VisitPage : Page
             };
             // Each foreach pass has its own id, so every tab jumps to its own section rather than
             // the last one.
-            tab.Click += (_, _) => JumpTo(id, scroll: true);
+            tab.Click += (_, _) => JumpTo(id);
             RecordNav.Children.Add(tab);
         }
 
@@ -143,9 +143,9 @@ public sealed partial class VisitPage : Page
         history.Children.Add(Field("Past surgeries",
             Lines(History.Surgeries(patient).Select(entry => Join(entry.Primary, entry.Secondary)))));
         history.Children.Add(Field("Social history",
-            Lines(History.Social(patient).Select(item => $"{item.Kind}: {item.Detail}"))));
+            Lines(History.Social(patient).Select(item => $"{item.Label}: {item.Value}"))));
         history.Children.Add(Field("Family history",
-            Lines(History.Family(patient).Select(item => $"{item.Disease}: {item.When}"))));
+            Lines(History.Family(patient).Select(item => $"{item.Label}: {item.Value}"))));
         List<Ixralio.Windows.Services.History.Vaccination> vaccinations = History.Vaccinations(patient);
         // At most eight vaccinations are listed and the rest are counted. With 11 entries, eight
         // lines are followed by "and 3 earlier".
@@ -158,7 +158,7 @@ public sealed partial class VisitPage : Page
             .Concat(vaccinations.Count > 8 ? [$"and {vaccinations.Count - 8} earlier"] : []))));
         // The next appointment comes only from the server record, so it is absent offline.
         if (serverRecord?.Upcoming is { } nextOne)
-            history.Children.Add(Field("Next appointment", $"{DateTimeText(nextOne.When)} · {nextOne.Where}"));
+            history.Children.Add(Field("Next appointment", $"{DateTimeText(nextOne.Date)} · {nextOne.Reason}"));
         RecordBody.Children.Add(Section("history", "Medical history", "\uE81C", history));
 
         var notes = new StackPanel { Spacing = 8 };

@@ -463,7 +463,7 @@ public sealed partial class VisitPage
         doseCheckTimer.Start();
     }
 
-    private async void ScheduleCheck(bool force = false)
+    private async void ScheduleCheck(bool immediate = false)
     {
         // Only the latest request survives the pause. An older one is cancelled out of its delay
         // and returns without checking.
@@ -485,7 +485,7 @@ public sealed partial class VisitPage
         try { await Task.Delay(150, pending.Token); }
         catch (TaskCanceledException) { return; }
         // An answer already in for these same medicines stands.
-        if (!force && checkStatus == "ready" && checkedKey == CheckKey()) return;
+        if (!immediate && checkStatus == "ready" && checkedKey == CheckKey()) return;
         // From an edit to this call is at least 750 ms: 600 on the timer plus 150 here.
         await CheckAsync();
     }

@@ -244,7 +244,7 @@ public sealed partial class VisitPage
         var others = card.Others.ToList();
         if (others.Count > 0)
         {
-            var parts = others.Select(s => SectionBlock(s, roomy, size)).ToArray();
+            var parts = others.Select(s => SectionBlock(s, "#1E293B", "#334155", null, size)).ToArray();
             FrameworkElement content;
             if (roomy)
             {
@@ -286,6 +286,66 @@ public sealed partial class VisitPage
             FontSize = 11, Foreground = Ui.Brush("#64748B"), TextWrapping = TextWrapping.Wrap,
             Margin = new Microsoft.UI.Xaml.Thickness(0, 12, 0, 0)
         });
+    }
+
+    /// <summary>A tinted box of guide sections, such as the doses or the warnings, headed in the box's own colour.</summary>
+    private static Border SectionBox(List<DrugGuide.Section> sections, string back, string fore, string? glyph, bool roomy, int size)
+    {
+        var stack = new StackPanel { Spacing = roomy ? 14 : 10 };
+        foreach (var section in sections) stack.Children.Add(SectionBlock(section, fore, fore, glyph, size));
+        return new Border
+        {
+            Background = Ui.Brush(back), CornerRadius = new Microsoft.UI.Xaml.CornerRadius(4), Child = stack,
+            Padding = roomy ? new Microsoft.UI.Xaml.Thickness(16) : new Microsoft.UI.Xaml.Thickness(12, 10, 12, 10)
+        };
+    }
+
+    /// <summary>Each alternative with what the check said of it; one that is not to be avoided can take the drug's place.</summary>
+    private void ShowAlternatives(StackPanel host, List<Safety.AlternativeResult> results, string drugId)
+    {
+        host.Children.Clear();
+        var row = medicines.FirstOrDefault(medicine => medicine.CheckId == drugId);
+        foreach (var result in results)
+        {
+            var line = new Grid { ColumnSpacing = 8 };
+            line.ColumnDefinitions.Add(new ColumnDefinition());
+            line.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var words = new StackPanel();
+            words.Children.Add(new TextBlock
+            {
+                Text = result.Name + (result.Status switch { "clear" => " · no warnings", "caution" => " · use with care", "avoid" => " · avoid", _ => " · not checked" }),
+                FontSize = 13, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap,
+                Foreground = Ui.Brush(result.Status switch { "clear" => "#065F46", "caution" => "#92400E", "avoid" => "#991B1B", _ => "#475569" })
+            });
+            foreach (var reason in result.Reasons)
+                words.Children.Add(new TextBlock { Text = reason, FontSize = 12, Foreground = Ui.Brush("#64748B"), TextWrapping = TextWrapping.Wrap });
+            line.Children.Add(words);
+            if (row is not null && result.Status != "avoid")
+            {
+                var use = new Button { Content = "Use instead", FontSize = 12, Padding = new Microsoft.UI.Xaml.Thickness(10, 3, 10, 4), VerticalAlignment = VerticalAlignment.Top };
+                use.Click += (_, _) => Replace(row, result.Name);
+                Grid.SetColumn(use, 1);
+                line.Children.Add(use);
+            }
+            host.Children.Add(line);
+        }
+    }
+
+    /// <summary>Asks which alternatives suit this patient and keeps the answer under its key; an answer for medicines
+    /// checked in another order since is kept but not shown.</summary>
+    private async void FetchAlternatives(StackPanel host, string key, List<string> order, List<(string Name, string Strength)> medications,
+        Safety.SafetyDrug drug, List<string> candidates)
+    {
+        var sync = AppServices.Current.Sync;
+        var results = await SafetyService.AlternativesAsync(patientLocalId, medications, drug.Id, candidates, sync.Api, !sync.WorkOffline, patient?.ServerId);
+        if (results is not null) alternativeResults[key] = results;
+        if (!checkedMedications.Select(m => m.Item1).SequenceEqual(order)) return;
+        if (results is null)
+        {
+            host.Children.Clear();
+            host.Children.Add(new TextBlock { Text = "The alternatives could not be checked on this PC. Check them yourself.", FontSize = 14, Foreground = Ui.Brush("#64748B"), TextWrapping = TextWrapping.Wrap });
+        }
+        else ShowAlternatives(host, results, drug.Id);
     }
 
     // The override section for a flagged pair: alternatives for whichever
@@ -337,7 +397,7 @@ public sealed partial class VisitPage
         // Answers already found for this exact question are shown again
         // instead of asking the checker a second time
         if (alternativeResults.TryGetValue(requestKey, out var found))
-            ShowAlternatives(results, found);
+            ShowAlternatives(results, found, side.Item1.Id);
         else
         {
             results.Children.Add(new TextBlock

@@ -10,7 +10,6 @@ using Ixralio.Windows.Services;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using MetroMessageBox = Ixralio.Windows.Controls.MessageBox;
 using Windows.System;
 
 namespace Ixralio.Windows.Pages;

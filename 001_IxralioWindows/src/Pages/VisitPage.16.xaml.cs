@@ -115,7 +115,7 @@ public sealed partial class VisitPage : Page
                 bool forward = Array.IndexOf(PanelOrder, current) >= Array.IndexOf(PanelOrder, shownPanel);
 
                 // Slide out and back in rather than fading: a page materialising in place is what pages do, sliding is what reads as going somewhere.
-                Motion.Slide([ComplaintPanel, ExamPanel, TestsPanel, DiagnosisPanel, MedicinesPanel, ReviewPanel].First(panel => panel.Visibility == Visibility.Visible), forward ? 22 : -22, 360, true);
+                Motion.Slide(new[] { ComplaintPanel, ExamPanel, TestsPanel, DiagnosisPanel, MedicinesPanel, ReviewPanel }.First(panel => panel.Visibility == Visibility.Visible), forward ? 22 : -22, 360, true);
 
                 // The header only slides when the move is to or from a step past the first.
                 if (Array.IndexOf(PanelOrder, current) > 2 || Array.IndexOf(PanelOrder, shownPanel) > 2)
@@ -206,18 +206,7 @@ public sealed partial class VisitPage : Page
     }
 
     // Leaving asks first once anything is written.
-    private async void Cancel_Click(object sender, RoutedEventArgs e)
-    {
-        if (Dirty)
-        {
-            var dialog = Ui.Ask(DialogRoot, Symbol.Delete, "Leave this visit?",
-                "What you have written so far will not be saved.");
-            // Only the primary button leaves. Closing the dialog any other way keeps the visit
-            // open.
-            if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-        }
-        back(new object());
-    }
+    private void Cancel_Click(object sender, RoutedEventArgs e) => GoBack();
 
     private void Scroller_SizeChanged(object sender, SizeChangedEventArgs e)
     {
@@ -278,7 +267,7 @@ public sealed partial class VisitPage : Page
             Grid.SetRow(tiles[i], i / columns);
             tilesGrid.Children.Add(tiles[i]);
         }
-        ReviewCards.Children.Add(ReviewCard(1, "Visit details", "\uE8BD", tilesGrid));
+        ReviewCards.Children.Add(ReviewCard(1, "Visit details", "\uE8BD", tilesGrid, false));
 
         UIElement diagnosisCard;
         if (string.IsNullOrWhiteSpace(DiagnosisBox.Text)) diagnosisCard = Missing("No diagnosis recorded");

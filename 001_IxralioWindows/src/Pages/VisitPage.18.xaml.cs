@@ -52,7 +52,7 @@ public sealed partial class VisitPage : Page
         if (!complaintEdited) WriteComplaint();
     }
 
-    private (Grid, TextBox) MeasureField(string unit, string placeholder, int maxLength)
+    private (Grid View, TextBox Box) MeasureField(string unit, string placeholder, int maxLength)
     {
         var shape = VisitUi.Measure(unit, placeholder, maxLength);
         shape.Item2.TextChanged += (_, _) => ShowExamination();

@@ -50,8 +50,8 @@ public sealed partial class VisitPage
 
         public string CardKey { get; set; } = "";
 
-        /// <summary>The server id and values this row was filled in from, if any.</summary>
-        public (int serverId, MedicineValues values)? Kept { get; set; }
+        /// <summary>The quantity and values this row was saved with, if any.</summary>
+        public (int Amount, MedicineValues Picked)? Kept { get; set; }
 
         public required AutoSuggestBox Name { get; init; }
         public required AutoSuggestBox Advice { get; init; }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Ixralio.Core.Clinic;
 using Ixralio.Core.Data;
 using Ixralio.Core.Sync;
 using Microsoft.UI;

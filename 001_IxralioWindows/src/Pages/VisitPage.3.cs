@@ -48,7 +48,7 @@ public partial class VisitPage
             reportActions.Children.Add(upload);
             var importer = new StackPanel();
             importer.Children.Add(AiKit.Header(
-                new AiKit.Orb(42, true) { State = scanner.Open ? AiKit.OrbState.Working : AiKit.OrbState.Idle },
+                new AiKit.Orb(42, true) { State = scanner.Open ? AiKit.OrbState.Thinking : AiKit.OrbState.Idle },
                 "Read the values from a report",
                 new TextBlock { Text = "Upload lab reports as PDF or Word files, several at once if the patient brought more than one. The values are read for you to check, then filled into the test results. The files are not kept." },
                 reportActions));
@@ -247,7 +247,7 @@ public partial class VisitPage
             {
                 // A report already read is read again with force. The message and RecordsChanged
                 // follow only when values were added.
-                var stored = await ReadStoredReportAsync(report, force: report.Results.Count > 0);
+                var stored = await ReadStoredReportAsync(report, again: report.Results.Count > 0);
                 if (stored is not null && AddToTestResults(stored))
                 {
                     SayReports("The values were read and added to this visit's test results. Check them against the report.", false);
@@ -317,7 +317,7 @@ public partial class VisitPage
 
         if (draft.Status == "ABNORMAL")
         {
-            stack.Children.Add(ReportScanner.ConditionsBlock(draft.Conditions, listedConditions, header: "Which condition does it show?", footer: "Medicines to avoid for it will be flagged.", removable: true, redraw: () => { draft.Title = title.Text; ShowReports(); }));
+            stack.Children.Add(ReportScanner.ConditionsBlock(draft.Conditions, listedConditions, "Which condition does it show?", "Medicines to avoid for it will be flagged.", true, () => { draft.Title = title.Text; ShowReports(); }));
         }
 
         var note = new TextBox { Text = draft.Note, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 60, MaxLength = 1000, FontSize = 14, PlaceholderText = "e.g. creatinine 2.1, eGFR 32" };

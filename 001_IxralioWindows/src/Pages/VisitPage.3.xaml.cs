@@ -1,5 +1,5 @@
 using Ixralio.Windows.Services;
-using Ixralio.Windows.Services.Clinical;
+using static Ixralio.Windows.Services.Clinical;
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -34,12 +34,12 @@ stack.Children.Add(title);
 if(complaint.IsFollowUp){
 var note=new TextBox{Text=complaint.Note,PlaceholderText="What is being followed up",AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=68,MaxLength=300,FontSize=14};
 AutomationProperties.SetName(note,complaint.Name+" details");
-note.TextChanged+=(_,_)=>{complaint.Note=note.Text;Save();};
+note.TextChanged+=(_,_)=>{complaint.Note=note.Text;SyncComplaint();};
 stack.Children.Add(note);
 }else{
 // Declared first so the change callback below can read duration.Text from the box it is passed to.
 UnitBox duration=null!;
-duration=new("e.g. 5",VisitText.DurationUnits,VisitText.Duration,VisitText.SplitDuration,()=>{complaint.Duration=duration.Text;Save();},complaint.Name+" duration");
+duration=new("e.g. 5",VisitText.DurationUnits,VisitText.Duration,VisitText.SplitDuration,()=>{complaint.Duration=duration.Text;SyncComplaint();},complaint.Name+" duration");
 var parsed=complaint.Duration;
 // Writes the stored value back after SetText, so complaint.Duration stays as loaded even if
 // SetText raises the change callback.
@@ -48,17 +48,17 @@ var severity=Select(VisitText.Severities,complaint.Name+" severity");
 // A stored severity that is not in the list gives -1, which falls back to entry 0.
 severity.SelectedIndex=Math.Max(0,Array.IndexOf<string>(VisitText.Severities,complaint.Severity));
 // Entry 0 stands for no choice and is saved as an empty string, not as its label.
-severity.SelectionChanged+=(_,_)=>{complaint.Severity=severity.SelectedIndex<=0?"":VisitText.Severities[severity.SelectedIndex];Save();};
+severity.SelectionChanged+=(_,_)=>{complaint.Severity=severity.SelectedIndex<=0?"":VisitText.Severities[severity.SelectedIndex];SyncComplaint();};
 var onset=Select(VisitText.Onsets.Select(option=>option.Item1),complaint.Name+" onset");
 // Onsets pairs a shown label (Item1) with a stored value (Item2); matching is on the stored value,
 // and no match falls back to entry 0.
 onset.SelectedIndex=Math.Max(0,Array.FindIndex<(string,string)>(VisitText.Onsets,option=>option.Item2==complaint.Onset));
 // Unlike severity and pattern, entry 0 saves its own Item2. Math.Max covers a cleared selection
 // (-1).
-onset.SelectionChanged+=(_,_)=>{complaint.Onset=VisitText.Onsets[Math.Max(0,onset.SelectedIndex)].Item2;Save();};
+onset.SelectionChanged+=(_,_)=>{complaint.Onset=VisitText.Onsets[Math.Max(0,onset.SelectedIndex)].Item2;SyncComplaint();};
 var pattern=Select(VisitText.Patterns,complaint.Name+" pattern");
 pattern.SelectedIndex=Math.Max(0,Array.IndexOf<string>(VisitText.Patterns,complaint.Pattern));
-pattern.SelectionChanged+=(_,_)=>{complaint.Pattern=pattern.SelectedIndex<=0?"":VisitText.Patterns[pattern.SelectedIndex];Save();};
+pattern.SelectionChanged+=(_,_)=>{complaint.Pattern=pattern.SelectedIndex<=0?"":VisitText.Patterns[pattern.SelectedIndex];SyncComplaint();};
 FrameworkElement[] cells=[VisitUi.Field("Duration",duration.View,"detail"),VisitUi.Field("Severity",severity,"detail"),VisitUi.Field("Onset",onset,"detail"),VisitUi.Field("Pattern",pattern,"detail")];
 // Width is read only when the cards are built, so resizing does not change the column count until
 // the next rebuild.
@@ -128,7 +128,7 @@ return note;
 }
 void BuildExamination()
 {
-var height=Unit("cm","170",6);var weight=Unit("kg","70",6);
+var height=MeasureField("cm","170",6);var weight=MeasureField("kg","70",6);
 heightBox=height.Box;weightBox=weight.Box;
 // Only weight schedules a dose check; height changes do not.
 weightBox.TextChanged+=(_,_)=>ScheduleDoseCheck();
@@ -138,7 +138,7 @@ var bmi=new Grid();
 bmi.ColumnDefinitions.Add(new ColumnDefinition());
 bmi.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
 bmi.Children.Add(new Border{Background=Ui.Brush("#F3F8FD"),BorderBrush=Ui.Brush("#C9DDF1"),BorderThickness=new(Ui.Hair,Ui.Hair,0,Ui.Hair),CornerRadius=new(4,0,0,4),Padding=new(12,8,10,9),Child=bmiText});
-var suffix=new Border{Background=Ui.Brush("#EAF2FB"),BorderBrush=Ui.Brush("#C9DDF1"),BorderThickness=new(Ui.Hair),CornerRadius=new(0,4,4,0),Padding=new(12,0),Child=new TextBlock{Text="kg/m²",FontSize=12,FontWeight=FontWeights.Medium,Foreground=Ui.Brush("#185791"),VerticalAlignment=VerticalAlignment.Center}};
+var suffix=new Border{Background=Ui.Brush("#EAF2FB"),BorderBrush=Ui.Brush("#C9DDF1"),BorderThickness=new(Ui.Hair),CornerRadius=new(0,4,4,0),Padding=new(12,0,12,0),Child=new TextBlock{Text="kg/m²",FontSize=12,FontWeight=FontWeights.Medium,Foreground=Ui.Brush("#185791"),VerticalAlignment=VerticalAlignment.Center}};
 Grid.SetColumn(suffix,1);
 bmi.Children.Add(suffix);
 var signCells=new List<FrameworkElement>();
@@ -159,7 +159,7 @@ string[] positive=["#059669","#FFFFFF"],notePositive=["#D97706","#FFFFFF"];
 heart=new("Heart",[new("Normal","Normal",positive[0],positive[1]),new("Abnormal","Abnormal",notePositive[0],notePositive[1])],ShowExamination,"solid");
 rhythm=new("Pulse rhythm",[new("Regular","Regular","#ECFDF5","#065F46","#059669"),new("Irregular","Irregular","#FFFBEB","#78350F","#F59E0B")],ShowExamination,"pair");
 bloodPressure=new("Blood pressure status",[new("Normal","Normal","#ECFDF5","#065F46","#059669"),new("Abnormal","Abnormal","#FFFBEB","#78350F","#F59E0B")],ShowExamination,"pair");
-var pulse=Unit("bpm","72",5);var pressure=Unit("mmHg","120/80",20);pulseBox=pulse.Box;bpBox=pressure.Box;
+var pulse=MeasureField("bpm","72",5);var pressure=MeasureField("mmHg","120/80",20);pulseBox=pulse.Box;bpBox=pressure.Box;
 Label(pulseBox,"Pulse");Label(bpBox,"Blood pressure (BP)");
 var pulseColumn=new StackPanel{Spacing=12};pulseColumn.Children.Add(VisitUi.Field("Pulse",pulse.View,"exam"));pulseColumn.Children.Add(rhythm.View);
 var bpColumn=new StackPanel{Spacing=12};bpColumn.Children.Add(VisitUi.Field("Blood pressure (BP)",pressure.View,"exam"));bpColumn.Children.Add(bloodPressure.View);

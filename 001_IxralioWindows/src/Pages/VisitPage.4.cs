@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Ixralio.Core.Data;
 using Ixralio.Core.Safety;
-using Ixralio.Core.Text;
 using Ixralio.Windows.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -263,8 +262,8 @@ public sealed partial class VisitPage : Page
             foreach (var dataset in datasets)
             {
                 var line = new TextBlock { FontSize = 12, LineHeight = 20, Foreground = Ui.Brush("#475569"), TextWrapping = TextWrapping.Wrap };
-                line.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = Js.Text(dataset["source"]) });
-                line.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = " · updated " + ShortDate(Js.Text(dataset["sourceVersionDate"])), Foreground = Ui.Brush("#94A3B8") });
+                line.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = StringOf(dataset["source"]) });
+                line.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = " · updated " + ShortDate(StringOf(dataset["sourceVersionDate"])), Foreground = Ui.Brush("#94A3B8") });
                 sources.Children.Add(line);
             }
             panel.Children.Add(sources);
@@ -275,7 +274,7 @@ public sealed partial class VisitPage : Page
         // Blank names are dropped, so an array holding only blanks shows no current-medications
         // section.
         var currentNames = current
-            .Select(Js.Text)
+            .Select(StringOf)
             .Where(name => name != "")
             .ToList();
         if (currentNames.Count > 0)
@@ -300,7 +299,7 @@ public sealed partial class VisitPage : Page
             panel.Children.Add(used);
         }
 
-        panel.Children.Add(new TextBlock { Text = Js.Text(result["disclaimer"]), FontSize = 12, LineHeight = 20, Foreground = Ui.Brush("#64748B"), TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = StringOf(result["disclaimer"]), FontSize = 12, LineHeight = 20, Foreground = Ui.Brush("#64748B"), TextWrapping = TextWrapping.Wrap });
         return panel;
     }
 
@@ -369,7 +368,7 @@ public sealed partial class VisitPage : Page
         // Identity joins finding keys with reason:name for unresolved drugs. The list scrolls to
         // the latest finding only when this string differs from what is already shown.
         var identity = string.Join("|", items.Select(item => item.Key)
-            .Concat(unresolved.Select(entry => entry.reason + ":" + entry.drug.Name)));
+            .Concat(unresolved.Select(entry => entry.Reason + ":" + entry.Drug.Name)));
         var added = identity != shownFindings;
         shownFindings = identity;
 
@@ -391,11 +390,11 @@ public sealed partial class VisitPage : Page
         }
 
         SafetyView.Findings(SafetyPanel, items, unresolved, new SafetyView.Options(
-            FlipLabel: "review before prescribing",
-            Open: openDots,
-            ScrollToLatest: added,
-            RecheckWhen: "as soon as this PC is online (and when the visit uploads)",
-            Alternatives: item =>
+            Subject: "review before prescribing",
+            OpenDots: openDots,
+            Animate: added,
+            CheckedLater: "as soon as this PC is online (and when the visit uploads)",
+            Extra: item =>
             {
                 // Alternatives are offered only for findings that carry a drug pair.
                 var pair = item.Pair;

@@ -47,7 +47,7 @@ public sealed partial class VisitPage
 				MinHeight = 0
 			};
 			VisitUi.Resting(chip, "#FFFFFF", "#185791", "#C9DDF1");
-			VisitUi.Chosen(chip, "#1F6DB5", "#FFFFFF", borderHex: "#185791");
+			VisitUi.Chosen(chip, "#1F6DB5", "#FFFFFF", border: "#185791");
 			chip.Click += (_, _) =>
 			{
 				labGroup = index;
@@ -98,7 +98,7 @@ public sealed partial class VisitPage
 					// the same name both show the hint. Names are cleaned and compared ignoring
 					// case.
 					listedHint.Text = customLabs.Where(other => !ReferenceEquals(other, entry))
-						.Any(other => VisitText.Clean(other.Name).Equals(VisitText.Clean(entry.Name), StringComparison.OrdinalIgnoreCase))
+						.Any(other => CustomName(other.Name).Equals(CustomName(entry.Name), StringComparison.OrdinalIgnoreCase))
 						? "A test with this name is already on the list."
 						: "";
 				}
@@ -109,7 +109,7 @@ public sealed partial class VisitPage
 					// Each keystroke is written back to the entry, because adding or removing a
 					// row rebuilds every row from customLabs.
 					entry.Name = name.Text;
-					VisitText.ReviseName(name);
+					if (LabCatalogue.ExactTest(entry.Name) is { } listed) MoveToList(entry, listed);
 					// Only this row's hint refreshes here. Other rows pick up the change on the
 					// next rebuild.
 					SetListedHint();
@@ -202,8 +202,9 @@ public sealed partial class VisitPage
 				ToolTipService.SetToolTip(unit, "Type a unit only if it is different from the one shown");
 				// Both handlers store the current value and unit together, so editing one box
 				// never drops the other's text.
-				value.TextChanged += (_, _) => labDrafts[test.Name] = (value.Text, unit.Text);
-				unit.TextChanged += (_, _) => labDrafts[test.Name] = (value.Text, unit.Text);
+				var editor = new LabDraftEditor { test = test, value = value, unit = unit, page = this };
+				value.TextChanged += editor.OnValueChanged;
+				unit.TextChanged += editor.OnUnitChanged;
 				// labFocus is used once and then cleared, so later rebuilds do not pull focus
 				// back. Focus waits for Loaded because the box is not in the visual tree yet.
 				if (test.Name == labFocus)
@@ -227,6 +228,13 @@ public sealed partial class VisitPage
 		}
 
 		ShowLabAdd();
+	}
+
+	/// <summary>The add button waits for a measured date and for any save still in flight.</summary>
+	private void ShowLabAdd()
+	{
+		labAdd.Content = savingLabs ? "Saving…" : "Add to this visit";
+		labAdd.IsEnabled = labDate.Date != null && !savingLabs;
 	}
 
 	// The find box sits above the fields, so Enter would otherwise save the tests of whichever category happens to be open.

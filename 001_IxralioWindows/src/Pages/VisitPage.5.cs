@@ -54,43 +54,6 @@ public sealed partial class VisitPage : Page
             value.StartBringIntoView();
         }
     }
-    private sealed class LabGrouping
-    {
-        public List<string> order;
-        public List<string> groupLabels;
-        public Func<LabEntry, int> rankByKey;
-        /// <summary>
-        /// Keys missing from the order list rank after every listed key. With three listed keys, an
-        /// unknown key gets 3.
-        /// </summary>
-        public int Rank(string key)
-        {
-            int a = order.IndexOf(key);
-            if (a >= 0)
-            {
-                return a;
-            }
-            return order.Count;
-        }
-        /// <summary>
-        /// Returns -1 for a group label that is not listed.
-        /// </summary>
-        public int GroupRank(IGrouping<string, LabEntry> group)
-        {
-            return groupLabels.IndexOf(group.Key);
-        }
-        public (string, List<LabEntry>) SortGroup(IGrouping<string, LabEntry> group)
-        {
-            // Sorts a group by key rank, then breaks ties on two further fields: first
-            // case-insensitive ascending, then ordinal descending. The rank delegate is built once
-            // and reused.
-            return (group.Key, group.OrderBy(rankByKey ?? (rankByKey = RankEntry)).ThenBy(zj.gab ?? (zj.gab = zj.fzi.gee), StringComparer.OrdinalIgnoreCase).ThenByDescending(zj.gac ?? (zj.gac = zj.fzi.gef), StringComparer.Ordinal).ToList());
-        }
-        public int RankEntry(LabEntry entry)
-        {
-            return Rank(entry.Key);
-        }
-    }
     private sealed class LabRemoval
     {
         public Func<LabEntry, Func<Action>, Task> onRemove;

@@ -11,48 +11,6 @@ namespace Ixralio.Windows.Pages
 {
     public sealed partial class VisitPage : Microsoft.UI.Xaml.Controls.Page
     {
-        /// <summary>Remove a medication from this patient's recorded allergies.</summary>
-        private async void RemoveAllergy(Allergy allergy)
-        {
-            // The flyout is hidden while the dialog is open and reopened on both paths, so the
-            // allergy list stays in view after Cancel or Remove.
-            flyout.Hide();
-            if (!await ConfirmAsync(
-                    "Remove recorded allergy?",
-                    "Remove", $"Remove {allergy.Medication} from this patient's recorded medication allergies?",
-                    "Cancel"))
-            {
-                flyout.ShowAt(allergyTag);
-                return;
-            }
-
-            // Store first, then reload the cache, then check, so the check runs against the list
-            // without this allergy.
-            await App.Data(store => { store.RemoveAllergy(allergy.LocalId); });
-            ShellPage.Current?.Changed();
-            await LoadFromCacheAsync();
-            ScheduleCheck(immediate: true);
-            flyout.ShowAt(allergyTag);
-        }
-        /// <summary>Add a recorded allergy, stopping if it is already recorded.</summary>
-        private async Task AddAllergy(string name)
-        {
-            // A blank name is ignored without reopening the flyout.
-            if (string.IsNullOrWhiteSpace(name))
-                return;
-            // Ordinal, case-insensitive match against the loaded list, so "Penicillin" and
-            // "penicillin" count as duplicates; nothing is written.
-            if (allergies.Any(allergy => allergy.Medication.Equals(name, StringComparison.OrdinalIgnoreCase)))
-            {
-                flyout.ShowAt(allergyTag);
-                return;
-            }
-            await App.Data(store => { store.AddAllergy(patientLocalId, name); });
-            ShellPage.Current?.Changed();
-            await LoadFromCacheAsync();
-            ScheduleCheck(immediate: true);
-            flyout.ShowAt(allergyTag);
-        }
         /// <summary>A confirmation dialog; a remove or delete action gets the bin glyph.</summary>
         private async Task<bool> ConsentAsync(string title, string message,
             string action = "Save", string cancel = "Cancel")

@@ -15,19 +15,20 @@ public sealed partial class VisitPage
     /// Builds one medicine card, adds it to the end of the list, and returns its row. Focus only
     /// moves to the name box when this is not the only medicine.
     /// </summary>
-    private MedicineRow AddMedicine(bool focus = false)
+    private MedicineRow AddMedicine(bool animate = false)
     {
         var names = new AutoSuggestBox
         {
             PlaceholderText = "Choose medicine", FontSize = 14, HorizontalAlignment = HorizontalAlignment.Stretch
         };
         AutomationProperties.SetName(names, "Medicine");
+        var editor = new MedicineRowEditor { page = this, name = names };
         names.TextChanged += (box, args) =>
         {
             // Programmatic text changes, such as the one in SuggestionChosen, must not re-rank or
             // reopen the suggestion list.
             if (args.Reason != AutoSuggestionBoxTextChangeReason.UserInput) return;
-            VisitText.RankPicks(box, listedMedicines);
+            editor.OnNameChanged(box, args);
             Settle(box.Tag as MedicineRow);
         };
         names.SuggestionChosen += (box, args) =>
@@ -44,7 +45,7 @@ public sealed partial class VisitPage
 
         var route = new ComboBox
         {
-            ItemsSource = Clinical.Routes.Select(r => r.Name).ToList(),
+            ItemsSource = Clinical.Routes.Select(r => r.Label).ToList(),
             SelectedIndex = 0, FontSize = 14, HorizontalAlignment = HorizontalAlignment.Stretch
         };
         AutomationProperties.SetName(route, "Route");
@@ -65,14 +66,8 @@ public sealed partial class VisitPage
             if (advice.Text.Trim() == "")
                 advice.ItemsSource = new[] { "After food", "Before food", "Before bedtime", "Morning and night", "On an empty stomach" };
         };
-        advice.TextChanged += (box, args) =>
-        {
-            // The full list is restored on every change and narrowed to the top 8 matches only
-            // while the user types.
-            box.ItemsSource = VisitText.Advice;
-            if (args.Reason == AutoSuggestionBoxTextChangeReason.UserInput)
-                box.ItemsSource = VisitText.Rank(box.Text, VisitText.Advice).Take(8).ToList();
-        };
+        editor.advice = advice;
+        advice.TextChanged += editor.OnAdviceChanged;
 
         var title = new TextBlock
         {
@@ -140,6 +135,7 @@ public sealed partial class VisitPage
         // The name box handlers read this Tag, and they see null until this line runs, which
         // Settle ignores.
         names.Tag = listedRow;
+        editor.row = editor.added = listedRow;
         route.SelectionChanged += (_, _) => ShowAllMedicineNotes();
         removeButton.Click += (_, _) => RemoveMedicine(listedRow);
         // The row is not in the list yet, so its number is the count plus one.
@@ -153,7 +149,7 @@ public sealed partial class VisitPage
         NumberMedicines();
         ShowAllMedicineNotes();
         SyncCards();
-        if (focus)
+        if (animate)
         {
             Motion.Rise(box, 6, 240);
             Motion.Reveal(box, false);

@@ -74,50 +74,10 @@ public sealed partial class VisitPage
 
             var saved = new TextBlock { FontSize = 12, Foreground = Ui.Brush("#64748B"), VerticalAlignment = VerticalAlignment.Center };
 
-            async Task Save()
-            {
-                // Index -1 is the placeholder state, so there is nothing to save.
-                if (combo.SelectedIndex < 0)
-                {
-                    return;
-                }
-                var value = statuses[combo.SelectedIndex].Value;
-                // Reselecting the stored value writes nothing.
-                if (value == patient.ReproductiveStatus)
-                {
-                    return;
-                }
-
-                // Saved on its own, rather than waiting on a visit to close: it is the patient's record, not
-                // part of this consultation's, so other GPs should see it change as soon as it does.
-                var result = await App.State!.Patients.UpdateHistory(patient with { ReproductiveStatus = value });
-                // On failure, patient keeps its old value and the reason replaces the saved stamp.
-                if (result is Failure failure)
-                {
-                    saved.Text = failure.Reason;
-                    saved.Foreground = Ui.Brush(Ui.ErrorText);
-                    return;
-                }
-                // The returned patient is kept so the next comparison above uses the saved status.
-                patient = result.As<Patient?>(null) ?? ((By<Patient>)result).Value;
-                saved.Text = $"Saved {Ui.Now:d MMM} · {Security.Me}";
-                saved.Foreground = Ui.Brush("#64748B");
-            }
-
-            _ = Save();
-
-            bool reverting = false;
-            combo.SelectionChanged += (_, _) =>
-            {
-                if (reverting)
-                {
-                    return;
-                }
-                // Shown before the save is awaited, so a slow write is visible.
-                saved.Text = "Saving…";
-                saved.Foreground = Ui.Brush("#64748B");
-                _ = Save();
-            };
+            // Saved on its own, rather than waiting on a visit to close: it is the patient's record, not
+            // part of this consultation's, so other GPs should see it change as soon as it does.
+            var picker = new ReproductiveStatusPicker { status = combo, statuses = statuses, saved = saved, page = this };
+            combo.SelectionChanged += picker.OnStatusChanged;
 
             MedicineTags.Children.Add(combo);
             MedicineTags.Children.Add(saved);
@@ -156,9 +116,12 @@ public sealed partial class VisitPage
         var add = new Button { Content = "Add", Style = Ui.Style("PrimaryButton"), Padding = new Thickness(16, 6, 16, 7), IsEnabled = false, VerticalAlignment = VerticalAlignment.Top };
         var status = new TextBlock { FontSize = 12, Foreground = Ui.Brush("#64748B"), TextWrapping = TextWrapping.Wrap, MinHeight = 16 };
         var flyout = new Flyout { Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft };
+        var editor = new AllergyEditorState { status = status, page = this, list = list, flyout = flyout, box = box, add = add };
 
-        void Refresh(string? message = null) => Editor(list, add, status, message);
+        void Refresh(string? message = null) { editor.ShowStatus(message); _ = editor.ShowAllergies(); }
 
+        // The editor offers the medicine names; this handler then holds back what cannot be added.
+        box.TextChanged += editor.OnBoxTextChanged;
         box.TextChanged += (_, e) =>
         {
             // Only typing refreshes suggestions. Programmatic changes, such as clearing the box on
@@ -168,14 +131,14 @@ public sealed partial class VisitPage
                 // Blank text and exactly "Unknown" cannot be added. The match is case-sensitive,
                 // so "unknown" passes.
                 bool valid = box.Text.Trim() is not ("" or "Unknown");
-                box.ItemsSource = valid ? SuggestMedicines(box.Text) : null;
+                if (!valid) box.ItemsSource = null;
                 add.IsEnabled = valid;
                 status.Text = "";
             }
         };
         // Enter, a chosen suggestion and the Add button all go through the same Add.
-        box.QuerySubmitted += (_, e) => _ = Add(box, add, Refresh);
-        add.Click += (_, _) => _ = Add(box, add, Refresh);
+        box.QuerySubmitted += editor.OnQuerySubmitted;
+        add.Click += editor.OnAddClick;
 
         var entry = new Grid { ColumnSpacing = 8, Margin = new Thickness(0, 12, 0, 0) };
         entry.ColumnDefinitions.Add(new ColumnDefinition());

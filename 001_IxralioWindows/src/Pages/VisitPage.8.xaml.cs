@@ -153,8 +153,8 @@ public sealed partial class VisitPage : Page
             {
                 // Chips past the sixth only appear once expanded, so they enter like the first
                 // fill. The stagger is capped at 8 × 35 = 280 ms.
-                if (playIn || index >= 6) Services.Motion.Rise(chip, 5, duration: 320, delay: playIn ? Math.Min(index, 8) * 35 : 0);
-                else Services.Motion.Rise(chip, 0, duration: 420, opacity: 0.85f);
+                if (playIn || index >= 6) Services.Motion.Rise(chip, 5, ms: 320, delayMs: playIn ? Math.Min(index, 8) * 35 : 0);
+                else Services.Motion.Rise(chip, 0, ms: 420);
             }
             index++;
         }
@@ -265,6 +265,34 @@ public sealed partial class VisitPage : Page
         timer.IsRepeating = false;
         timer.Tick += (_, _) => { if (statusAnswered == text) { statusAnswered = null; ShowStatusQuestion(); } };
         timer.Start();
+    }
+
+    /// <summary>
+    /// Saves the pregnancy / breastfeeding status on the patient's record straight away, as the
+    /// picker does, then rechecks the medicines against it. False when the store refuses it.
+    /// </summary>
+    private async Task<bool> ChangeStatusAsync(string status, bool confirm = false)
+    {
+        try
+        {
+            patient = await App.Data(store =>
+            {
+                store.SetReproductiveStatus(patientLocalId, status, confirm);
+                return store.GetPatient(patientLocalId);
+            }) ?? patient;
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException)
+        {
+            ErrorBar.Title = "The status was not saved";
+            ErrorBar.Message = exception.Message;
+            ErrorBar.IsOpen = true;
+            return false;
+        }
+        ShellPage.Current?.Changed();
+        ScheduleCheck(immediate: true);
+        ShowAlerts();
+        if (RecordOverlay.Visibility == Visibility.Visible) FillRecord();
+        return true;
     }
 
     /// <summary>

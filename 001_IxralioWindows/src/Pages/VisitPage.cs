@@ -96,11 +96,11 @@ namespace Ixralio.Windows.Pages
             // five pills.
             bool[] used =
             [
-                Any(heightBox.Text, weightBox.Text, generalNotes.Text, Sign(0), Sign(1), Sign(2), Sign(3), Sign(4)),
-                Any(heart.Value, pulseBox.Text, rhythm.Value, bpBox.Text, bloodPressure.Value, cvsNotes.Text),
-                lungs.Selected.Count > 0 || Any(respNotes.Text),
-                abdomen.Selected.Count > 0 || Any(abdomenNotes.Text),
-                Any(otherBox.Text),
+                AnyFilled(heightBox.Text, weightBox.Text, generalNotes.Text, Sign(0), Sign(1), Sign(2), Sign(3), Sign(4)),
+                AnyFilled(heart.Value, pulseBox.Text, rhythm.Value, bpBox.Text, bloodPressure.Value, cvsNotes.Text),
+                lungs.Selected.Count > 0 || AnyFilled(respNotes.Text),
+                abdomen.Selected.Count > 0 || AnyFilled(abdomenNotes.Text),
+                AnyFilled(otherBox.Text),
             ];
             for (int i = 0; i < recordedPills.Count; i++)
             {
@@ -253,7 +253,7 @@ namespace Ixralio.Windows.Pages
                         ? matches.Select(FinderItem).ToList()
                         : [new TextBlock { Text = "No test by that name. Choose Custom to type it in.", FontSize = 14, Foreground = Brush("#475569"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 4) }];
             };
-            labFinder.QuerySubmitted += FinderSubmitted;
+            labFinder.QuerySubmitted += LabFinder_QuerySubmitted;
 
             TextBlock help = new()
             {

@@ -80,7 +80,7 @@ public sealed partial class VisitPage : Page
     private StackPanel scanHost, reportsBlock, reportsList;
     private TextBlock reportsMessage;
     private ReportScanner scanner;                       // opening the file to read again
-    private (int Id, ReportDraft Value)? editingReport;  // the row the in-card editor is open for
+    private (int ReportId, ReportDraft Draft)? editingReport;  // the row the in-card editor is open for
 
     // What was pencilled when results were read into the record — from the server, so it reads as saved on any machine.
     private bool patientReportsRead;

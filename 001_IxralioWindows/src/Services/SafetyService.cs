@@ -49,9 +49,9 @@ public static class SafetyService
     public static async Task<Outcome> CheckAsync(string patientLocalId,
         IReadOnlyList<SafetyCheck.Medication> medications, IIxralioApi api,
         bool online, int? patientServerId, double? weightKg = null,
-        bool historyList = false)
+        bool informationOnly = false)
     {
-        JsonObject? local = await LocalAsync(patientLocalId, medications, weightKg, historyList);
+        JsonObject? local = await LocalAsync(patientLocalId, medications, weightKg, informationOnly);
 
         // Medicines that could not be checked here (not on this PC) are
         // checked on the server when it can be reached; otherwise they go
@@ -72,7 +72,7 @@ public static class SafetyService
                     ["medications"] = new JsonArray([.. medications.Select(SafetyService.ServerMedication)])
                 };
                 if (weightKg is double w) request["weightKg"] = w;
-                if (historyList) request["historyList"] = true;
+                if (informationOnly) request["historyList"] = true;
 
                 var result = await api.CheckMedicationsAsync(request);
                 // Not awaited, so the result returns without waiting for the refresh. Force skips
@@ -97,7 +97,7 @@ public static class SafetyService
         stages.GetValueOrDefault(disease.Trim()) ?? [];
 
     // What the safety data lists a medicine as interacting with, each with its text.
-    public static List<(string medication, string text)>? InteractsWith(string medicine) =>
+    public static List<(string with, string severity)>? InteractsWith(string medicine) =>
         checkData?.InteractsWith(medicine);
 
     public static async Task<(List<string> drugs, List<string> conditions)> ListsAsync()
@@ -178,7 +178,7 @@ public static class SafetyService
         // Held in a local so the background run keeps this checker even if another call replaces
         // it.
         var current = check;
-        return await Task.Run(() => current.Run(medications, patient, historyList: historyList, weightKg: weightKg));
+        return await Task.Run(() => current.Run(medications, patient, weightKg: weightKg, skipRecordedMedications: historyList));
     }
 
     // ----- alternatives ------------------------------------------------

@@ -391,7 +391,7 @@ public static class VisitText
     /// <summary>
     /// The lab catalogue as group names, each with its tests' labels and units.
     /// </summary>
-    public static readonly (string Name, (string Label, string Unit)[] Tests)[] LabGroups = LabCatalogue.Groups
+    public static readonly (string Name, (string Name, string Unit)[] Tests)[] LabGroups = LabCatalogue.Groups
         .Select(group => (group.Label, group.Tests.Select(test => (test.Label, test.Unit)).ToArray()))
         .ToArray();
 

@@ -17,9 +17,9 @@ public interface IIxralioApi
     /// </summary>
     Task<IReadOnlyList<PushResult>> PushAsync(
         IReadOnlyList<JsonObject> operations, CancellationToken cancel);
-    Task<JsonObject> CheckMedicationsAsync(JsonObject request, CancellationToken cancel);
-    Task<JsonObject> CheckAlternativesAsync(JsonObject request, CancellationToken cancel);
-    Task<JsonObject> GetDrugGuideAsync(string name, CancellationToken cancel);
+    Task<JsonObject> CheckMedicationsAsync(JsonObject request, CancellationToken cancel = default);
+    Task<JsonObject> CheckAlternativesAsync(JsonObject request, CancellationToken cancel = default);
+    Task<JsonObject?> GetDrugGuideAsync(string? name = null, CancellationToken cancel = default);
 
     /// <summary>A short code that lets the signed-in app sign a browser into the
     /// same account.</summary>
@@ -27,5 +27,5 @@ public interface IIxralioApi
 
     /// <summary>The safety dataset and its version, or null when nothing newer than
     /// the version the client already has.</summary>
-    Task<(string Version, string Json)?> GetSafetyDataAsync(string? haveVersion, CancellationToken cancel);
+    Task<(string Version, string Json)?> GetSafetyDataAsync(string? haveVersion, CancellationToken cancel = default);
 }
