@@ -555,11 +555,11 @@ public sealed partial class PrescriptionSetupPage : Page
 
         header_row.Children.Add(PageKit.Segments(
             [
-                (Key: "edit", Title: "Edit", Glyph: "\uE70F"),
-                (Key: "preview", Title: "Print preview", Glyph: "\uE8A1"),
+                (Key: "edit", Label: "Edit", Glyph: "\uE70F"),
+                (Key: "preview", Label: "Print preview", Glyph: "\uE8A1"),
             ],
-            selected: editing ? "edit" : "preview",
-            pick: async chosen =>
+            chosen: editing ? "edit" : "preview",
+            choose: async chosen =>
             {
                 // Switching mode is done by script rather than by a reload, so unsaved header
                 // edits in the page survive. If the page is not ready, the next build picks up the
@@ -593,16 +593,16 @@ public sealed partial class PrescriptionSetupPage : Page
         Grid.SetColumn(zoom_field, 2);
         AutomationProperties.SetName(zoom_box, "Zoom");
         header_row.Children.Add(zoom_field);
-        children.Add(header_row);
+        children.Children.Add(header_row);
 
         // Formatting tools are shown only in edit mode with a header to format.
         if (editing && header != "")
         {
-            children.Add(FormattingTools());
+            children.Children.Add(FormattingTools());
         }
         else
         {
-            children.Add(new TextBlock
+            children.Children.Add(new TextBlock
             {
                 Text = editing
                     ? "This is the page as it prints: your header, then the prescription."

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Ixralio.Core.Data;
 using Ixralio.Core.Safety;
 using Ixralio.Windows.Services;
 using Microsoft.UI.Text;
@@ -188,29 +189,48 @@ public sealed partial class VisitPage : Page
     }
 
     /// <summary>
-    /// This is an async void click handler; the awaited dialog and sync run on the UI thread.
+    /// Saves what the wizard captured: a new visit with CreateVisit, the visit being edited with
+    /// UpdateVisit. Then the draft goes, a sync is asked for, the prescription is offered for
+    /// printing, and the patient's records open on the saved visit. A refusal stays on review.
     /// </summary>
     private async void Save_Click(object sender, RoutedEventArgs e)
     {
-        if (visit == null) return;
-        // Having a captured photo only changes the dialog wording; the save and sync that follow
-        // are the same either way.
-        var withPhoto = captured.Count > 0;
-        if (!await ConfirmAsync(
-            withPhoto ? "Save and send visit?" : "Save and draft?",
-            withPhoto ? "Send the visit" : "Save the visit",
-            withPhoto ? "Send it to the server now, with the photo." : "Keep it here to finish later."
-        )) return;
-        var answers = ((App)Application.Current).Answers;
-        // The answers are saved locally before the sync runs, so the visit is kept even if sending
-        // fails.
-        answers.SaveAnswersJson(visit.Content, visit.Id, true);
-        await ((App)Application.Current).Sync.RunNowAsync();
-        // After a failed sync the page stays on review, where the failure is shown; otherwise it
-        // starts again at step 1.
-        if (SyncIndicator.State != "failed")
-            GoTo(1);
+        if (finished || patient is null) return;
+        var visit = VisitOf(Capture(), Prescriptions(), checkStatus == "ready" && lastCheckComplete && checkedKey == CheckKey());
+        var edited = editing;
+        SaveButton.IsEnabled = false;
+        ErrorBar.IsOpen = false;
+        Visit saved;
+        try
+        {
+            saved = await App.Data(store => edited is null ? store.CreateVisit(patientLocalId, visit) : store.UpdateVisit(edited.LocalId, visit));
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException)
+        {
+            SaveButton.IsEnabled = true;
+            ErrorBar.Title = "The visit was not saved";
+            ErrorBar.Message = exception.Message;
+            ErrorBar.IsOpen = true;
+            return;
+        }
+        finished = true;
+        pendingCheck?.Cancel();
+        Drafts.Remove(DraftKey);
+        ShellPage.Current?.Changed();
+        if (saved.Prescriptions.Count > 0) await PrescriptionPrinter.PrintAsync(XamlRoot, patient, saved);
+        ShellPage.Current?.Open(typeof(PatientPage), new PatientPage.Place(patientLocalId, "records", saved.LocalId));
     }
+
+    /// <summary>
+    /// The visit a captured draft saves as. An emptied fee box counts as no fee; the requested
+    /// tests go with it, so an edit replaces the stored ones.
+    /// </summary>
+    internal static NewVisit VisitOf(Draft draft, IReadOnlyList<NewPrescription> prescriptions, bool safetyChecked) =>
+        new(draft.VisitDate, draft.Complaint, Clinical.Examination(draft.Exam), draft.Tests, draft.Diagnosis, draft.DiagnosisStatus,
+            draft.Notes, double.IsNaN(draft.Charge) ? 0 : (decimal)draft.Charge, prescriptions, safetyChecked)
+        {
+            TestsRequested = draft.Requested,
+        };
 
     private async Task<bool> ConfirmAsync(string title, string action, string? message = null, string cancel = "Not now")
     {

@@ -116,6 +116,6 @@ public sealed partial class VisitPage : Page
         return block;
     }
 
-    private sealed partial record LabEntry(
+    internal sealed partial record LabEntry(
         string Key, string Name, string Value, string Unit, string MeasuredOn, int? ServerId = null);
 }

@@ -15,7 +15,7 @@ public sealed partial class VisitPage
     /// <summary>
     /// Being a record, two entries are equal only if every field matches, ServerId included.
     /// </summary>
-    private sealed partial record LabEntry
+    internal sealed partial record LabEntry
     {
         public string Text => VisitText.EnteredValueText(Name, Value, Unit);
     }
@@ -28,7 +28,7 @@ public sealed partial class VisitPage
     }
 
     /// <summary>The entered values of one medicine row.</summary>
-    private sealed record MedicineValues(string Name, string Dose, string Route, string Frequency, string Duration, string Advice);
+    internal sealed record MedicineValues(string Name, string Dose, string Route, string Frequency, string Duration, string Advice);
 
     /// <summary>A medicine row's controls and state.</summary>
     private sealed class MedicineRow
@@ -128,7 +128,7 @@ public sealed partial class VisitPage
     }
     public sealed record EditVisit(string PatientLocalId, string VisitLocalId);
 
-    private sealed record MedicineDraft(
+    internal sealed record MedicineDraft(
                 string Name,
                 string Dose,
                 string Route,
@@ -140,7 +140,7 @@ public sealed partial class VisitPage
     /// Record equality compares the lists by reference, so two drafts holding equal items in
     /// different list instances are not equal.
     /// </summary>
-    private sealed partial record Draft(
+    internal sealed partial record Draft(
                 int Step,
                 string Part,
                 bool Reviewed,

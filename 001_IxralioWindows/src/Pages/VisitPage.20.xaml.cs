@@ -17,7 +17,7 @@ namespace Ixralio.Windows.Pages;
 /// <summary>Begin visit and past visits</summary>
 public sealed partial class VisitPage : Page
 {
-    private sealed partial record Draft
+    internal sealed partial record Draft
     {
         public List<RequestedTest> Requested { get; init; }
         /// <summary>
