@@ -76,6 +76,8 @@ public sealed partial class VisitPage : Page
         row.Children.Add(measured);
         Grid.SetColumn(remove, 3);
         row.Children.Add(remove);
+        var removal = new LabRemoval { onRemove = onRemove, entry = entry, remove = remove, shown = row };
+        remove.Click += removal.OnRemoveClick;
         return row;
     }
 
