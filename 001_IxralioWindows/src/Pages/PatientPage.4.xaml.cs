@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
 using Windows.ApplicationModel.DataTransfer;
-using VisitYear = Ixralio.Windows.Services.VisitYear;
 
 namespace Ixralio.Windows.Pages;
 
@@ -96,7 +95,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
             else
                 visitTests.Remove(serverVisitId);
             // Only the records tab shows these rows, so other tabs are not redrawn.
-            if (tab == "records") Render(preserveScroll: false);
+            if (tab == "records") Render(false);
         }
         catch (Exception ex) when (ex is RecordsProblem or NotLinkedException) { }
     }
@@ -203,7 +202,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
         Button ask = new() { Content = content, Padding = new Microsoft.UI.Xaml.Thickness(12, 5, 12, 6), IsEnabled = waiting.All(t => !testsBusy.Contains(t.Id)) };
         // The list is the one captured at render time; every waiting test is marked busy, though
         // one request goes out for the whole visit.
-        ask.Click += (_, _) => { testsSaid = null; _ = ChangeTestsAsync(serverVisitId, waiting[0].Id, (api, _) => api.AskForTestsAsync(serverVisitId), waiting.Select(t => t.Id)); };
+        ask.Click += (_, _) => { testsSaid = null; _ = ChangeTestsAsync(serverVisitId, waiting[0].Id, (api, patientId) => api.AskForResultsAsync(patientId, serverVisitId), waiting.Select(t => t.Id)); };
         return ask;
     }
 
@@ -217,7 +216,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
         {
             // The message is tied to this visit so it appears under its own rows.
             testsSaid = (serverVisitId, false, "This needs a connection to Ixralio.");
-            if (tab == "records") Render(preserveScroll: false);
+            if (tab == "records") Render(false);
             return;
         }
 
@@ -231,7 +230,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
         testsSaid = null;
         // Renders now so the busy rows show dimmed and their buttons disabled while the request is
         // out.
-        if (tab == "records") Render(preserveScroll: false);
+        if (tab == "records") Render(false);
 
         try { await change(api, patientServerId); }
         catch (RecordsProblem ex) { testsSaid = (serverVisitId, false, ex.Message); }
@@ -244,7 +243,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
         // Renders again because the reload returns early without rendering when there is no
         // connection, the server does not take tests, the patient changed or the fetch failed, and
         // the cleared busy marks still need showing.
-        if (tab == "records") Render(preserveScroll: false);
+        if (tab == "records") Render(false);
     }
 
     /// <summary>Edit and delete, for a visit that is wrong — somewhere pressed too often, given to the wrong patient, a prescription added twice.</summary>
@@ -304,7 +303,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
         // Summary changes redraw only while the summary is on screen, keeping the scroll position.
         summaryPanel.HasSummaryChanged += () =>
         {
-            if (tab == "overview" && overviewSection == "summary") Render(preserveScroll: true);
+            if (tab == "overview" && overviewSection == "summary") Render(true);
         };
     }
 
@@ -332,7 +331,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
             overviewSection = "history";
             historyJustAdded = true;
             historyEditor = await MedicalHistoryEditor.CreateAsync(@record.Patient, @record.Allergies);
-            Render(preserveScroll: true);
+            Render(true);
         }
     }
 
@@ -387,7 +386,7 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
 
         ShowAlertChips();
         ShowTiles(found);
-        Render(preserveScroll: false);
+        Render(false);
         // Runs at low priority so the card is fitted after the page has laid out.
         DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, FitCard);
 

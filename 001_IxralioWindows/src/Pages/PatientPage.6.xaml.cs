@@ -1,7 +1,6 @@
 using Ixralio.Core.Data;
 using Ixralio.Core.Security;
 using Ixralio.Core.Sync;
-using Ixralio.Windows.Dialogs;
 using Ixralio.Windows.Services;
 using Microsoft.UI;
 using Microsoft.UI.Text;
@@ -253,7 +252,7 @@ public sealed partial class PatientPage : Page, IRefreshable
                 Padding = new Thickness(0, 2, 6, 2),
             };
             link.Click += (_, _) => ShellPage.Current?.Open(typeof(WebPage),
-                new WebArea($"/files/{reply.Id}", Shell.Reported, typeof(PatientPage),
+                new WebArea($"/files/{reply.Id}", "Reports", typeof(PatientPage),
                     patientLocalId, patient?.FullName));
             inner.Children.Add(link);
         }

@@ -1,7 +1,6 @@
 using Windows.Storage.Pickers;
 using Ixralio.Core;
 using Ixralio.Core.Data;
-using Ixralio.Core.Epj;
 using Ixralio.Core.Security;
 using Ixralio.Core.Sync;
 using Ixralio.Windows.Services;
@@ -24,7 +23,7 @@ namespace Ixralio.Windows.Pages;
 public sealed partial class PatientPage : Page, IRefreshable
 {
     /// <summary>Everything the summary needs.</summary>
-    sealed record Record(
+    sealed partial record Record(
         Patient Patient,
         DateOnly Today,
         TimeZoneInfo Zone,
@@ -35,9 +34,9 @@ public sealed partial class PatientPage : Page, IRefreshable
         List<Appointment> Appointments);
 
     /// <summary>An entry of the record that the search can match, and where it lives.</summary>
-    sealed record Candidate(string Kind, string Title, string Where, Place Place, IReadOnlyList<string> Fields);
+    internal sealed record Candidate(string Kind, string Title, string Where, Place Place, IReadOnlyList<string> Fields);
 
-    sealed record RecordHit(Candidate Candidate, string Snippet);
+    internal sealed record RecordHit(Candidate Candidate, string Snippet);
 
     /// <summary>The patient and the list that the candidate helpers add to.</summary>
     struct CandidateScope
@@ -118,7 +117,7 @@ public sealed partial class PatientPage : Page, IRefreshable
     void HistoryStore_Changed() {
         if (tab == "overview" && overviewSection == "summary")
         {
-            Render(keepScroll: true);
+            Render(true);
         }
     }
 
