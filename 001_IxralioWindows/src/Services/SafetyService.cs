@@ -49,9 +49,9 @@ public static class SafetyService
     public static async Task<Outcome> CheckAsync(string patientLocalId,
         IReadOnlyList<SafetyCheck.Medication> medications, IIxralioApi api,
         bool online, int? patientServerId, double? weightKg = null,
-        bool informationOnly = false)
+        bool historyList = false)
     {
-        JsonObject? local = await LocalAsync(patientLocalId, medications, weightKg, informationOnly);
+        JsonObject? local = await LocalAsync(patientLocalId, medications, weightKg, historyList);
 
         // Medicines that could not be checked here (not on this PC) are
         // checked on the server when it can be reached; otherwise they go
@@ -72,7 +72,7 @@ public static class SafetyService
                     ["medications"] = new JsonArray([.. medications.Select(SafetyService.ServerMedication)])
                 };
                 if (weightKg is double w) request["weightKg"] = w;
-                if (informationOnly) request["historyList"] = true;
+                if (historyList) request["historyList"] = true;
 
                 var result = await api.CheckMedicationsAsync(request);
                 // Not awaited, so the result returns without waiting for the refresh. Force skips
