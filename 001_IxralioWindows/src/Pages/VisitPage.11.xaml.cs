@@ -36,7 +36,7 @@ public sealed partial class VisitPage
         pressed.IsEnabled = false;
         try
         {
-            await records.Api.DeleteReportAsync(records.PatientId, report.Id, default);
+            await records.Api.DeleteReportAsync(records.Id, report.Id, default);
             // The local list only changes after the server accepts the delete, so a failed delete
             // leaves the report listed.
             reports = reports.Where(item => item.Id != report.Id).ToList();
@@ -382,7 +382,7 @@ public sealed partial class VisitPage
         {
             // Nothing is asked for when the server does not take "care".
             if (!await App.Data(store => store.ServerTakes("care"))) return;
-            var care = await records.Api.GetCareAsync(records.PatientId, default);
+            var care = await records.Api.GetCareAsync(records.Id, default);
             // Only due checks whose key the app knows are kept, but the label comes from the
             // server. The state must be exactly "overdue" to be marked as overdue.
             careDueTests = care.Checks
@@ -463,7 +463,7 @@ public sealed partial class VisitPage
         doseCheckTimer.Start();
     }
 
-    private async void ScheduleCheck(bool force = false)
+    private async void ScheduleCheck(bool immediate = false)
     {
         // Only the latest request survives the pause. An older one is cancelled out of its delay
         // and returns without checking.
@@ -485,7 +485,7 @@ public sealed partial class VisitPage
         try { await Task.Delay(150, pending.Token); }
         catch (TaskCanceledException) { return; }
         // An answer already in for these same medicines stands.
-        if (!force && checkStatus == "ready" && checkedKey == CheckKey()) return;
+        if (!immediate && checkStatus == "ready" && checkedKey == CheckKey()) return;
         // From an edit to this call is at least 750 ms: 600 on the timer plus 150 here.
         await CheckAsync();
     }

@@ -3,7 +3,6 @@ using System.Buffers;
 using System.Collections.Generic;
 using System.Linq;
 using Ixralio.Core.Data;
-using Ixralio.Windows.Modals;
 using Ixralio.Windows.Services;
 using Microsoft.UI;
 using Microsoft.UI.Text;
@@ -16,7 +15,7 @@ public sealed partial class VisitPage
     /// <summary>
     /// Being a record, two entries are equal only if every field matches, ServerId included.
     /// </summary>
-    private sealed record LabEntry(string Key, string Name, string Value, string Unit, string MeasuredOn, int? ServerId)
+    internal sealed partial record LabEntry
     {
         public string Text => VisitText.EnteredValueText(Name, Value, Unit);
     }
@@ -29,7 +28,7 @@ public sealed partial class VisitPage
     }
 
     /// <summary>The entered values of one medicine row.</summary>
-    private sealed record MedicineValues(string Name, string Dose, string Route, string Frequency, string Duration, string Advice);
+    internal sealed record MedicineValues(string Name, string Dose, string Route, string Frequency, string Duration, string Advice);
 
     /// <summary>A medicine row's controls and state.</summary>
     private sealed class MedicineRow
@@ -51,8 +50,8 @@ public sealed partial class VisitPage
 
         public string CardKey { get; set; } = "";
 
-        /// <summary>The server id and values this row was filled in from, if any.</summary>
-        public (int serverId, MedicineValues values)? Kept { get; set; }
+        /// <summary>The quantity and values this row was saved with, if any.</summary>
+        public (int Amount, MedicineValues Picked)? Kept { get; set; }
 
         public required AutoSuggestBox Name { get; init; }
         public required AutoSuggestBox Advice { get; init; }
@@ -129,7 +128,7 @@ public sealed partial class VisitPage
     }
     public sealed record EditVisit(string PatientLocalId, string VisitLocalId);
 
-    private sealed record MedicineDraft(
+    internal sealed record MedicineDraft(
                 string Name,
                 string Dose,
                 string Route,
@@ -141,7 +140,7 @@ public sealed partial class VisitPage
     /// Record equality compares the lists by reference, so two drafts holding equal items in
     /// different list instances are not equal.
     /// </summary>
-    private sealed record Draft(
+    internal sealed partial record Draft(
                 int Step,
                 string Part,
                 bool Reviewed,

@@ -97,7 +97,7 @@ public static class SafetyService
         stages.GetValueOrDefault(disease.Trim()) ?? [];
 
     // What the safety data lists a medicine as interacting with, each with its text.
-    public static List<(string medication, string text)>? InteractsWith(string medicine) =>
+    public static List<(string with, string severity)>? InteractsWith(string medicine) =>
         checkData?.InteractsWith(medicine);
 
     public static async Task<(List<string> drugs, List<string> conditions)> ListsAsync()
@@ -178,7 +178,7 @@ public static class SafetyService
         // Held in a local so the background run keeps this checker even if another call replaces
         // it.
         var current = check;
-        return await Task.Run(() => current.Run(medications, patient, historyList: historyList, weightKg: weightKg));
+        return await Task.Run(() => current.Run(medications, patient, weightKg: weightKg, skipRecordedMedications: historyList));
     }
 
     // ----- alternatives ------------------------------------------------
