@@ -492,7 +492,7 @@ public sealed partial class GettingStarted : UserControl
     private void NextMove_Click(object sender, RoutedEventArgs e)
     {
         var page = (sender as FrameworkElement)?.Tag as string ?? "";
-        // Closing first leaves the chosen page unobstructed. The Tag is "patient" or "Settings",
+        // Closing first leaves the chosen page unobstructed. The Tag is "Patients" or "Settings",
         // or empty if missing.
         Close();
         Chosen?.Invoke(page);
