@@ -2,6 +2,7 @@
 // (/api/native/v1/: link, pull/push sync, safety data, AI, staff, patient records) and the
 // web-session code. Everything lives in memory per account; "AI" answers are read from the text of
 // what is sent. Start: dotnet run --project stubs/ClinicServer -- --urls http://127.0.0.1:5123
+// Browser sign-in: GET /api/auth/native/link|google?challenge=… redirects to ixralio://link?code=….
 // Test controls (what the web site or a patient would do): POST /stub/link-codes, /stub/account,
 // /stub/patients/{pid}/reports, /stub/patients/{pid}/replies, /stub/patients/{pid}/calls.
 using System.Globalization;
@@ -268,6 +269,19 @@ Api("POST", "/stub/link-codes", call =>
     hub.Codes[code] = (account, Opt(call.Body["challenge"]), DateTimeOffset.UtcNow.AddMinutes(10));
     return new JsonObject { ["code"] = code, ["doctorId"] = account.Id, ["email"] = account.Email };
 }, anonymous: true);
+
+// The browser's sign-in page (a sign-in service, not rebuilt): it signs the stand-in's doctor in at
+// once and sends the browser back to the app with a code for the challenge the app gave it.
+foreach (var page in new[] { "link", "google" })
+    app.MapGet("/api/auth/native/" + page, (string challenge, string? email) =>
+    {
+        lock (hub)
+        {
+            var code = Hub.Random(6).ToUpperInvariant();
+            hub.Codes[code] = (hub.Open(email, null), challenge, DateTimeOffset.UtcNow.AddMinutes(10));
+            return Results.Redirect("ixralio://link?code=" + code);
+        }
+    });
 
 Api("POST", "/stub/account", call =>
 {

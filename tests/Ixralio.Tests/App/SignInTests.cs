@@ -29,11 +29,11 @@ public sealed class SignInTests
     {
         var email = $"dr-{Guid.NewGuid():N}@clinic.test";
         var started = flow.StartAsync(Linked.Server);
-        // The web site makes the code for the challenge the browser was opened with.
-        var challenge = HttpUtility.ParseQueryString(Assert.Single(opened).Query)["challenge"];
-        var code = (string)(await Linked.Control("/stub/link-codes", new { email, challenge }))["code"]!;
+        // The browser opens the sign-in page, which sends it back to the app with a code.
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var page = await browser.GetAsync(Assert.Single(opened) + "&email=" + email);
 
-        flow.Receive($"ixralio://link?code={code}");
+        flow.Receive(page.Headers.Location!.ToString());
         var link = await IxralioApi.RedeemLinkAsync(Linked.Server, await started, flow.Verifier, LinkFlow.DeviceName);
 
         Assert.Equal(email, link.DoctorEmail);
