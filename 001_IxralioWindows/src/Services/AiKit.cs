@@ -731,6 +731,5 @@ public static class AiKit
             string Colour, float Opacity, float Size, float Phase, float Orbit, float Blur, int Across, int Down);
     }
 
-    // Ready and Working are the names some panels give Done and Thinking.
-    public enum OrbState { Idle, Thinking, Done, Ready = Done, Working = Thinking }
+    public enum OrbState { Idle, Thinking, Done }
 }

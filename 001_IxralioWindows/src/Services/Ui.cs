@@ -195,23 +195,4 @@ public static class Ui
     /// <summary>Sync-queue parity with VisitStatusChip/ProgressNoteStatusChip.SetPending in the
     /// .NET client: a queued change still has to reach the server, so it shows a waiting chip.</summary>
     public static Border Waiting() => Chip("Waiting to sync", "amber", "\uE895");
-
-    /// <summary>The quieter text colour under a main line.</summary>
-    public const string Secondary = "#64748B";
-
-    /// <summary>A dialog built in code takes no style of its own; this gives it the app's dialog look.</summary>
-    public static void Readable(ContentDialog dialog) => dialog.Style = Style("DefaultContentDialogStyle");
-
-    public static async Task<ContentDialogResult> ShowAsync(ContentDialog dialog) => await dialog.ShowAsync();
-
-    /// <summary>A yes-or-no question over <paramref name="root"/>'s window.</summary>
-    public static AppDialog Ask(UIElement root, Symbol glyph, string title, string text) => new()
-    {
-        XamlRoot = root.XamlRoot,
-        Title = title,
-        Content = text,
-        Glyph = ((char)glyph).ToString(),
-        PrimaryButtonText = "Yes",
-        CloseButtonText = "No",
-    };
 }
