@@ -56,4 +56,22 @@ public sealed class AppTextTests
         ], "2024-02-01");
         Assert.Equal("2nd dose", Assert.Single(due).Dose);
     }
+
+    [Fact]
+    public void AppointmentsReadInTheClinicsClockAndPatientLinesDropBlanks()
+    {
+        var colombo = TimeZoneInfo.CreateCustomTimeZone("clinic", TimeSpan.FromHours(5.5), "clinic", "clinic");
+        var appointment = new Appointment
+        {
+            LocalId = "a", PatientLocalId = "p", Reason = "Review",
+            StartsAt = new DateTimeOffset(2026, 3, 5, 20, 0, 0, TimeSpan.Zero),
+        };
+        Assert.Equal("Fri 6 Mar 2026 · 01:30 AM", Display.When(appointment, colombo));
+        Assert.Equal("Any time", Display.When(appointment with { HasScheduledTime = false }, colombo, withDay: false));
+
+        var patient = new Patient { LocalId = "p", FirstName = "Ann", LastName = "Silva", PatientNumber = "P-7", DateOfBirth = "2020-03-06", Phone = " " };
+        Assert.Equal("P-7 · 6 years", Display.PatientLine(patient, new DateOnly(2026, 3, 6)));
+        Assert.Equal("LKR 1,500.50", Display.Money(150050, "LKR"));
+        Assert.Equal("Sub Lingual", Display.Route("SUB_LINGUAL"));
+    }
 }
