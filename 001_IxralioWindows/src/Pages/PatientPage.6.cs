@@ -76,7 +76,8 @@ public sealed partial class PatientPage : Page, IRefreshable
             // needs no scan.
             check.Unchecked += (_, _) => confirm.IsEnabled = checks.Exists(c => c.IsChecked == true);
         }
-        confirm.Click += async (_, _) =>
+        // "Not allergies" settles the same way with nothing kept, which clears the reported list.
+        async void Settle(bool declineAll)
         {
             // When no patient is loaded, nothing is sent and both buttons stay enabled.
             if (patient is null)
@@ -90,7 +91,7 @@ public sealed partial class PatientPage : Page, IRefreshable
             try
             {
                 // Only ticked items are sent, trimmed. Unticked ones are left out of the decision.
-                var confirmed = checks.Where(c => c.IsChecked == true)
+                var confirmed = declineAll ? [] : checks.Where(c => c.IsChecked == true)
                     .Select(c => ((string)c.Content).Trim())
                     .ToArray();
                 await App.Data(store => store.SettleReportedAllergies(patientLocalId, confirmed));
@@ -105,8 +106,9 @@ public sealed partial class PatientPage : Page, IRefreshable
                 App.Current?.Window?.ShowError("Could not do that", message.Length > 160 ? "Could not do that." : message);
                 confirm.IsEnabled = none.IsEnabled = true;
             }
-        };
-        none.Click += (_, _) => confirm.IsEnabled = none.IsEnabled = false;
+        }
+        confirm.Click += (_, _) => Settle(false);
+        none.Click += (_, _) => Settle(true);
         box.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 }
             .Also(r =>
             {

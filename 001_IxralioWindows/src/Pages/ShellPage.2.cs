@@ -382,7 +382,7 @@ public sealed partial class ShellPage : Page
             Margin = new Thickness(0, 12, 0, -4),
         };
         // This goes through the shell because the menu is built in a static method.
-        link.Click += (_, _) => Current?.Open(typeof(SettingsPage));
+        link.Click += (_, _) => Current?.Open(typeof(SettingsPage), "credits");
         panel.Children.Add(link);
 
         return panel;

@@ -160,7 +160,7 @@ public sealed partial class ShellPage : Page
                 "/prescription" => PrescriptionLink,
                 "/billing" => SettingsLink,
                 _ when area?.UpPage == typeof(PatientPage) => PatientsLink,
-                _ => WebLinks.FirstOrDefault(link => ((string)link.Tag).Contains($":{area?.Path}|", StringComparison.Ordinal)),
+                _ => WebLinks.FirstOrDefault(link => ((string)link.Tag).Contains($":{area?.Path.Split('?')[0]}|", StringComparison.Ordinal)),
             };
         }
         // Pages are matched by type name, and SubscriptionPage shares SettingsLink with

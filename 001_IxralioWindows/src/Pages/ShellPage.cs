@@ -455,9 +455,9 @@ public sealed partial class ShellPage
         {
             "patient" => new SearchResults.Entry(
                 "Patients", "users", hit.Title, hit.Subtitle, null,
-                Open: () => OpenPatient(hit.ItemLocalId, ActionStart.None),
+                Open: () => OpenPatient(hit.PatientLocalId!, ActionStart.None),
                 Tone: "blue",
-                Extra: ("Start visit", () => OpenPatient(hit.ItemLocalId, ActionStart.Consult))),
+                Extra: ("Start visit", () => OpenPatient(hit.PatientLocalId!, ActionStart.Consult))),
             "appointment" => new SearchResults.Entry(
                 "Appointments", "calendar", hit.Title, hit.Subtitle, null,
                 Open: () => Go(typeof(AppointmentsPage), hit.ItemLocalId), Tone: "blue"),
@@ -474,7 +474,7 @@ public sealed partial class ShellPage
             "note" => new SearchResults.Entry(
                 "Notes", "sticky-note", hit.Title, hit.Subtitle, null,
                 Open: () => OpenRecord(new PatientPage.Place(
-                    hit.PatientLocalId ?? "", "records", hit.ItemLocalId, hit.Key)),
+                    hit.PatientLocalId ?? "", "notes", hit.ItemLocalId, hit.Key)),
                 Tone: "blue"),
             _ => new SearchResults.Entry(
                 "Medicines", "pill", hit.Title, hit.Subtitle, null, Open: () => Go(typeof(StockpilePage)),

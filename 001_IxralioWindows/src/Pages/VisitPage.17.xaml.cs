@@ -217,7 +217,7 @@ public sealed partial class VisitPage : Page
         pendingCheck?.Cancel();
         Drafts.Remove(DraftKey);
         ShellPage.Current?.Changed();
-        if (saved.Prescriptions.Count > 0) await PrescriptionPrinter.PrintAsync(XamlRoot, patient, saved);
+        if (saved.Prescriptions.Count > 0 || saved.TestsRequested.Count > 0) await PrescriptionPrinter.PrintAsync(XamlRoot, patient, saved);
         ShellPage.Current?.Open(typeof(PatientPage), new PatientPage.Place(patientLocalId, "records", saved.LocalId));
     }
 

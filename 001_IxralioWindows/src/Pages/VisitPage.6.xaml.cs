@@ -41,7 +41,7 @@ public sealed partial class VisitPage
         // Names typed without picking a suggestion still get settled when the box loses focus.
         names.LostFocus += (_, _) => Settle(names.Tag as MedicineRow);
 
-        var row = new UnitBox("e.g. 500", VisitText.DoseUnits, VisitText.Dose, VisitText.SplitDose, () => ShowAllMedicineNotes(), "Dose");
+        var row = new UnitBox("e.g. 500", VisitText.DoseUnits, VisitText.Dose, VisitText.SplitDose, editor.Refresh, "Dose");
 
         var route = new ComboBox
         {
@@ -50,7 +50,7 @@ public sealed partial class VisitPage
         };
         AutomationProperties.SetName(route, "Route");
 
-        var frequency = new FrequencyBox(() => ShowAllMedicineNotes());
+        var frequency = new FrequencyBox(editor.Refresh);
         var duration = new UnitBox("e.g. 5", VisitText.DurationUnits, VisitText.Duration, VisitText.SplitDuration,
             () => ShowAllMedicineNotes(), "Duration");
 
@@ -136,7 +136,7 @@ public sealed partial class VisitPage
         // Settle ignores.
         names.Tag = listedRow;
         editor.row = editor.added = listedRow;
-        route.SelectionChanged += (_, _) => ShowAllMedicineNotes();
+        route.SelectionChanged += editor.OnSelectionChanged;
         removeButton.Click += (_, _) => RemoveMedicine(listedRow);
         // The row is not in the list yet, so its number is the count plus one.
         AutomationProperties.SetName(removeButton, $"Remove medication {medicines.Count + 1}");

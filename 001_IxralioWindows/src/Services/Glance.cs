@@ -56,6 +56,15 @@ public static class Glance
 
     public static Border StatusBadge(string appointmentStatus) => Ui.Chip(appointmentStatus, Ui.StatusTone(appointmentStatus));
 
+    /// <summary>An appointment's status, and beside it whether its fee was taken at booking.</summary>
+    public static FrameworkElement StatusBadges(string status, bool feePaid)
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        row.Children.Add(StatusBadge(status));
+        if (feePaid) row.Children.Add(Badge("Fee paid", "good"));
+        return row;
+    }
+
     /// <summary>"NPR 950", "NPR 12.5k", "NPR 1.2M": money in cents, short enough for a tile.</summary>
     public static string CompactMoney(long cents, string? currency)
     {
