@@ -10,7 +10,7 @@ public sealed class SafetyTests : IDisposable
 
     public void Dispose() => clinic.Dispose();
 
-    private const string Data = """
+    internal const string Data = """
         {
           "version": "test-1",
           "names": [

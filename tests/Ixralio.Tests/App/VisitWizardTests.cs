@@ -79,28 +79,12 @@ public sealed class VisitWizardTests : IDisposable
         Assert.Contains("three times a day", withDirections);
     }
 
-    private const string Data = """
-        {
-          "version": "test-1",
-          "names": [
-            { "key": "warfarin", "matched": true, "ingredients": [{ "rxcui": "11289", "name": "warfarin" }] },
-            { "key": "aspirin", "matched": true, "ingredients": [{ "rxcui": "1191", "name": "aspirin" }] },
-            { "key": "amoxil", "matched": true, "ingredients": [{ "rxcui": "723", "name": "amoxicillin" }] }
-          ],
-          "pairs": [
-            { "ingredientRxcui": "11289", "interactsWithRxcui": "1191", "severity": "major", "mechanism": "Bleeding",
-              "source": "Test pairs", "sourceVersionDate": "2025-01-01" }
-          ],
-          "rules": []
-        }
-        """;
-
     [Fact]
     public void TheMedicinesStepShowsAnInteractionWithARecordedMedicineAndAnAllergy()
     {
         clinic.Store.UpdateHistory(ann.LocalId, new PatientHistory("", "Warfarin", "", "", ""));
         clinic.Store.AddAllergy(ann.LocalId, "Amoxil");
-        var check = new SafetyCheck(SafetyData.Parse(Data));
+        var check = new SafetyCheck(SafetyData.Parse(SafetyTests.Data));
         // As the medicines step sends its rows: the row's key, the settled name, its dose, frequency and route.
         List<SafetyCheck.Medication> rows = [new("rx-1", "Aspirin", "75 mg", "od", "BY_MOUTH"), new("rx-2", "Amoxil", "500 mg", "tds", "BY_MOUTH")];
 
