@@ -122,6 +122,8 @@ public sealed partial class EarningsPage : Page, IRefreshable
         growColumns = firstLoad;
         earningsHost.Children.Clear();
         ShowEarnings(animate: false);
+        // The host leaves the previous refresh's card before it joins the new one.
+        if (earningsHost.Parent is Border previous) previous.Child = null;
         Root.Children.Add(new Border { Style = Ui.Style("Card"), Child = earningsHost });
     }
 

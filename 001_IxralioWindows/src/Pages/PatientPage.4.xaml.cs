@@ -200,9 +200,8 @@ public sealed partial class PatientPage : Microsoft.UI.Xaml.Controls.Page, IRefr
 
         // Disabled while any of the waiting tests is busy.
         Button ask = new() { Content = content, Padding = new Microsoft.UI.Xaml.Thickness(12, 5, 12, 6), IsEnabled = waiting.All(t => !testsBusy.Contains(t.Id)) };
-        // The list is the one captured at render time; every waiting test is marked busy, though
-        // one request goes out for the whole visit.
-        ask.Click += (_, _) => { testsSaid = null; _ = ChangeTestsAsync(serverVisitId, waiting[0].Id, (api, patientId) => api.AskForResultsAsync(patientId, serverVisitId), waiting.Select(t => t.Id)); };
+        // One request goes out for the whole visit, after a confirm; its answer shows under the tests.
+        ask.Click += (_, _) => { testsSaid = null; _ = AskForResultsAsync(waiting[0], serverVisitId); };
         return ask;
     }
 

@@ -5,6 +5,7 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
+using System.Globalization;
 
 namespace Ixralio.Windows.Pages;
 
@@ -137,7 +138,7 @@ public sealed partial class PatientPage
         try
         {
             var at = new DateTimeOffset((day.Date ?? DateTimeOffset.Now).Date + (time.SelectedTime ?? TimeSpan.Zero));
-            saved(await connection.Api.AddCallAsync(connection.ServerId, at.ToString("yyyy-MM-dd'T'HH:mm:sszzz"),
+            saved(await connection.Api.AddCallAsync(connection.ServerId, at.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture),
                 direction.SelectedIndex == 1 ? "OUT" : "IN", spokeWith.Text.Trim(), reported.Text.Trim(), advice.Text.Trim()));
         }
         catch (Exception e) when (e is RecordsProblem or NotLinkedException)

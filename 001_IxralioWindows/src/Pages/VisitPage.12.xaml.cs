@@ -383,9 +383,9 @@ public sealed partial class VisitPage
                 Content = "Replace " + other.Name + " instead", FontSize = 12, FontWeight = FontWeights.SemiBold,
                 Padding = new Microsoft.UI.Xaml.Thickness(0, 1, 4, 2), Foreground = Ui.Brush("#185791")
             };
-            // The choice is stored per warning and the index is rebuilt, so the section redraws
-            // for the other drug.
-            link.Click += (_, _) => { replaceChoice[warningKey] = other.Name; ShowIndex(); };
+            // The choice is stored per warning and the safety panel is redrawn, so the section
+            // redraws for the other drug.
+            link.Click += (_, _) => { replaceChoice[warningKey] = other.Name; ShowSafety(); };
             outer.Children.Add(link);
         }
 
