@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Ixralio.Core.Data;
 
 namespace Ixralio.Tests;
@@ -33,5 +34,22 @@ public sealed class DirectionsTests
         Assert.Equal(("keep cool", true), (read.Advice.Single().Text, read.Advice.Single().English));
         Assert.False(read.Dose.English);
         Assert.True(read.AnyEnglish);
+    }
+
+    [Fact]
+    public void SinhalaAndTamilSayEveryPhraseInTheirOwnWords()
+    {
+        using var stream = typeof(Directions).Assembly.GetManifestResourceStream("Ixralio.Core.directions.json")!;
+        var text = JsonNode.Parse(stream)!["text"]!;
+        IEnumerable<(string Key, string Phrase)> Leaves(JsonNode node, string key) => node is JsonObject block
+            ? block.SelectMany(entry => Leaves(entry.Value!, key + "/" + entry.Key))
+            : [(key, node.GetValue<string>())];
+
+        foreach (var language in new[] { "si", "ta" })
+        {
+            Assert.Equal(Leaves(text["en"]!, "").Select(leaf => leaf.Key), Leaves(text[language]!, "").Select(leaf => leaf.Key));
+            // Only the {n} slot and the ml unit may stay in Latin letters.
+            Assert.All(Leaves(text[language]!, ""), leaf => Assert.DoesNotMatch("[A-Za-z]", leaf.Phrase.Replace("{n}", "").Replace("ml", "")));
+        }
     }
 }
