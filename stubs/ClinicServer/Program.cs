@@ -1,17 +1,19 @@
 // Stand-in for the clinic's Ixralio server, the one the Windows app links to: the native API
 // (/api/native/v1/: link, pull/push sync, safety data, AI, staff, patient records) and the
-// web-session code. Everything lives in memory per account; "AI" answers are read from the text of
-// what is sent. Start: dotnet run --project stubs/ClinicServer -- --urls http://127.0.0.1:5123
+// web-session code with the site's areas as plain pages. Everything lives in memory per account;
+// "AI" answers are read from the text of what is sent; drug checks are the core's own SafetyCheck
+// over the small data file safety-data.json, and the drug guide's cards are drug-guide.json.
+// Start: dotnet run --project stubs/ClinicServer -- --urls http://127.0.0.1:5123
 // Browser sign-in: GET /api/auth/native/link|google?challenge=… redirects to ixralio://link?code=….
 // Test controls (what the web site or a patient would do): POST /stub/link-codes, /stub/account,
 // /stub/patients/{pid}/reports, /stub/patients/{pid}/replies, /stub/patients/{pid}/calls.
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Ixralio.Core.Safety;
 
 var hub = new Hub();
 var app = WebApplication.CreateBuilder(args).Build();
-const string SafetyVersion = "stub-1";
 
 void Api(string method, string path, Func<Call, object?> work, bool anonymous = false) =>
     app.MapMethods(path.StartsWith('/') ? path : "/api/native/v1/" + path, [method], async (HttpContext http) =>
@@ -60,7 +62,39 @@ Api("POST", "link/redeem", call =>
     };
 }, anonymous: true);
 
-Api("POST", "/api/auth/native/web-session", call => new JsonObject { ["code"] = Hub.Random(16) });
+Api("POST", "/api/auth/native/web-session", call =>
+{
+    var code = Hub.Random(16);
+    hub.WebCodes[code] = (call.Account, DateTimeOffset.UtcNow.AddMinutes(5));
+    return new JsonObject { ["code"] = code };
+});
+
+// The web site signed in with that code, once: a session cookie, then the area asked for. The site's
+// pages are not rebuilt: each area the app opens answers a plain page naming it and the account.
+app.MapGet("/api/auth/native/web", (HttpContext http, string? code, string? to) =>
+{
+    lock (hub)
+    {
+        if (!hub.WebCodes.Remove(code ?? "", out var web) || web.Until < DateTimeOffset.UtcNow)
+            return Results.Content("<!doctype html><title>Sign-in</title><p>This sign-in link was used or has run out. Open the page again from the app.</p>", "text/html", null, 400);
+        var session = Hub.Random(24);
+        hub.Sessions[session] = web.Account;
+        http.Response.Cookies.Append("session", session, new CookieOptions { HttpOnly = true, SameSite = SameSiteMode.Lax, Path = "/" });
+        return Results.Redirect(to is { Length: > 0 } ? to : "/dashboard");
+    }
+});
+foreach (var (path, title) in new[] { ("queue", "Queue"), ("results", "Results"), ("messages", "Messages"), ("billing", "Billing"), ("settings", "Settings"), ("dashboard", "Dashboard") })
+    foreach (var pattern in new[] { "/" + path, "/" + path + "/{**rest}" })
+        app.MapGet(pattern, (HttpContext http) =>
+        {
+            lock (hub)
+            {
+                if (hub.Sessions.GetValueOrDefault(http.Request.Cookies["session"] ?? "") is not { } account)
+                    return Results.Content($"<!doctype html><title>{title}</title><p>Not signed in. Open {title} from the app.</p>", "text/html", null, 401);
+                var who = System.Net.WebUtility.HtmlEncode($"{account.Name} ({account.Email})");
+                return Results.Content($"<!doctype html><title>{title}</title><h1>{title}</h1><p>Signed in as {who}.</p>", "text/html");
+            }
+        });
 
 // MARK: - Sync
 
@@ -104,6 +138,9 @@ Api("POST", "push", call =>
             var recordId = Push.Apply(call.Account, op);
             result["status"] = "ok";
             if (recordId is { } id) result["recordId"] = id;
+            // A visit the PC could not check (offline) is checked here; its counts come back for review.
+            if (Str(op["type"]) is "visit.create" or "visit.update" && op["safetyChecked"] is JsonValue done && !(bool)done)
+                result["safety"] = Drugs.Counts(Drugs.Visit(call.Account, recordId ?? (int)op["recordId"]!));
         }
         catch (Refusal refusal)
         {
@@ -120,32 +157,30 @@ Api("POST", "push", call =>
     return new JsonObject { ["results"] = results };
 });
 
-// MARK: - Medication safety: this server holds no drug data, so nothing can be matched
+// MARK: - Medication safety: the core's own check over the stand-in's small drug data file
 
-Api("GET", "safety-data", call => call.Http.Request.Headers.IfNoneMatch.ToString() == $"\"{SafetyVersion}\""
+Api("GET", "safety-data", call => call.Http.Request.Headers.IfNoneMatch.ToString() == $"\"{Drugs.Data.Version}\""
     ? (object)Results.StatusCode(304)
-    : new JsonObject { ["version"] = SafetyVersion, ["pairs"] = new JsonArray(), ["rules"] = new JsonArray(), ["names"] = new JsonArray(), ["doses"] = new JsonArray() });
+    : Results.Content(Drugs.Json, "application/json"));
 
-Api("POST", "medication-check", call => new JsonObject
-{
-    ["warnings"] = new JsonArray(), ["safetyFlags"] = new JsonArray(), ["doseWarnings"] = new JsonArray(),
-    ["unresolved"] = new JsonArray([.. Objects(call.Body["medications"]).Select(medicine => (JsonNode)new JsonObject
-    {
-        ["id"] = Str(medicine["id"]), ["name"] = Str(medicine["name"]), ["reason"] = "This server has no drug data to check it against.",
-    })]),
-});
+Api("POST", "medication-check", call => Drugs.Check(call.Account, (int?)call.Body["patientId"], [.. Objects(call.Body["medications"]).Select(Drugs.Medicine)],
+    (double?)call.Body["weightKg"], call.Body["historyList"] is JsonValue list && (bool)list));
 
 Api("POST", "medication-alternatives", call => new JsonObject
 {
-    ["results"] = new JsonArray([.. (call.Body["candidates"] as JsonArray ?? []).Select(name => (JsonNode)new JsonObject
-    {
-        ["name"] = Str(name), ["status"] = "unchecked", ["reasons"] = new JsonArray("This server has no drug data to check it against."),
-    })]),
+    ["results"] = new JsonArray([.. SafetyAlternatives.Check(Drugs.Data, [.. Objects(call.Body["medications"]).Select(Drugs.Medicine)], Str(call.Body["replaceId"]),
+        [.. (call.Body["candidates"] as JsonArray ?? []).Select(Str)], Drugs.Patient(call.Account, (int?)call.Body["patientId"])!)
+        .Select(result => (JsonNode)new JsonObject
+        {
+            ["name"] = result.Name, ["status"] = result.Status, ["reasons"] = new JsonArray([.. result.Reasons.Select(reason => (JsonNode)reason)]),
+        })]),
 });
 
-Api("GET", "drug-guide", call => call.Query("name") is null
-    ? new JsonObject { ["names"] = new JsonArray() }
-    : throw new Refusal(404, "There is no guide for this medicine."));
+Api("GET", "drug-guide", call => call.Query("name") is not { } name
+    ? new JsonObject { ["names"] = new JsonArray([.. Drugs.Guide.Select(card => (JsonNode)card.Key)]) }
+    : Drugs.Guide[string.Join(' ', name.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries))] is JsonObject card
+        ? new JsonObject { ["details"] = card.DeepClone() }
+        : throw new Refusal(404, "There is no guide for this medicine."));
 
 // MARK: - AI and what is waiting
 
@@ -238,7 +273,8 @@ Api("POST", "staff", call =>
             break;
         case "link":
             (member ?? throw new Refusal(400, "No such staff member."))["linkWaiting"] = true;
-            link = new JsonObject { ["staffName"] = member["name"]!.DeepClone(), ["url"] = $"{call.Http.Request.Scheme}://{call.Http.Request.Host}/staff/link/{Hub.Random(12)}", ["qrDataUrl"] = "", ["minutes"] = 15 };
+            var url = $"{call.Http.Request.Scheme}://{call.Http.Request.Host}/staff/link/{Hub.Random(12)}";
+            link = new JsonObject { ["staffName"] = member["name"]!.DeepClone(), ["url"] = url, ["qrDataUrl"] = Qr.Png(url), ["minutes"] = 15 };
             break;
         case "remove":
             staff.Remove((int?)call.Body["staffId"] ?? 0);

@@ -1,3 +1,5 @@
+// Part of the stand-in for the clinic's Ixralio server (see Program.cs): the patient records the app
+// reads and changes live, and the stand-in's plain AI summary.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -12,7 +14,7 @@ static class Records
         ("diabetes", ["diabet"], [("hba1c", "HbA1c", false, 3), ("feet", "Foot check", true, 12)]),
         ("hypertension", ["hypertens", "high blood pressure"], [("bp", "Blood pressure", true, 1), ("creatinine", "Creatinine", false, 12)]),
         ("ckd", ["kidney", "ckd"], [("creatinine", "Creatinine", false, 6)]),
-        ("cholesterol", ["cholesterol", "lipid"], [("lipid", "Lipid profile", false, 12)]),
+        ("cholesterol", ["cholesterol", "lipid"], [("totalCholesterol", "Total cholesterol", false, 12)]),
     ];
 
     public static int Patient(Account account, int id) =>
@@ -57,7 +59,7 @@ static class Records
                 return new JsonObject { ["report"] = report.DeepClone(), ["outcome"] = "This report has no stored file to read." };
             if (((JsonArray)report["results"]!).Count > 0 && call.Body["again"] is JsonValue again && !(bool)again)
                 return new JsonObject { ["report"] = report.DeepClone(), ["outcome"] = "" };
-            var credits = call.Account.Charge(1);
+            var credits = call.Account.Charge(1, 403);
             var values = Reader.Values(file);
             report["results"] = Array(values);
             if (values.Any(value => Str(value["flag"]) != "")) report["status"] = "ABNORMAL";
@@ -70,7 +72,7 @@ static class Records
         api("POST", "patients/{pid}/reports/scan", call =>
         {
             Pid(call);
-            var credits = call.Account.Charge(1);
+            var credits = call.Account.Charge(1, 403);
             var text = Reader.Text(Convert.FromBase64String(Str(call.Body["data"])));
             var values = Reader.Values(text);
             return new JsonObject
@@ -255,6 +257,7 @@ static class Records
         {
             if (Watch(call.Account, Pid(call)) is not { } watch) return new JsonObject { ["watch"] = null };
             var language = call.Query("language") is "si" or "ta" ? call.Query("language")! : "en";
+            var url = $"{call.Http.Request.Scheme}://{call.Http.Request.Host}/dengue/{Pid(call)}";
             return new JsonObject
             {
                 ["watch"] = watch,
@@ -264,7 +267,7 @@ static class Records
                     ["warningSigns"] = Strings(["Bleeding from the gums or nose", "Vomiting again and again", "Belly pain", "Drowsy or restless", "Passing little urine"]),
                     ["advice"] = Strings(["Drink plenty of fluids", "Take paracetamol only, no other painkillers", "Rest", "Come for each blood count on its day"]),
                     ["partlyEnglish"] = language != "en", ["reviewed"] = false,
-                    ["url"] = $"{call.Http.Request.Scheme}://{call.Http.Request.Host}/dengue/{Pid(call)}", ["qrSvg"] = null,
+                    ["url"] = url, ["qrSvg"] = Qr.Svg(url),
                 },
             };
         });
@@ -316,7 +319,7 @@ static class Records
         {
             Pid(call);
             var files = Objects(call.Body["files"]).ToList();
-            var credits = call.Account.Charge(Math.Max(1, files.Count));
+            var credits = call.Account.Charge(Math.Max(1, files.Count), 403);
             var read = files.Select((file, index) => (Paper: index + 1, Name: Str(file["fileName"]), Type: Str(file["mediaType"]),
                 Text: Reader.Text(Convert.FromBase64String(Str(file["data"]))))).ToList();
             JsonArray Items(Func<(int Paper, string Name, string Type, string Text), IEnumerable<(string Line, JsonObject Item)>> find) =>
@@ -371,10 +374,13 @@ static class Records
         });
 
         // MARK: Directions
-        api("GET", "patients/{pid}/visits/{vid}/directions", call => new JsonObject
+        api("GET", "patients/{pid}/visits/{vid}/directions", call =>
         {
-            ["language"] = "en", ["url"] = $"{call.Http.Request.Scheme}://{call.Http.Request.Host}/directions/{Visit(call)}",
-            ["qrSvg"] = null, ["cannotMessage"] = Phone(call.Account, Pid(call)) is null ? NoPhone : null,
+            var url = $"{call.Http.Request.Scheme}://{call.Http.Request.Host}/directions/{Visit(call)}";
+            return new JsonObject
+            {
+                ["language"] = "en", ["url"] = url, ["qrSvg"] = Qr.Svg(url), ["cannotMessage"] = Phone(call.Account, Pid(call)) is null ? NoPhone : null,
+            };
         });
         api("POST", "patients/{pid}/visits/{vid}/directions/send", call =>
         {
