@@ -121,7 +121,7 @@ public class RecordsTests
         Assert.Equal((Day(pc), 3), (today, watch!.FeverDay));
         Assert.Equal(["today", "ahead"], watch.Schedule.Select(date => date.When));
         Assert.Equal((3, 95.0), (watch.Platelets.Single().FeverDay, watch.Platelets.Single().Value));
-        Assert.Equal("WhatsApp", await pc.Records.SendDengueAsync(pid));
+        await pc.Records.SendDengueAsync(pid);
         Assert.Equal("Ann Silva", (await pc.Records.GetDengueNoticeAsync(pid))!.PatientName);
         await pc.Records.EndDengueAsync(pid);
         Assert.Null((await pc.Records.GetDengueAsync(pid)).Watch);

@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+using Ixralio.Core.Data;
 using Ixralio.Core.Safety;
 using Ixralio.Core.Sync;
 
@@ -88,5 +90,37 @@ public class SyncTests
         store.SaveSafetyData(data.Value.Version, data.Value.Json);
 
         Assert.Null(await pc.Api.GetSafetyDataAsync(store.SafetyDataVersion(), default));
+    }
+
+    [Fact]
+    public async Task The_safety_job_flags_an_interaction_and_an_allergy_here_on_the_server_and_after_an_offline_visit()
+    {
+        using var pc = await Linked.OpenAsync();
+        var (patient, id) = await pc.PatientAsync();
+        var store = pc.Clinic.Store;
+        store.UpdateHistory(patient.LocalId, new PatientHistory("", "Warfarin", "", "", ""));
+        store.AddAllergy(patient.LocalId, "Penicillin");
+        await pc.Sync.SyncAsync();
+        static string[] Found(JsonObject result) => [
+            .. result["warnings"]!.AsArray().Select(warning => $"{warning!["drugA"]!["name"]} + {warning["drugB"]!["name"]}"),
+            .. result["safetyFlags"]!.AsArray().Select(flag => $"{flag!["flagType"]}: {flag["drug"]!["name"]}")];
+
+        // With no data on this PC yet, every medicine is one it lacks: the app asks the server.
+        var server = await pc.Api.CheckMedicationsAsync(new JsonObject
+        {
+            ["patientId"] = id, ["medications"] = new JsonArray(new JsonObject { ["id"] = "1", ["name"] = "Aspirin" }, new JsonObject { ["id"] = "2", ["name"] = "Amoxicillin" }),
+        }, default);
+        var data = (await pc.Api.GetSafetyDataAsync(store.SafetyDataVersion(), default))!.Value;
+        store.SaveSafetyData(data.Version, data.Json);
+        var here = new SafetyCheck(SafetyData.Parse(store.SafetyDataJson()!)).Run([new("1", "Aspirin"), new("2", "Amoxicillin")], store.GetSafetyPatient(patient.LocalId));
+
+        Assert.Equal(["Warfarin + Aspirin", "ALLERGY: Amoxicillin"], Found(here));
+        Assert.Equal(Found(here), Found(server));
+
+        // A visit saved without the check (offline) is checked on upload and waits for review.
+        store.CreateVisit(patient.LocalId, new NewVisit(store.Today.ToString("yyyy-MM-dd"), "Pain", "", "", "", "", "", 0,
+            [new("Aspirin", "300 mg", "BY_MOUTH", "1x3", "", "")], SafetyChecked: false));
+        await pc.Sync.SyncAsync();
+        Assert.StartsWith("Checked after upload: 1 interaction warning.", Assert.Single(store.GetVisitsNeedingReview()).Visit.SafetyReview);
     }
 }
