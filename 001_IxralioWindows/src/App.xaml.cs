@@ -94,7 +94,7 @@ public partial class App : Application
     public void HandleActivation(AppActivationArguments activation) {
         // an activation that carries no link and no arguments only brings the window to the front.
         var picked = activation.Data switch {
-            IProtocolActivatedEventArgs protocol => protocol.Uri.ToString(),
+            IProtocolActivatedEventArgs protocol => protocol.Uri.AbsoluteUri,
             ILaunchActivatedEventArgs launch => launch.Arguments,
             _ => "",
         };
