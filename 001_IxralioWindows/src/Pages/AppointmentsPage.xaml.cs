@@ -1060,7 +1060,7 @@ public sealed partial class AppointmentsPage : Page, IRefreshable
 
 	private async void WeekToggle_Toggled(object sender, RoutedEventArgs e)
 	{
-		await RefreshAsync();
+		await ShowDayAsync(day);
 	}
 
 	private async void Book_Click(object sender, RoutedEventArgs e)
