@@ -34,7 +34,8 @@ public sealed partial class PatientPage : Page, IRefreshable
 		var lastVisit = data.Visits.OrderByDescending(visit => visit.VisitDate, StringComparer.Ordinal)
 			.FirstOrDefault();
 		var lastYear = data.Visits.Count(visit => ParseStored(visit.VisitDate) >= data.Today.AddYears(-1));
-		var next = data.Appointments.Where(appointment => appointment.Status == "Scheduled")
+		var next = data.Appointments.Where(appointment => appointment.Status == "Scheduled"
+				&& DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(appointment.StartsAt, data.Zone).DateTime) >= data.Today)
 			.OrderBy(appointment => appointment.StartsAt).FirstOrDefault();
 		// Casting the first term makes both the per-visit addition and the running total long, so
 		// a large number of visits cannot overflow an int sum of cents.
