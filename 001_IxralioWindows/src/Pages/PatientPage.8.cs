@@ -199,7 +199,7 @@ public sealed partial class PatientPage : Page, IRefreshable
             actions.VerticalAlignment = VerticalAlignment.Center;
             void Action(string text, RoutedEventHandler open) { Button b = new() { Content = text, FontSize = 12, Padding = new(11, 4, 11, 5) }; b.Click += open; actions.Children.Add(b); }
             // Editing needs the server; printing works offline from the local copy.
-            if (online) Action(visit.Status == "Draft" ? "Continue" : "Edit", (_, _) => Navigate(typeof(VisitPage)));
+            if (online) Action(visit.Status == "Draft" ? "Continue" : "Edit", (_, _) => { editingVisit = visit.LocalId; Frame.Navigate(typeof(VisitPage), visit.LocalId); });
             else actions.Children.Add(new TextBlock { Text = "Connect to change records.", FontSize = 12, Style = Ui.Style("Icy") });
             Action("Print", async (_, _) => await Ixralio.Windows.Services.PrescriptionPrinter.PrintAsync(XamlRoot, patient, visit));
             content.Children.Add(actions);
@@ -245,7 +245,7 @@ public sealed partial class PatientPage : Page, IRefreshable
             date.Click += (_, _) =>
             {
                 noteId = note.LocalId;
-                Render(true);
+                Render(!onlineOnly);
             };
             timeline.Children.Add(date);
         }
@@ -431,7 +431,15 @@ public sealed partial class PatientPage : Page, IRefreshable
         string entered = confirm.Text.Trim();
         // Mirror the server first (so its protected-phrase check runs), then drop the local copy --
         // the server path cascades the patient's visits, allergies, documents, and check-in forms.
-        await App.Api.DeletePatientAsync(serverId, entered);
+        try
+        {
+            await App.Api.DeletePatientAsync(serverId, entered);
+        }
+        catch (Exception ex)
+        {
+            await new ContentDialog { Title = "Could not delete", Content = ex.Message, CloseButtonText = "OK", XamlRoot = XamlRoot }.ShowAsync();
+            return;
+        }
         // Runs only after the server call returns. If that call throws, the method stops here and
         // the local copy stays.
         await App.Data(store => store.DeletePatient(localId, entered));
