@@ -74,7 +74,7 @@ public sealed partial class PatientSummaryPanel : UserControl
             checkedAt = DateTimeOffset.MinValue;
             // A saved copy is shown straight away while the server is checked. fresh makes it
             // animate in.
-            if (serverId is int id && await ReadCopyAsync(id) is { } saved)
+            if (serverId is int id && await ReadCopyAsync(id) is { } saved && id == patientId)
             {
                 result = saved; upToDate = saved.UpToDate; fromCopy = true;
                 fresh = true;
