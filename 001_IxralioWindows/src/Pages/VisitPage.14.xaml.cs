@@ -37,11 +37,12 @@ public sealed partial class VisitPage
             && (mine is null || !UsualMedicines.SameMedicines(mine.Medicines.Select(m => m.Medicine).ToList(), current));
         bool removing = UsualCanUndo(out var removable);
         // This key covers every input the panel draws from: the sets, presence and check status of
-        // each medicine, undo state, error and count. Anything new the view reads must be added
+        // each medicine, undo state, error, count and the written medicines. Anything new the view reads must be added
         // here, or the panel will not redraw when it changes.
         string state = $"{usualFor}#{usualBand}#{distinctive}#{mine is not null}#{(removing ? $"undo:{usualAdded?.Key}:{removable.Count}" : "")}#{usualError}#{current.Count}#"
             + (usualChecks is null ? "checking" : string.Join(",", usualChecks.Select(pair => pair.Key + "=" + pair.Value.Status)))
-            + "#" + string.Join("|", usualSets.SelectMany(set => set.Medicines.Select(m => $"{set.Key}:{m.Medicine.Medication}:{UsualPresent(m.Medicine.Medication)}")));
+            + "#" + string.Join("|", usualSets.SelectMany(set => set.Medicines.Select(m => $"{set.Key}:{m.Medicine.Medication}:{UsualPresent(m.Medicine.Medication)}")))
+            + "#" + JsonSerializer.Serialize(current);
         if (state == usualState) return;
         usualState = state;
 
