@@ -304,11 +304,18 @@ public sealed partial class VisitPage
 		// The visit's test results are capped at 6000 characters.
 		if (next.Length > 6000)
 		{
-			labError.Text = "The test results are full. Remove a value to add another.";
-			return;
+			// Values already on the record are still listed here, only not in the test results.
+			if (filled[0].ServerId == null)
+			{
+				labError.Text = "The test results are full. Remove a value to add another.";
+				ShowLabAdd();
+				return;
+			}
 		}
-
-		testResults = next;
+		else
+		{
+			testResults = next;
+		}
 		// The newest values go first.
 		labEntries.InsertRange(0, filled);
 		if (CustomGroup)
@@ -327,6 +334,11 @@ public sealed partial class VisitPage
 		}
 
 		ShowLabGroup();
+		if (next.Length > 6000)
+		{
+			labError.Text = "The test results are full, so these values were saved to the record only.";
+		}
+
 		ShowLabEntries(filled[0]);
 		ShowProgress();
 		RecordsChanged();
