@@ -62,7 +62,7 @@ public static class History
         if (parsed?["details"] is JsonObject details)
         {
             var rows = fields
-                .Select(field => (field.Label, text: details[field.Key]?.GetValue<string>()?.Trim() ?? ""))
+                .Select(field => (field.Label, text: Field(details, field.Key)))
                 .Where(field => field.text != "").Select(field => $"{field.Label}: {field.text}").ToList();
             if (rows.Count > 0) sections.Add($"{title}\n{string.Join("\n", rows)}");
         }
@@ -273,7 +273,7 @@ public static class History
     /// Missing or blank values are dropped, so the separator is never doubled or left trailing.
     /// </summary>
     private static string Join(JsonObject entry, params string[] keys) =>
-        string.Join(" — ", keys.Select(key => entry[key]?.GetValue<string>()?.Trim()).Where(text => !string.IsNullOrEmpty(text)));
+        string.Join(" — ", keys.Select(key => Field(entry, key)).Where(text => !string.IsNullOrEmpty(text)));
 
     /// <summary>
     /// Shared by every write so all saved history uses the same escaping.
