@@ -70,6 +70,7 @@ public static class LetterPrinter
                 problem.Title = "The copy couldn't be kept in the notes";
                 problem.Message = ex.Message;
                 problem.IsOpen = true;
+                return;
             }
             finally
             {
