@@ -137,6 +137,14 @@ public static class VisitText
         }
 
         if (Regex.IsMatch(text, @"\bevery other day\b|\balternate days?\b")) return 0.5;
+        var perWeek = Regex.Match(text,
+            @"\b(once|twice|thrice|(?:\d+|one|two|three|four|five|six) ?(?:times?|x)) (a week|per week|every week|weekly)\b");
+        if (perWeek.Success)
+        {
+            var weekCount = Regex.Replace(perWeek.Groups[1].Value, @" ?(times?|x)$", "");
+            var weekNumber = Regex.IsMatch(weekCount, @"^\d+$") ? Number(weekCount) : WordNumbers[weekCount];
+            return weekNumber > 0 ? weekNumber / 7 : null;
+        }
         if (Regex.IsMatch(text, @"\b(once|1 time) (a|per|every) week\b|\bweekly\b")) return 1.0 / 7;
 
         var perDay = Regex.Match(text,
@@ -155,6 +163,14 @@ public static class VisitText
         // Only the first word carries the number, so "two times" looks up "two". Every word this
         // pattern captures is a key of WordNumbers, so the indexer cannot throw.
         if (spelled.Success) return WordNumbers[spelled.Groups[1].Value.Split(' ')[0]];
+
+        var shorthand = Regex.Match(text, @"\b(\d+|one|two|three|four|five|six) ?x (daily|a day|per day)\b");
+        if (shorthand.Success)
+        {
+            var shortCount = shorthand.Groups[1].Value;
+            var shortNumber = Regex.IsMatch(shortCount, @"^\d+$") ? Number(shortCount) : WordNumbers[shortCount];
+            return shortNumber is > 0 and <= 24 ? shortNumber : null;
+        }
 
         // A single daily timing not caught above counts as one dose a day. Anything still
         // unrecognised is null.

@@ -32,6 +32,8 @@ public sealed class AppTextTests
         Assert.Equal(2, VisitText.DosesPerDay("bd"));
         Assert.Equal(4, VisitText.DosesPerDay("every 6 hours"));
         Assert.Null(VisitText.DosesPerDay("every 6 hours as needed"));
+        Assert.Equal(2.0 / 7, VisitText.DosesPerDay("twice weekly"));
+        Assert.Equal(3, VisitText.DosesPerDay("3x daily"));
     }
 
     [Fact]
