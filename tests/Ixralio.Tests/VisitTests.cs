@@ -51,6 +51,11 @@ public sealed class VisitTests : IDisposable
         clinic.Store.DeleteVisit(visit.LocalId, "");
         Assert.Equal(10, Stock());
         Assert.DoesNotContain(clinic.Outbox(), o => o.Type.StartsWith("visit."));
+
+        // Deleting the patient gives back what their visits took, too.
+        clinic.AddVisit(ann.LocalId, "Fever", 0, null, Paracetamol(4));
+        clinic.Store.DeletePatient(ann.LocalId, "");
+        Assert.Equal(10, Stock());
     }
 
     [Fact]

@@ -193,7 +193,7 @@ public sealed partial class ClinicStore(LocalDatabase db)
             // A cleared status travels as an empty string. Not an ".update" type, so it is always
             // queued as its own change.
             Enqueue("patient.status", "patients", localId,
-                new JsonObject { ["patientLocalId"] = localId, ["status"] = status, ["before"] = patient.ReproductiveStatus ?? "",
+                new JsonObject { ["patientLocalId"] = localId, ["status"] = status ?? "", ["before"] = patient.ReproductiveStatus ?? "",
                     // Set when the status on record is confirmed unchanged.
                     ["confirm"] = !changed });
         });
@@ -235,6 +235,9 @@ public sealed partial class ClinicStore(LocalDatabase db)
             // Queued changes for the patient's records are found through the records themselves,
             // so each of these runs before the rows it looks up are deleted.
             db.Execute("DELETE FROM outbox WHERE record_local_id IN (SELECT local_id FROM visits WHERE patient_local_id = $1)", localId);
+            // Each visit's medicines and stock deductions are removed as DeleteVisit does, before the visits go.
+            foreach (var visitId in db.Query("SELECT local_id FROM visits WHERE patient_local_id = $1", row => row.TextOr("local_id", ""), localId))
+                RemoveMedicines(visitId);
             // Prescriptions are reached only through their visit, so they go before the visits.
             db.Execute("DELETE FROM prescriptions WHERE visit_local_id IN (SELECT local_id FROM visits WHERE patient_local_id = $1)", localId);
             foreach (var table in new[] { "allergies", "notes", "appointments", "visits" })
