@@ -49,6 +49,10 @@ public sealed class SearchTests : IDisposable
         Assert.Equal(high.LocalId, hit.ItemLocalId);
         Assert.Contains("BP 150/95", hit.Subtitle);
         Assert.Equal(1, result.Total);
+
+        // A named side reads as that side: diastolic above 85 finds 95 and leaves 80.
+        var diastolic = SmartSearch.Find(clinic.Db, clinic.Store, SmartSearch.Read("diastolic blood pressure higher than 85", clinic.Store.Today)!, ai: false);
+        Assert.Equal(high.LocalId, Assert.Single(diastolic.Hits).ItemLocalId);
     }
 
     [Fact]

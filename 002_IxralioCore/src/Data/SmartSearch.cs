@@ -413,13 +413,13 @@ public static partial class SmartSearch
         // Group 2 is the Compare word, 3 the first number, 4 the optional second. "diastolic
         // higher than 85" gives BpAtLeast (null, 85); "bp over 140" gives (140, null). When the
         // same bound is set twice, here or in any call below, the later one stands.
-        Read($@"\b({BpWords}|systolic|diastolic|sbp|dbp)(?:\s+(?:reading|readings|of|was|were|is|recorded))*\s*{Compare}\s*(\d{{2,3}})(?:\s*/\s*(\d{{2,3}}))?(?:\s*mm\s*hg)?",
+        Read($@"\b((?:systolic|diastolic|sbp|dbp)(?:\s+{BpWords})?|{BpWords})(?:\s+(?:reading|readings|of|was|were|is|recorded))*\s*{Compare}\s*(\d{{2,3}})(?:\s*/\s*(\d{{2,3}}))?(?:\s*mm\s*hg)?",
             match =>
             {
                 var kind = match.Groups[1].Value;
                 var first = Number(match, 3);
                 // A diastolic word takes the first number as diastolic and ignores any second one.
-                var pair = kind.StartsWith("dia", StringComparison.Ordinal) || kind == "dbp"
+                var pair = kind.StartsWith("dia", StringComparison.Ordinal) || kind.StartsWith("dbp", StringComparison.Ordinal)
                     ? new BpPair(null, first)
                     : match.Groups[4].Success ? new BpPair(first, Number(match, 4)) : new BpPair(first, null);
                 if (GoesUp(match.Groups[2].Value))
