@@ -55,6 +55,17 @@ public sealed class SafetyTests : IDisposable
     }
 
     [Fact]
+    public void AnAccentedAllergyStillNamesItsClass()
+    {
+        var ann = clinic.AddPatient();
+        clinic.Store.AddAllergy(ann.LocalId, "Pénicillin");
+
+        var result = new SafetyCheck(SafetyData.Parse(Data)).Run([new("1", "Amoxil")], clinic.Store.GetSafetyPatient(ann.LocalId));
+
+        Assert.Equal("ALLERGY", Text(Assert.Single(result["safetyFlags"]!.AsArray())!["flagType"]));
+    }
+
+    [Fact]
     public void WithoutAPatientOnlyTheMedicinesThemselvesAreChecked()
     {
         var result = new SafetyCheck(SafetyData.Parse(Data)).Run([new("1", "Ibuprofen"), new("2", "Aspirin")], null);

@@ -77,12 +77,12 @@ internal static class AllergyClasses
     ];
 
     /// <summary>
-    /// Every run of characters other than a-z and 0-9 becomes one space, so "Beta-Lactams" becomes
+    /// Accent marks are dropped, then every run of characters other than a-z and 0-9 becomes one space, so "Beta-Lactams" becomes
     /// "beta lactams".
     /// </summary>
     public static string NormalizeForMatch(string value) =>
         Regex.Replace(
-            value.Normalize(System.Text.NormalizationForm.FormKD).ToLowerInvariant(),
+            Regex.Replace(value.Normalize(System.Text.NormalizationForm.FormKD), @"\p{Mn}+", "").ToLowerInvariant(),
             "[^a-z0-9]+", " ").Trim();
 
     // The class a free-text patient allergy refers to (exact alias match — "penicillin
