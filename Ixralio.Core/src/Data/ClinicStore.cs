@@ -973,9 +973,9 @@ public sealed partial class ClinicStore(LocalDatabase db)
         // Any whitespace splits the name. E.g. ("  Paracetamol  Syrup", "250 mg / 5 ml",
         // "BY_MOUTH") gives "paracetamol syrup::250mg/5ml::by_mouth".
         var name = string.Join(' ', medication.Trim().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)).ToLowerInvariant();
-        var ingredients = string.Concat(dosage.Where(c => !char.IsWhiteSpace(c))).ToLowerInvariant();
+        var dose = string.Concat(dosage.Where(c => !char.IsWhiteSpace(c))).ToLowerInvariant();
         // Without a dose the key is just the name.
-        var key = ingredients == "" ? name : $"{name}::{ingredients}";
+        var key = dose == "" ? name : $"{name}::{dose}";
         // An empty route and UNSPECIFIED give the same key, with no route part.
         return (route is "" or "UNSPECIFIED") ? key : $"{key}::{route.ToLowerInvariant()}";
     }
@@ -1017,7 +1017,7 @@ public sealed partial class ClinicStore(LocalDatabase db)
         var clean = details with { Medication = string.Join(' ', details.Medication.Trim().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)),
             Dosage = string.Join(' ', details.Dosage.Trim().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)) };
         if (clean.Medication == "" || clean.Medication.Length > 120 || clean.Dosage == "" || clean.Dosage.Length > 80
-            || !Clinical_Routes.Contains(clean.Route) || !UnitTypes.Any(unit => unit.Value == clean.UnitType))
+            || !StockRoutes.Contains(clean.Route) || !UnitTypes.Any(unit => unit.Value == clean.UnitType))
             throw new ArgumentException("Enter a valid medicine name, dose, route, and type.");
         // Whole cents only; the top price of 10,000,000 is 1,000,000,000 cents, which still fits
         // an int.
@@ -1284,7 +1284,7 @@ public sealed partial class ClinicStore(LocalDatabase db)
     public static readonly (string Value, string Label)[] UnitTypes = [("TABLET", "Tablet"), ("BOTTLE", "Bottle"), ("OTHER", "Other")];
 
     /// <summary>Every route a stockpile entry accepts.</summary>
-    private static readonly string[] Clinical_Routes =
+    private static readonly string[] StockRoutes =
         ["BY_MOUTH", "TOPICAL", "BY_EYE", "BY_EAR", "INHALATION", "RECTAL", "INTRAVENOUS", "INTRAMUSCULAR", "SUBCUTANEOUS", "OTHER"];
     public static readonly (string Value, string Label)[] Papers = [("A4", "A4"), ("A5", "A5"), ("LETTER", "Letter")];
 }

@@ -391,18 +391,18 @@ public static class Directions
         // "After food. Avoid alcohol" gives two sentences.
         foreach (var sentence in Regex.Split(raw, @"(?:\.(?=\s|$)|[;\n])+"))
         {
-            var handling = sentence.Trim();
-            if (Clean(handling) == "")
+            var trimmed = sentence.Trim();
+            if (Clean(trimmed) == "")
                 continue;
 
-            if (AdviceKeys.TryGetValue(Clean(handling), out var key))
+            if (AdviceKeys.TryGetValue(Clean(trimmed), out var key))
             {
                 Add(key);
                 continue;
             }
 
             // A sentence made of known advice joined by commas is said piece by piece.
-            var pieces = handling.Split(',').Select(piece => piece.Trim()).Where(piece => Clean(piece) != "").ToList();
+            var pieces = trimmed.Split(',').Select(piece => piece.Trim()).Where(piece => Clean(piece) != "").ToList();
             var pieceKeys = pieces.Select(piece => AdviceKeys.GetValueOrDefault(Clean(piece))).ToList();
             // Comma pieces are used only when every piece is known. A single unknown piece keeps
             // the whole sentence as written.
@@ -412,7 +412,7 @@ public static class Directions
                 continue;
             }
 
-            parts.Add(AsWritten(handling));
+            parts.Add(AsWritten(trimmed));
         }
 
         return parts;

@@ -393,10 +393,10 @@ public static class LabCatalogue
     public static string CustomKey(string name)
     {
         // Runs of whitespace collapse to one space so differently spaced names give the same key.
-        string tidyed = System.Text.RegularExpressions.Regex.Replace(name, @"\s+", " ").Trim();
+        string collapsed = System.Text.RegularExpressions.Regex.Replace(name, @"\s+", " ").Trim();
         // The name is capped at CustomNameMax characters, so two names that differ only after the
         // 50th character share a key. An empty or all-space name gives the bare prefix.
-        return CustomPrefix + (tidyed.Length > CustomNameMax ? tidyed[..CustomNameMax] : tidyed);
+        return CustomPrefix + (collapsed.Length > CustomNameMax ? collapsed[..CustomNameMax] : collapsed);
     }
 
     /// <summary>

@@ -113,16 +113,16 @@ public static class Papers
         var (drugs, medicationCount) =
             Merge(history.Medications, "medications", HistoryEntries.MedicationFields,
                 medicines.Select(item => (item.Drug, new[] { item.Drug, item.Dose, item.Frequency })));
-        var (incisions, surgeryCount) =
+        var (surgeries, surgeryCount) =
             Merge(history.Surgeries, "surgeries", HistoryEntries.SurgeryFields,
                 operations.Select(item => (item.Name, new[] { item.Name, item.Year })));
         // Only allergies that are not to medicines are merged; medicine allergies stay out of the
         // history.
-        var (detriments, allergyCount) =
+        var (otherAllergies, allergyCount) =
             Merge(history.OtherAllergies, "otherAllergies", HistoryEntries.OtherAllergyFields,
                 allergies.Where(item => !item.Medicine)
                     .Select(item => (item.Substance, new[] { item.Substance, item.Reaction })));
-        var result = new PapersHistory(diseases, drugs, incisions, detriments);
+        var result = new PapersHistory(diseases, drugs, surgeries, otherAllergies);
         // The size check runs after all four sections are merged, so an over-long history throws
         // before any part of it is returned. Each section is checked separately against 4000
         // characters.
@@ -164,9 +164,9 @@ public static class Papers
     {
         // Compatibility decomposition separates accented letters from their marks. Every character
         // outside a–z, including those marks, becomes a space.
-        var sorts = new string(name.ToLowerInvariant().Normalize(System.Text.NormalizationForm.FormKD)
+        var folded = new string(name.ToLowerInvariant().Normalize(System.Text.NormalizationForm.FormKD)
             .Select(character => character is >= 'a' and <= 'z' ? character : ' ').ToArray());
-        return sorts.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+        return folded.Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Where(word => word.Length > 1 && !Titles.Contains(word)).ToList();
     }
 

@@ -207,7 +207,7 @@ public static partial class SmartSearch
 
     /// <summary>A day as a row in the chips reads it.</summary>
     public static string DayLabel(string day) =>
-        ParseDay(day) is { } linked ? $"{linked.Day} {MonthNames[linked.Month - 1]} {linked.Year}" : day;
+        ParseDay(day) is { } parsed ? $"{parsed.Day} {MonthNames[parsed.Month - 1]} {parsed.Year}" : day;
 
     /// <summary>Which month a word means, or 0.</summary>
     private static int MonthNumber(string text) =>
@@ -231,7 +231,7 @@ public static partial class SmartSearch
         // leaves the words in the search.
         if (Regex.Match(text, @"^(\d{4})-(\d{1,2})-(\d{1,2})$") is { Success: true } iso)
         {
-            return Day(Int(iso, 1), Int(iso, 2), Int(iso, 3)) is { } dayOfYear ? (dayOfYear, dayOfYear) : null;
+            return Day(Int(iso, 1), Int(iso, 2), Int(iso, 3)) is { } date ? (date, date) : null;
         }
 
         // Slashed and dotted dates are day first, and a two-digit year is put in the 2000s:
@@ -961,14 +961,14 @@ public static partial class SmartSearch
         var version = exam?["version"] as JsonValue;
         // Only version 2 carries the nested sections; any other version keeps its five top-level
         // texts but gives no readings or ticked signs, since general and cvs stay empty.
-        var v2 = version != null && version.TryGetValue<int>(out var number) && number == 2;
-        var general = v2 ? Part("general") : new JsonObject();
-        var cvs = v2 ? Part("cvs") : new JsonObject();
-        var respiratory = v2 ? Part("respiratory") : new JsonObject();
-        var abdomen = v2 ? Part("abdomen") : new JsonObject();
+        var isVersion2 = version != null && version.TryGetValue<int>(out var number) && number == 2;
+        var general = isVersion2 ? Part("general") : new JsonObject();
+        var cvs = isVersion2 ? Part("cvs") : new JsonObject();
+        var respiratory = isVersion2 ? Part("respiratory") : new JsonObject();
+        var abdomen = isVersion2 ? Part("abdomen") : new JsonObject();
         var examText = exam == null
             ? new[] { investigation?.Trim() }
-            : v2
+            : isVersion2
                 ? new[]
                 {
                     Field(general, "notes"), Field(cvs, "notes"),
@@ -1113,7 +1113,7 @@ public static partial class SmartSearch
         // This decides both the columns read and the row cap: 3000 with record filters, otherwise
         // 100000.
         var records = NeedsRecords(filter);
-        var up = records ? ReadAtMost : 100000;
+        var rowCap = records ? ReadAtMost : 100000;
 
         // The days are compared in the server's calendar, so both bounds are worked out
         // in it and turned into the wall clock the records are stored as.
@@ -1130,7 +1130,7 @@ public static partial class SmartSearch
             (records ? ", v.notes, v.investigation, v.investigation_findings, (SELECT group_concat(r.medication, char(10)) FROM prescriptions r WHERE r.visit_local_id = v.local_id) AS medicines" : "") + "\r\n" +
             "FROM visits v JOIN patients p ON p.local_id = v.patient_local_id\r\n" +
             (filter.From != null ? "WHERE v.visited_at >= $1" : "WHERE $1 IS NOT NULL") + " " + (filter.To != null ? "AND v.visited_at < $2" : "AND $2 IS NOT NULL") + "\r\n" +
-            $"ORDER BY v.visited_at DESC, v.created_at DESC LIMIT {up}",
+            $"ORDER BY v.visited_at DESC, v.created_at DESC LIMIT {rowCap}",
             row => (
                 row.TextOr("local_id", ""), row.TextOr("patient_local_id", ""), row.TextOr("visited_at", ""),
                 row.TextOr("reason", ""), row.Text("diagnosis"), row.Text("diagnosis_status"),
@@ -1144,7 +1144,7 @@ public static partial class SmartSearch
         {
             // rest holds notes, investigation, findings and the medicines joined by newlines; it
             // is empty when records are not read.
-            var (localId, patientId, visitedText, reason, diagnosis, status, group, rest) = candidate;
+            var (localId, patientId, visitedText, reason, diagnosis, status, patientName, rest) = candidate;
             var day = store.ServerDate(visitedText);
             var readings = "";
 
@@ -1152,7 +1152,7 @@ public static partial class SmartSearch
             {
                 // The record is read into one snapshot and every filter is matched against it.
                 var visit = Searchable(day, status, diagnosis, reason, rest.Item1, rest.Item2, rest.Item3,
-                    rest.Item4.Split('\n', StringSplitOptions.RemoveEmptyEntries), group);
+                    rest.Item4.Split('\n', StringSplitOptions.RemoveEmptyEntries), patientName);
                 if (!Matches(visit, filter))
                 {
                     continue;
@@ -1178,12 +1178,12 @@ public static partial class SmartSearch
 
             // With no diagnosis the row is titled by the reason.
             var diagnosisOrReason = string.IsNullOrWhiteSpace(diagnosis) ? reason : diagnosis;
-            var subtitle = string.Join(" · ", new[] { group, DayLabel(day), readings }.Where(part => part != ""));
+            var subtitle = string.Join(" · ", new[] { patientName, DayLabel(day), readings }.Where(part => part != ""));
             hits.Add(new ClinicSearchHit("visit", "visit-" + localId, diagnosisOrReason!, subtitle, patientId, localId));
         }
 
         // The flag is true when the record read filled the 3000-row cap, so total may not count
         // every match.
-        return new SmartSearchResult(filter, Describe(filter), hits, total, records && candidates.Count == up, ai);
+        return new SmartSearchResult(filter, Describe(filter), hits, total, records && candidates.Count == rowCap, ai);
     }
 }

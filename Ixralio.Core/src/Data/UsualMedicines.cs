@@ -130,12 +130,12 @@ public static partial class UsualMedicines
 
                 // Route is compared exactly as stored, while dose, frequency and duration are
                 // compared normalised.
-                string waying = string.Join(
+                string wayKey = string.Join(
                     '|',
                     DoseKey(medicine.Dosage), medicine.Route,
                     TextKey(medicine.Frequency), TextKey(medicine.Duration));
-                if (!tally.Ways.TryGetValue(waying, out Way? way))
-                    tally.Ways[waying] = way = new Way { Row = medicine, Newest = visitIndex };
+                if (!tally.Ways.TryGetValue(wayKey, out Way? way))
+                    tally.Ways[wayKey] = way = new Way { Row = medicine, Newest = visitIndex };
                 way.Count++;
             }
         }
@@ -235,8 +235,8 @@ public static partial class UsualMedicines
             // again.
             if (parts.Count > 1)
                 foreach ((string key, string label) in parts)
-                    if (Condition(key, label) is { } abbreviated)
-                        found.Add(abbreviated);
+                    if (Condition(key, label) is { } partSet)
+                        found.Add(partSet);
         }
         // A child set never carries a dose.
         if (band == Child)

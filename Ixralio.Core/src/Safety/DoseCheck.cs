@@ -221,7 +221,7 @@ public static class DoseCheck
         var parsed = Directions.ReadFrequency(frequency);
         var each = parsed?.Amounts;
 
-        double? times;
+        double? daily;
         if (each is not null)
         {
             var amounts = each.Select(Amount).ToList();
@@ -236,7 +236,7 @@ public static class DoseCheck
 
             // A mass is scaled by each portion; a count or volume given whole each time is
             // multiplied by the number of times.
-            times = dose.Kind switch
+            daily = dose.Kind switch
             {
                 DoseKind.Mass => dose.Amount * portions.Sum(),
                 DoseKind.Count when wholeTablet => dose.Amount * portions.Count,
@@ -245,7 +245,7 @@ public static class DoseCheck
                 _ => (double?)null,
             };
 
-            if (times is null)
+            if (daily is null)
                 return null;
         }
         else
@@ -257,13 +257,13 @@ public static class DoseCheck
                 return null;
 
             // 500 mg four times a day gives 2000 mg.
-            times = dose.Amount * perDay.Value;
+            daily = dose.Amount * perDay.Value;
         }
 
         // Tablets, capsules and millilitres are turned into milligrams by the strength read
         // off the name, or else off the strength given beside it.
         if (dose.Kind == DoseKind.Mass)
-            return (times.Value, null);
+            return (daily.Value, null);
 
         var given = strength.Trim();
         var perUnit = dose.Kind == DoseKind.Count ? TabletStrengthMg(name) : MgPerMl(name);
@@ -271,9 +271,9 @@ public static class DoseCheck
         // Strength read off the name wins over the typed strength. Only the typed one is returned
         // as At, so the warning can show what strength it assumed.
         if (perUnit is not null)
-            return (times.Value * perUnit.Value, null);
+            return (daily.Value * perUnit.Value, null);
         if (given != "" && (dose.Kind == DoseKind.Count ? TabletStrengthMg(given) : MgPerMl(given)) is { } stated)
-            return (times.Value * stated, given);
+            return (daily.Value * stated, given);
 
         return null;
     }
@@ -418,7 +418,7 @@ public static class DoseCheck
             var parts = carrying.Select(entry => Label(entry.Line) + " " + MassText(entry.Mg) + entry.At).ToList();
 
             // A single line needs no breakdown.
-            var count = carrying.Count != 1
+            var totalText = carrying.Count != 1
                 ? MassText(total) + " a day in all (" + string.Join(", ", parts) + ")" + per + "."
                 : MassText(total) + " a day" + carrying[0].At + per + ".";
 
@@ -429,7 +429,7 @@ public static class DoseCheck
                 ["level"] = "high",
                 ["badge"] = "Over the daily maximum",
                 ["title"] = string.Join(" + ", carrying.Select(entry => Label(entry.Line))),
-                ["detail"] = string.Join(" ", new[] { count, ceiling.Detail, limit.Note.Trim() }.Where(part => part != "")),
+                ["detail"] = string.Join(" ", new[] { totalText, ceiling.Detail, limit.Note.Trim() }.Where(part => part != "")),
                 ["drugs"] = new JsonArray(carrying.Select(entry => (JsonNode)DrugRef(entry.Line)).ToArray()),
                 ["source"] = limit.Source,
                 ["sourceVersionDate"] = limit.SourceVersionDate,
@@ -474,17 +474,17 @@ public static class DoseCheck
             {
                 if (!limits.TryGetValue(ingredient.Rxcui, out var limit))
                     continue;
-                var ck = limit.DrugClass.Trim();
-                if (ck is null or { Length: 0 })
+                var drugClass = limit.DrugClass.Trim();
+                if (drugClass is null or { Length: 0 })
                     continue;
                 // Classes are compared case-insensitively. The first spelling and limit seen are
                 // kept for the text and the source.
-                var key = ck.ToLowerInvariant();
+                var key = drugClass.ToLowerInvariant();
 
                 var at = sameClass.FindIndex(group => group.Key == key);
                 if (at < 0)
                 {
-                    sameClass.Add((key, ck, limit, new List<DoseLine>(), new HashSet<string>()));
+                    sameClass.Add((key, drugClass, limit, new List<DoseLine>(), new HashSet<string>()));
                     at = sameClass.Count - 1;
                 }
                 var entry = sameClass[at];

@@ -131,7 +131,7 @@ public sealed class SafetyCheck(SafetyData data)
         }
 
         // The prescribed drugs that resolved, with their names and ingredients.
-        List<(string Rxcui, string DisplayName, List<SafetyData.Ingredient> Ingredients)> resolved = ingredientsByDrug
+        List<(string DrugId, string DisplayName, List<SafetyData.Ingredient> Ingredients)> resolved = ingredientsByDrug
             .Where(pair => !currentIds.Contains(pair.Key))
             .Select(pair => (pair.Key,
                 DisplayName: medications.FirstOrDefault(m => m.Id == pair.Key)?.Name ?? pair.Key,
@@ -348,7 +348,7 @@ public sealed class SafetyCheck(SafetyData data)
     //
     // The patient list itself is capped, so a hand-edited record with thousands
     // of allergy entries cannot turn this into an unbounded scan.
-    private List<JsonObject> AllergyFlags(List<(string Rxcui, string DisplayName, List<SafetyData.Ingredient> Ingredients)> resolved, IReadOnlyList<string> allergies, DateTimeOffset checkedAt)
+    private List<JsonObject> AllergyFlags(List<(string DrugId, string DisplayName, List<SafetyData.Ingredient> Ingredients)> resolved, IReadOnlyList<string> allergies, DateTimeOffset checkedAt)
     {
         // Duplicates are removed case-sensitively after trimming. Only the first 50 distinct
         // entries are checked, and any after that are silently not compared.
@@ -377,7 +377,7 @@ public sealed class SafetyCheck(SafetyData data)
                 : [];
             AllergyClasses.AllergyClass? allergyClass = AllergyClasses.ForAllergy(allergy);
 
-            foreach ((string rxcui, string displayName, List<SafetyData.Ingredient> ingredients) in resolved)
+            foreach ((string drugId, string displayName, List<SafetyData.Ingredient> ingredients) in resolved)
             {
                 (string Severity, SafetyData.Ingredient Ingredient, string MatchedOn)? finding = null;
 
@@ -427,10 +427,10 @@ public sealed class SafetyCheck(SafetyData data)
                 {
                     flags.Add(new JsonObject
                     {
-                        ["flagKey"] = "ALLERGY:" + allergy + ":" + (finding.Value.Ingredient.Rxcui != "" ? finding.Value.Ingredient.Rxcui : finding.Value.Ingredient.Name) + ":" + rxcui,
+                        ["flagKey"] = "ALLERGY:" + allergy + ":" + (finding.Value.Ingredient.Rxcui != "" ? finding.Value.Ingredient.Rxcui : finding.Value.Ingredient.Name) + ":" + drugId,
                         ["drug"] = new JsonObject
                         {
-                            ["id"] = rxcui,
+                            ["id"] = drugId,
                             ["name"] = displayName
                         },
                         ["ingredient"] = new JsonObject
@@ -499,10 +499,10 @@ public sealed class SafetyCheck(SafetyData data)
     /// trimester is left out when the record gives a different one. Contraindications are matched against the conditions in the
     /// record, and age rules against the date of birth.
     /// </summary>
-    private List<JsonObject> SafetyFlags(List<(string Rxcui, string DisplayName, List<SafetyData.Ingredient> Ingredients)> resolved, PatientContext? context, DateTimeOffset now)
+    private List<JsonObject> SafetyFlags(List<(string DrugId, string DisplayName, List<SafetyData.Ingredient> Ingredients)> resolved, PatientContext? context, DateTimeOffset now)
     {
         var flags = new List<JsonObject>();
-        foreach ((string Rxcui, string DisplayName, List<SafetyData.Ingredient> Ingredients) medication in resolved)
+        foreach ((string DrugId, string DisplayName, List<SafetyData.Ingredient> Ingredients) medication in resolved)
         {
             foreach (SafetyData.Ingredient ingredient in medication.Ingredients)
             {
@@ -510,10 +510,10 @@ public sealed class SafetyCheck(SafetyData data)
                 {
                     var flag = new JsonObject
                     {
-                        ["flagKey"] = $"{rule.RuleType}:{condition}:{keySuffix ?? rule.Stage}:{rule.Source}:{ingredient.Rxcui}:{medication.Rxcui}",
+                        ["flagKey"] = $"{rule.RuleType}:{condition}:{keySuffix ?? rule.Stage}:{rule.Source}:{ingredient.Rxcui}:{medication.DrugId}",
                         ["drug"] = new JsonObject
                         {
-                            ["id"] = medication.Rxcui,
+                            ["id"] = medication.DrugId,
                             ["name"] = medication.DisplayName
                         },
                         ["ingredient"] = new JsonObject

@@ -145,9 +145,9 @@ public static class SafetyFindings
                 {
                     // A later warning may list the drugs in the opposite order, so its
                     // alternatives are matched to the stored pair by id rather than by position.
-                    var swapA = pair.A.Id == drugA.Id;
-                    pair.AlternativesForA = pair.AlternativesForA.Concat(swapA ? alternativesForA : alternativesForB).Distinct().ToList();
-                    pair.AlternativesForB = pair.AlternativesForB.Concat(swapA ? alternativesForB : alternativesForA).Distinct().ToList();
+                    var sameOrder = pair.A.Id == drugA.Id;
+                    pair.AlternativesForA = pair.AlternativesForA.Concat(sameOrder ? alternativesForA : alternativesForB).Distinct().ToList();
+                    pair.AlternativesForB = pair.AlternativesForB.Concat(sameOrder ? alternativesForB : alternativesForA).Distinct().ToList();
                 }
                 // Severity only moves up, never down. A tie keeps the earlier badge, and an
                 // unrecognised severity ranks 0, so it never replaces anything.

@@ -44,10 +44,10 @@ public sealed record PatientThread(
                 var flag = Str(row["flag"]);
                 // Only these two flag values are kept on the reply; any other flag, or a missing
                 // one, becomes null.
-                var followUp = flag == "URGENT" || flag == "FOLLOW_UP";
+                var knownFlag = flag == "URGENT" || flag == "FOLLOW_UP";
                 return new ThreadReply(
                     id, name, sentAt, answeredAt, answers, files, concerning, reviewed,
-                    followUp ? Str(row["flag"]) : null,
+                    knownFlag ? Str(row["flag"]) : null,
                     NullableStr(row["doctorNote"]));
             })
             .ToList();

@@ -30,8 +30,8 @@ public sealed record PhoneCall(
 
     /// <summary>A short heading for the row — who spoke with whom, in whichever direction was usual.</summary>
     public string Heading => Direction == "OUT"
-        ? SpokeWith is { Length: > 0 } out_ ? "You called · spoke with " + out_ : "You called"
-        : SpokeWith is { Length: > 0 } in_ ? in_ + " called" : "They called";
+        ? SpokeWith is { Length: > 0 } spokeWith ? "You called · spoke with " + spokeWith : "You called"
+        : SpokeWith is { Length: > 0 } caller ? caller + " called" : "They called";
 
     /// <summary>"Tue 14 Jul, 9:32 am" — the time the call was made, not when it was logged.</summary>
     public string When => At is { } at ? Time(at.ToLocalTime()) : CalledAt;

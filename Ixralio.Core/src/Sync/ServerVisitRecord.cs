@@ -65,10 +65,10 @@ public sealed record ServerVisitRecord(
 
     private static RecordAlert ReadAlert(JsonObject row)
     {
-        var kind = Str(row["id"]);
+        var id = Str(row["id"]);
         var level = Str(row["level"]);
         // Any level other than "high" or "medium", including a missing one, is stored as "low".
-        return new RecordAlert(kind, level is "high" or "medium" ? Str(row["level"]) : "low",
+        return new RecordAlert(id, level is "high" or "medium" ? Str(row["level"]) : "low",
             Str(row["text"]), NullableStr(row["detail"]), Str(row["section"]));
     }
 

@@ -72,11 +72,11 @@ public sealed class StaffApi
         {
             // The body is read before the status check so that error answers can show the server's
             // own message. A body that isn't JSON leaves this null.
-            JsonObject? body2 = null;
+            JsonObject? answer = null;
             try
             {
                 string text = await response.Content.ReadAsStringAsync(cancel);
-                body2 = JsonNode.Parse(text) as JsonObject;
+                answer = JsonNode.Parse(text) as JsonObject;
             }
             catch (JsonException) { }
             // A 404 is checked first and means the endpoint is absent, so the body is ignored.
@@ -85,11 +85,11 @@ public sealed class StaffApi
             // A 401 means this PC's link is gone, not a wrong PIN. A wrong PIN comes back as
             // another failure whose code is "pin".
             if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
-                throw new NotLinkedException("unlinked", Text(body2?["error"], "This PC is no longer linked."));
+                throw new NotLinkedException("unlinked", Text(answer?["error"], "This PC is no longer linked."));
             // A success whose body isn't a JSON object is still reported as a failure.
-            if (!response.IsSuccessStatusCode || body2 is null)
-                throw new StaffProblem(Text(body2?["error"], "Staff access couldn't be changed just now. Try again in a moment."), offline: false, wrongPin: Text(body2?["code"]) == "pin", unsupported: false);
-            return Read(body2);
+            if (!response.IsSuccessStatusCode || answer is null)
+                throw new StaffProblem(Text(answer?["error"], "Staff access couldn't be changed just now. Try again in a moment."), offline: false, wrongPin: Text(answer?["code"]) == "pin", unsupported: false);
+            return Read(answer);
         }
     }
 

@@ -53,16 +53,16 @@ public sealed class SyncEngine
             try
             {
                 (sent, problems) = await PushAsync(cancel);
-                (var received, var p2) = await PullAsync(cancel);
+                (var received, var pullProblems) = await PullAsync(cancel);
                 // Records put back by the lost-delete check count as problems, because each one
                 // gets a problem entry.
-                problems += p2;
+                problems += pullProblems;
 
                 // What came down can clear the way for what was waiting: a server id arrives for a
                 // record made offline, and the visit that was waiting on it can go up now.
-                (var more, var p3) = await PushAsync(cancel);
+                (var more, var repushProblems) = await PushAsync(cancel);
                 sent += more;
-                problems += p3;
+                problems += repushProblems;
 
                 // This is written only when all three steps finish. An offline sync leaves the
                 // previous time in place.
