@@ -2,6 +2,7 @@
 // reads and changes live, and the stand-in's plain AI summary.
 using System.Globalization;
 using System.Text.Json.Nodes;
+using Ixralio.Core.Sync;
 
 /// <summary>The patient records the app reads and changes live (the core's RecordsApi), kept per account.</summary>
 static class Records
@@ -142,7 +143,7 @@ static class Records
         // MARK: Calls
         api("GET", "patients/{pid}/calls", call =>
         {
-            var from = DateTimeOffset.UtcNow.AddDays(-(int.TryParse(call.Query("days"), out var days) ? days : 14));
+            var from = DateTimeOffset.UtcNow.AddDays(-(int.TryParse(call.Query("days"), out var days) ? days : PhoneCall.BackDays));
             return new JsonObject
             {
                 ["calls"] = Array(Of(call, "calls").Where(each => DateTimeOffset.Parse(Str(each["calledAt"]), CultureInfo.InvariantCulture) >= from)
@@ -155,7 +156,7 @@ static class Records
                 || at < DateTimeOffset.UtcNow.AddDays(-14) || at > DateTimeOffset.UtcNow.AddMinutes(5))
                 throw new Refusal(400, "Give the call's date and time, within the last 14 days.");
             if (Str(call.Body["direction"]) is not ("IN" or "OUT")) throw new Refusal(400, "Say who called whom.");
-            if (Str(call.Body["spokeWith"]).Length > 60 || Str(call.Body["reported"]).Length > 2000 || Str(call.Body["advice"]).Length > 2000)
+            if (Str(call.Body["spokeWith"]).Length > PhoneCall.SpokeWithMax || Str(call.Body["reported"]).Length > PhoneCall.TextMax || Str(call.Body["advice"]).Length > PhoneCall.TextMax)
                 throw new Refusal(400, "The call's notes are too long.");
             return new JsonObject
             {

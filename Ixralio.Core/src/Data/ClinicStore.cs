@@ -78,7 +78,7 @@ public sealed partial class ClinicStore(LocalDatabase db)
             "SELECT p.local_id, p.created_at, (SELECT max(v.visited_at) FROM visits v WHERE v.patient_local_id = p.local_id) AS last_visit"
             + " FROM patients p",
             row => (Id: row.TextOr("local_id", ""), CreatedAt: row.TextOr("created_at", ""), LastVisit: row.Text("last_visit")));
-        return visits.ToDictionary(row => row.Id, row => ((string CreatedAt, string? LastVisit))(row.CreatedAt, row.LastVisit));
+        return visits.ToDictionary(row => row.Id, row => (row.CreatedAt, row.LastVisit));
     }
 
     public Patient? GetPatient(string localId) =>

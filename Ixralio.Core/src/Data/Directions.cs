@@ -348,7 +348,7 @@ public static class Directions
 
         if (!HowLongKeys.TryGetValue(text, out var known))
             return null;
-        return (known, (int?)null);
+        return (known, null);
     }
 
     /// <summary>

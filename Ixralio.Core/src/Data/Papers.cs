@@ -126,9 +126,8 @@ public static class Papers
         // The size check runs after all four sections are merged, so an over-long history throws
         // before any part of it is returned. Each section is checked separately against 4000
         // characters.
-        var grew = new[] { result.Diseases, result.Medications, result.Surgeries, result.OtherAllergies }
-            .Any(section => section.Length > 4000);
-        if (grew)
+        if (new[] { result.Diseases, result.Medications, result.Surgeries, result.OtherAllergies }
+            .Any(section => section.Length > ClinicStore.MaxHistoryLength))
             throw new ArgumentException(
                 "The medical history would grow past what it can hold. Keep fewer items, or shorten the history first.");
         // Readings are not counted here and are always 0.

@@ -94,7 +94,7 @@ public static class RequestedTests
         }).ToList();
 
         // The 50-character bound matches LabelFor, which rejects longer typed-in names.
-        if (LabCatalogue.ExactTest(term) == null && term.Length <= 50)
+        if (LabCatalogue.ExactTest(term) == null && term.Length <= LabCatalogue.CustomNameMax)
             suggestions.Add((LabCatalogue.CustomKey(term), term, "Not on the list: request it by this name"));
         return suggestions;
     }
@@ -110,7 +110,7 @@ public static class RequestedTests
         {
             string name = key[CustomPrefix.Length..];
             // For example, "custom:" alone or "custom: ESR" has no label, so Clean drops it.
-            return name is { Length: > 0 and <= 50 } && name.Trim() == name ? name : null;
+            return name is { Length: > 0 and <= LabCatalogue.CustomNameMax } && name.Trim() == name ? name : null;
         }
         return LabCatalogue.Find(key)?.Label;
     }

@@ -119,7 +119,7 @@ public static class DoseCheck
     public static double? DailyMg(string name, string dosage, string frequency, string strength = "")
     {
         var daily = DailyDose(name, dosage, frequency, strength);
-        return daily is null ? (double?)null : daily.Value.Mg;
+        return daily is null ? null : daily.Value.Mg;
     }
 
     /// <summary>
@@ -200,7 +200,7 @@ public static class DoseCheck
         {
             var n = int.Parse(times.Groups[1].Value, CultureInfo.InvariantCulture);
             // Two digits can match, but only 1 to 24 times a day is accepted.
-            return n is >= 1 and <= 24 ? n : (int?)null;
+            return n is >= 1 and <= 24 ? n : null;
         }
 
         var words = Regex.Match(d, @"^(five|six) times (?:a day|daily)$");
@@ -242,7 +242,7 @@ public static class DoseCheck
                 DoseKind.Count when wholeTablet => dose.Amount * portions.Count,
                 DoseKind.Count => portions.Sum(),
                 _ when wholeTablet => dose.Amount * portions.Count,
-                _ => (double?)null,
+                _ => null,
             };
 
             if (daily is null)

@@ -185,11 +185,11 @@ public sealed class SafetyData
     /// Absent, null and non-string values all read as "", so a numeric field loses its value here.
     /// </summary>
     internal static string Text(JsonNode? node) => (node as JsonValue)?.TryGetValue<string>(out string? v) == true ? v : "";
-    internal static string? TextOrNull(JsonNode? node) => (node as JsonValue)?.TryGetValue<string>(out string? v) == true ? v : (string?)null;
+    internal static string? TextOrNull(JsonNode? node) => (node as JsonValue)?.TryGetValue<string>(out string? v) == true ? v : null;
     /// <summary>
     /// A number written as a JSON string reads as null.
     /// </summary>
-    internal static double? NumberOrNull(JsonNode? node) => (node as JsonValue)?.TryGetValue<double>(out double v) == true ? v : (double?)null;
+    internal static double? NumberOrNull(JsonNode? node) => (node as JsonValue)?.TryGetValue<double>(out double v) == true ? v : null;
 
     /// <summary>
     /// Rules are tested in order by substring, so the first match wins: "Moderate-to-severe" ranks

@@ -87,7 +87,7 @@ public sealed class IxralioApi : IIxralioApi
             // The linked doctor's own profile.
             (response["account"] as JsonObject)!,
             // The enabled feature ids.
-            (response["features"] as JsonArray)?.Select(feature => (string)(feature?.ToString() ?? ""))
+            (response["features"] as JsonArray)?.Select(feature => feature?.ToString() ?? "")
                 .Where(feature => feature != "").ToList()!,
             // Whether the dispensing counter is in use elsewhere; null when the server doesn't say.
             (response["counterInUse"] as System.Text.Json.Nodes.JsonValue)?

@@ -600,7 +600,7 @@ public sealed class SyncEngine
     /// </summary>
     private static (int applied, int restored) Apply(LocalDatabase store, PullPage page)
     {
-        long? restoreUpTo = long.TryParse(store.GetMeta("restore_up_to"), out var bound) ? bound : (long?)null;
+        long? restoreUpTo = long.TryParse(store.GetMeta("restore_up_to"), out var bound) ? bound : null;
         var restored = new List<(string table, string localId)>();
 
         // A row the server has that this device didn't, at or below the version the check began at: it was deleted here
