@@ -144,17 +144,17 @@ public sealed partial class MainWindow : Window
                     introPlayed = now;
                 }
             }
-            if (introPlayed is { } started)
+            if (introPlayed is { } playedAt)
             {
                 // && binds tighter than ||, so the intro ends 250 ms after play finished once the
                 // first page is ready, or 20 s after play finished regardless. With play marked at
                 // 3.0 s and a ready page, the fade starts on the first tick after 3.25 s.
-                if (FirstScreenReady() && now - started > TimeSpan.FromMilliseconds(250) || now - started > TimeSpan.FromSeconds(20))
+                if (FirstScreenReady() && now - playedAt > TimeSpan.FromMilliseconds(250) || now - playedAt > TimeSpan.FromSeconds(20))
                 {
                     timer.Stop();
                     EndIntro();
                 }
-                else if (now - started > TimeSpan.FromMilliseconds(400))
+                else if (now - playedAt > TimeSpan.FromMilliseconds(400))
                 {
                     // Past 400 ms after play with the page not yet ready, dots show, under the
                     // name if the clip played.

@@ -255,11 +255,11 @@ public sealed partial class EarningsPage : Page, IRefreshable
 
         // The day rides beside it: what came in today and how many of today's
         // patients we actually met.
-        var tk = days.GetValueOrDefault(today)?.Visits ?? new List<EarningVisit>();
-        var todays = tk.Where(v => v.IsVisit).ToList();
+        var todayEntries = days.GetValueOrDefault(today)?.Visits ?? new List<EarningVisit>();
+        var todays = todayEntries.Where(v => v.IsVisit).ToList();
         var todayTotal = days.GetValueOrDefault(today)?.TotalCents ?? 0;
         // Today's fees taken at booking, counted as the session fee of the non-visit entries.
-        var counted = tk.Sum(v => v.IsVisit ? 0 : v.SessionFeeCents);
+        var counted = todayEntries.Sum(v => v.IsVisit ? 0 : v.SessionFeeCents);
         // Today's real visits that came from an appointment, the ones the counter figures are
         // about.
         var seen = todays.Where(v => v.FromAppointment).ToList();

@@ -392,7 +392,7 @@ public sealed partial class GettingStarted : UserControl
         var fromArrow = arrowAt;
         // If no hole was showing, it grows out of the target's centre instead of from the last
         // drawn rectangle.
-        if (!hasHole && target is { } was) fromHole = new Rect(was.X + was.Width / 2, was.Y + was.Height / 2, 0, 0);
+        if (!hasHole && target is { } targetRect) fromHole = new Rect(targetRect.X + targetRect.Width / 2, targetRect.Y + targetRect.Height / 2, 0, 0);
 
         var started = DateTimeOffset.Now;
         // While gliding, the hole stays visible if either end has one. At the end it stays only if

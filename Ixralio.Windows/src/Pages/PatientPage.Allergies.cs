@@ -9,7 +9,6 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using UiFormat = Ixralio.Windows.Services.Display;
 
 namespace Ixralio.Windows.Pages;
 
@@ -213,7 +212,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         foreach (var visit in data.Visits)
         {
             SubNav.Children.Add(NavItem(
-                UiFormat.Date(visit.VisitDate),
+                Display.Date(visit.VisitDate),
                 visit.Reason,
                 null,
                 visit == current,

@@ -111,7 +111,7 @@ public sealed partial class PatientPage
     private void RenderCalls()
     {
         var log = new Button { Content = CallWords("phone", "Log a call"), Style = Ui.Style("PrimaryButton"), IsEnabled = Connection.HasValue, VerticalAlignment = VerticalAlignment.Top };
-        log.Click += History_Click;
+        log.Click += LogCall_Click;
         Heading("Phone calls", $"Calls of the last {PhoneCall.BackDays} days: what was said, and what was advised.", log);
         if (callsSaid is { } said)
             Body.Children.Add(new TextBlock { Text = said, FontSize = 13.5, Foreground = Ui.Brush("#B45309"), TextWrapping = TextWrapping.Wrap });

@@ -172,13 +172,13 @@ public sealed partial class PatientPage : Page, IRefreshable
         Button save = new() { Content = report == null ? "Save report" : "Save changes", Style = Ui.Style("PrimaryButton"), Padding = new Thickness(20, 7, 20, 8), IsEnabled = draft.Title.Trim() != "" && draft.Status != "" };
         Button cancel = new() { Content = "Cancel", Padding = new Thickness(16, 7, 16, 8) };
         wired = WireReportEditor(draft, report, result, title, note, at, save, cancel);
-        StackPanel n = new() { Orientation = Orientation.Horizontal, Spacing = 12 };
-        n.Children.Add(save);
-        n.Children.Add(cancel);
+        StackPanel buttons = new() { Orientation = Orientation.Horizontal, Spacing = 12 };
+        buttons.Children.Add(save);
+        buttons.Children.Add(cancel);
         // Without a result, say what is still needed to save.
         if (draft.Status == "")
         {
-            n.Children.Add(new TextBlock
+            buttons.Children.Add(new TextBlock
             {
                 Text = "Choose Normal or Abnormal to save.",
                 FontSize = 12,
@@ -186,7 +186,7 @@ public sealed partial class PatientPage : Page, IRefreshable
                 VerticalAlignment = VerticalAlignment.Center,
             });
         }
-        column.Children.Add(n);
+        column.Children.Add(buttons);
 
         return new Border { Style = Ui.Style("Card"), Padding = new Thickness(16, 14, 16, 16), Child = column };
     }

@@ -66,7 +66,7 @@ public sealed partial class PatientPage : Page, IRefreshable
 
     static readonly Thickness HistoryRowPadding = new(0, 10, 0, 10);
 
-    async void History_Click(object sender, RoutedEventArgs e) => await LogCallAsync();
+    async void LogCall_Click(object sender, RoutedEventArgs e) => await LogCallAsync();
 
     /// <summary>
     /// Drops the time of day. The offset follows the value's Kind: Utc gives a zero offset, and
@@ -102,16 +102,16 @@ public sealed partial class PatientPage : Page, IRefreshable
     }
 
     /// <summary>The place a candidate points at.</summary>
-    static Place Medical(string tab, string item, string mark, ref CandidateScope a) =>
-        new(a.id, tab, item, mark);
+    static Place Medical(string tab, string item, string mark, ref CandidateScope scope) =>
+        new(scope.id, tab, item, mark);
 
     /// <summary>
     /// Every history candidate opens the overview tab's history list, with a mark of "history-"
     /// plus the card.
     /// </summary>
-    static void Medical(string card, string label, string title, string[] fields, ref CandidateScope a) =>
-        a.list.Add(new Candidate("history", title, $"Medical history · {label}",
-            Medical("overview", "history", $"history-{card}", ref a), fields));
+    static void Medical(string card, string label, string title, string[] fields, ref CandidateScope scope) =>
+        scope.list.Add(new Candidate("history", title, $"Medical history · {label}",
+            Medical("overview", "history", $"history-{card}", ref scope), fields));
 
     /// <summary>Re-renders the overview summary, keeping the scroll position, when it is in view.</summary>
     void HistoryStore_Changed() {

@@ -10,7 +10,6 @@ using Button = Microsoft.UI.Xaml.Controls.Button;
 using FontIcon = Microsoft.UI.Xaml.Controls.FontIcon;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
 using TextBox = Microsoft.UI.Xaml.Controls.TextBox;
-using UIKit = Ixralio.Windows.Services.Ui;
 
 namespace Ixralio.Windows.Pages;
 
@@ -222,7 +221,7 @@ public sealed partial class PatientSummaryPanel : UserControl
         var dot = new Border
         {
             Width = 11, Height = 11, CornerRadius = new CornerRadius(5.5),
-            Background = UIKit.Brush("#F59E0B"), BorderBrush = UIKit.Brush("#FFFFFF"),
+            Background = Ui.Brush("#F59E0B"), BorderBrush = Ui.Brush("#FFFFFF"),
             BorderThickness = new Thickness(2), IsHitTestVisible = false,
 
             HorizontalAlignment = HorizontalAlignment.Right,
@@ -255,21 +254,21 @@ public sealed partial class PatientSummaryPanel : UserControl
 
             Text = headline, FontSize = 18, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
             LineHeight = 26, CharacterSpacing = -10,
-            Foreground = UIKit.Brush("#10233C"), TextWrapping = TextWrapping.Wrap
+            Foreground = Ui.Brush("#10233C"), TextWrapping = TextWrapping.Wrap
         });
 
         if (made.Summary.ActiveProblems.Count > 0 || made.Summary.Medications.Count > 0)
         {
-            var at = new StackPanel { Spacing = 9, Margin = new Thickness(0, 14, 0, 0) };
+            var glance = new StackPanel { Spacing = 9, Margin = new Thickness(0, 14, 0, 0) };
             if (made.Summary.ActiveProblems.Count > 0)
-                at.Children.Add(GlanceRow("\uE95E", "Problems",
+                glance.Children.Add(GlanceRow("\uE95E", "Problems",
                     made.Summary.ActiveProblems.Select(item => item.Problem),
                     "#EFF6FF", "#BFDBFE", "#1E40AF"));
             if (made.Summary.Medications.Count > 0)
-                at.Children.Add(GlanceRow("\uE7B8", "Medicines",
+                glance.Children.Add(GlanceRow("\uE7B8", "Medicines",
                     made.Summary.Medications.Select(item => item.Name),
                     "#F5F3FF", "#DDD6FE", "#5B21B6"));
-            parts.Add(at);
+            parts.Add(glance);
         }
 
         var needed = Attention(made.Summary.NeedsAttention);
@@ -277,13 +276,13 @@ public sealed partial class PatientSummaryPanel : UserControl
         {
             var badge = new Border
             {
-                Background = UIKit.Brush("#FDECC8"), CornerRadius = new CornerRadius(9),
+                Background = Ui.Brush("#FDECC8"), CornerRadius = new CornerRadius(9),
                 Padding = new Thickness(8, 1, 8, 2), HorizontalAlignment = HorizontalAlignment.Left,
                 Child = new TextBlock
                 {
                     Text = needed.Count.ToString(), FontSize = 11,
                     FontWeight = Microsoft.UI.Text.FontWeights.Bold,
-                    Foreground = UIKit.Brush("#92400E")
+                    Foreground = Ui.Brush("#92400E")
                 }
             };
             parts.Add(Part("Needs attention", "\uE7BA", Flags(needed, freshnow), "#92400E", badge));
@@ -302,7 +301,7 @@ public sealed partial class PatientSummaryPanel : UserControl
                     new TextBlock
                     {
                         Text = "the latest readings and how they have moved", FontSize = 12,
-                        Foreground = UIKit.Brush("#8492A6"), TextTrimming = TextTrimming.CharacterEllipsis
+                        Foreground = Ui.Brush("#8492A6"), TextTrimming = TextTrimming.CharacterEllipsis
                     }));
         }
 
@@ -317,7 +316,7 @@ public sealed partial class PatientSummaryPanel : UserControl
             details.Children.Add(new TextBlock
             {
                 Text = more, FontSize = 15, LineHeight = 26,
-                Foreground = UIKit.Brush("#334155"), TextWrapping = TextWrapping.Wrap
+                Foreground = Ui.Brush("#334155"), TextWrapping = TextWrapping.Wrap
             });
 
         var records = new List<UIElement>();
@@ -342,7 +341,7 @@ public sealed partial class PatientSummaryPanel : UserControl
             Text = showDetails ? "Hide full summary" : "Show full summary", FontSize = 13,
             FontWeight = Microsoft.UI.Text.FontWeights.SemiBold
         });
-        toggleRow.Children.Add(UIKit.Icon(showDetails ? "\uE70E" : "\uE70D", 11));
+        toggleRow.Children.Add(Ui.Icon(showDetails ? "\uE70E" : "\uE70D", 11));
         var expand = new HyperlinkButton
         {
             Content = toggleRow,
@@ -372,7 +371,7 @@ public sealed partial class PatientSummaryPanel : UserControl
                    + (upToDate && !fromCopy
                        ? "Up to date with the record, so refreshing uses no credits"
                        : "From the record as it was then"),
-            FontSize = 12, Foreground = UIKit.Brush("#64748B"),
+            FontSize = 12, Foreground = Ui.Brush("#64748B"),
             TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Right,
             HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center
         };
@@ -402,7 +401,7 @@ public sealed partial class PatientSummaryPanel : UserControl
     /// </summary>
     static UIElement Hairline() => new Border
     {
-        Height = UIKit.Hair, Background = UIKit.Brush(Rule),
+        Height = Ui.Hair, Background = Ui.Brush(Rule),
         Margin = new Thickness(-20, 18, -20, 0)
     };
 
@@ -447,13 +446,13 @@ public sealed partial class PatientSummaryPanel : UserControl
 
             var pill = new Border
             {
-                Background = UIKit.Brush(back), BorderBrush = UIKit.Brush(edge),
-                BorderThickness = new Thickness(UIKit.Hair), CornerRadius = new CornerRadius(12),
+                Background = Ui.Brush(back), BorderBrush = Ui.Brush(edge),
+                BorderThickness = new Thickness(Ui.Hair), CornerRadius = new CornerRadius(12),
                 Padding = new Thickness(10, 3, 10, 4), MaxWidth = 260,
                 Child = new TextBlock
                 {
                     Text = name, FontSize = 12.5, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-                    Foreground = UIKit.Brush(fore), TextTrimming = TextTrimming.CharacterEllipsis
+                    Foreground = Ui.Brush(fore), TextTrimming = TextTrimming.CharacterEllipsis
                 }
             };
             ToolTipService.SetToolTip(pill, name);
@@ -481,9 +480,9 @@ public sealed partial class PatientSummaryPanel : UserControl
             row.Children.Add(new Border
             {
                 Width = 30, Height = 30, CornerRadius = new CornerRadius(8), VerticalAlignment = VerticalAlignment.Top,
-                Background = UIKit.Brush(allergy ? "#FEE2E2" : "#FEF3C7"),
-                Child = UIKit.Icon(AttentionGlyph.GetValueOrDefault(item.Kind, "\uE946"), 13,
-                                   UIKit.Brush(allergy ? "#B91C1C" : "#B45309"))
+                Background = Ui.Brush(allergy ? "#FEE2E2" : "#FEF3C7"),
+                Child = Ui.Icon(AttentionGlyph.GetValueOrDefault(item.Kind, "\uE946"), 13,
+                                   Ui.Brush(allergy ? "#B91C1C" : "#B45309"))
             });
             var text = new StackPanel { Spacing = 2, Padding = new Thickness(0, 3, 0, 0) };
             // A long title with no detail reads as a sentence, so it gets a lighter weight and
@@ -493,12 +492,12 @@ public sealed partial class PatientSummaryPanel : UserControl
             {
                 Text = item.Title, FontSize = 14, TextWrapping = TextWrapping.Wrap,
                 FontWeight = sentence ? Microsoft.UI.Text.FontWeights.Medium : Microsoft.UI.Text.FontWeights.SemiBold,
-                Foreground = UIKit.Brush(sentence ? "#334155" : "#1F2937")
+                Foreground = Ui.Brush(sentence ? "#334155" : "#1F2937")
             });
             if (item.Detail != "")
                 text.Children.Add(new TextBlock
                 {
-                    Text = item.Detail, FontSize = 13, Foreground = UIKit.Brush("#64748B"),
+                    Text = item.Detail, FontSize = 13, Foreground = Ui.Brush("#64748B"),
                     TextWrapping = TextWrapping.Wrap
                 });
             Grid.SetColumn(text, 1);
@@ -515,7 +514,7 @@ public sealed partial class PatientSummaryPanel : UserControl
         var grid = new Grid();
         var cells = tiles.Select(tile => new Border
         {
-            Child = tile, BorderBrush = UIKit.Brush(Rule)
+            Child = tile, BorderBrush = Ui.Brush(Rule)
         }).ToList();
 
         for (int index = 0; index < cells.Count; index++)
@@ -555,7 +554,7 @@ public sealed partial class PatientSummaryPanel : UserControl
                 Grid.SetColumnSpan(cells[index], last ? definitions : 1);
                 // A left divider is drawn only between columns, never on the first cell of a row.
                 cells[index].BorderThickness = new Thickness(
-                    place == 0 ? 0 : UIKit.Hair, 0, 0, 0);
+                    place == 0 ? 0 : Ui.Hair, 0, 0, 0);
                 cells[index].Padding = new Thickness(
                     place == 0 ? 0 : 16, 0, last || place == definitions - 1 ? 0 : 16, 0);
                 cells[index].Margin = new Thickness(0, row == 0 ? 0 : 16, 0, 0);
@@ -574,11 +573,11 @@ public sealed partial class PatientSummaryPanel : UserControl
         {
             Text = label, FontSize = 12,
             FontWeight = Microsoft.UI.Text.FontWeights.Medium,
-            Foreground = UIKit.Brush("#556275"),
+            Foreground = Ui.Brush("#556275"),
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         ToolTipService.SetToolTip(labelText, label);
-        var whenText = new TextBlock { Text = when, FontSize = 12, Foreground = UIKit.Brush("#8492A6") };
+        var whenText = new TextBlock { Text = when, FontSize = 12, Foreground = Ui.Brush("#8492A6") };
         Grid.SetColumn(whenText, 1);
         var top = new Grid
         {
@@ -589,7 +588,7 @@ public sealed partial class PatientSummaryPanel : UserControl
         var figure = new TextBlock
         {
             FontSize = 22, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-            Foreground = UIKit.Brush("#0F172A"), CharacterSpacing = -20,
+            Foreground = Ui.Brush("#0F172A"), CharacterSpacing = -20,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         figure.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = value });
@@ -598,7 +597,7 @@ public sealed partial class PatientSummaryPanel : UserControl
             {
                 Text = " " + unit, FontSize = 12,
                 FontWeight = Microsoft.UI.Text.FontWeights.Medium,
-                Foreground = UIKit.Brush("#64748B"), CharacterSpacing = 0
+                Foreground = Ui.Brush("#64748B"), CharacterSpacing = 0
             });
         var figureRow = new StackPanel
         {
@@ -617,7 +616,7 @@ public sealed partial class PatientSummaryPanel : UserControl
 
     static TextBlock NoteText(string text) => new()
     {
-        Text = text, FontSize = 11.5, Foreground = UIKit.Brush("#64748B"),
+        Text = text, FontSize = 11.5, Foreground = Ui.Brush("#64748B"),
         TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center
     };
 
@@ -649,7 +648,7 @@ public sealed partial class PatientSummaryPanel : UserControl
                 note.Children.Add(new Border
                 {
                     Width = 8, Height = 8, CornerRadius = new CornerRadius(4),
-                    Background = UIKit.Brush(line.Colour),
+                    Background = Ui.Brush(line.Colour),
                     VerticalAlignment = VerticalAlignment.Center
                 });
                 var name = NoteText(line.Name);
@@ -659,8 +658,8 @@ public sealed partial class PatientSummaryPanel : UserControl
         }
         else if (measure.Change is { } change)
         {
-            note.Children.Add(UIKit.Icon(change.Delta == 0 ? "minus"
-                : change.Delta > 0 ? "trending-up" : "trending-down", 11, UIKit.Brush("#64748B")));
+            note.Children.Add(Ui.Icon(change.Delta == 0 ? "minus"
+                : change.Delta > 0 ? "trending-up" : "trending-down", 11, Ui.Brush("#64748B")));
             // The absolute value is formatted because the word and icon already carry the
             // direction.
             note.Children.Add(NoteText((change.Delta == 0 ? "No change"
@@ -683,16 +682,16 @@ public sealed partial class PatientSummaryPanel : UserControl
     static Border FlagPill(string text, string icon, string back, string edge, string fore)
     {
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3 };
-        content.Children.Add(UIKit.Icon(icon, 10, UIKit.Brush(fore)));
+        content.Children.Add(Ui.Icon(icon, 10, Ui.Brush(fore)));
         content.Children.Add(new TextBlock
         {
             Text = text, FontSize = 11, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-            Foreground = UIKit.Brush(fore)
+            Foreground = Ui.Brush(fore)
         });
         return new Border
         {
-            Background = UIKit.Brush(back), BorderBrush = UIKit.Brush(edge),
-            BorderThickness = new Thickness(UIKit.Hair), CornerRadius = new CornerRadius(9),
+            Background = Ui.Brush(back), BorderBrush = Ui.Brush(edge),
+            BorderThickness = new Thickness(Ui.Hair), CornerRadius = new CornerRadius(9),
             Padding = new Thickness(7, 1, 8, 2), VerticalAlignment = VerticalAlignment.Center,
             Child = content
         };
@@ -724,12 +723,12 @@ public sealed partial class PatientSummaryPanel : UserControl
             entry.Children.Add(new TextBlock
             {
                 Text = name, FontSize = 14, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-                Foreground = UIKit.Brush("#0F172A"), TextWrapping = TextWrapping.Wrap
+                Foreground = Ui.Brush("#0F172A"), TextWrapping = TextWrapping.Wrap
             });
             if (detail != "")
                 entry.Children.Add(new TextBlock
                 {
-                    Text = detail, FontSize = 13, Foreground = UIKit.Brush("#64748B"),
+                    Text = detail, FontSize = 13, Foreground = Ui.Brush("#64748B"),
                     TextWrapping = TextWrapping.Wrap
                 });
             stack.Children.Add(entry);
@@ -747,7 +746,7 @@ public sealed partial class PatientSummaryPanel : UserControl
         var begun = new StackPanel
         {
             Margin = new Thickness(4, 0, 0, 0),
-            BorderBrush = UIKit.Brush("#DDD9FA"), BorderThickness = new Thickness(2, 0, 0, 0),
+            BorderBrush = Ui.Brush("#DDD9FA"), BorderThickness = new Thickness(2, 0, 0, 0),
             Padding = new Thickness(17, 0, 0, 0), Spacing = 13
         };
         foreach (var point in course)
@@ -756,8 +755,8 @@ public sealed partial class PatientSummaryPanel : UserControl
             entry.Children.Add(new Border
             {
                 Width = 10, Height = 10, CornerRadius = new CornerRadius(5),
-                Background = UIKit.Brush("#8B5CF6"),
-                BorderBrush = UIKit.Brush("#FFFFFF"), BorderThickness = new Thickness(2),
+                Background = Ui.Brush("#8B5CF6"),
+                BorderBrush = Ui.Brush("#FFFFFF"), BorderThickness = new Thickness(2),
                 HorizontalAlignment = HorizontalAlignment.Left,
                 VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(-23, 5, 0, 0)
             });
@@ -767,11 +766,11 @@ public sealed partial class PatientSummaryPanel : UserControl
                 words.Children.Add(new TextBlock
                 {
                     Text = Ixralio.Core.Sync.Attention.ShortDates(point.Date), FontSize = 11.5, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-                    Foreground = UIKit.Brush("#7C3AED")
+                    Foreground = Ui.Brush("#7C3AED")
                 });
             words.Children.Add(new TextBlock
             {
-                Text = point.Summary, FontSize = 14, Foreground = UIKit.Brush("#1E293B"),
+                Text = point.Summary, FontSize = 14, Foreground = Ui.Brush("#1E293B"),
                 TextWrapping = TextWrapping.Wrap
             });
             entry.Children.Add(words);

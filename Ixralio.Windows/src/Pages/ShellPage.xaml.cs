@@ -311,13 +311,13 @@ public sealed partial class ShellPage : Page
             return;
         }
         // Region rects are in physical pixels. At scale 1.5, a pill 416 wide becomes 624.
-        double s = XamlRoot.RasterizationScale;
+        double scale = XamlRoot.RasterizationScale;
         // TransformBounds reads where the pill actually is on the window.
-        var b = SearchTrigger.TransformToVisual(null).TransformBounds(
+        var bounds = SearchTrigger.TransformToVisual(null).TransformBounds(
             new global::Windows.Foundation.Rect(0, 0, SearchTrigger.ActualWidth, SearchTrigger.ActualHeight));
         var rect = new global::Windows.Graphics.RectInt32(
-            (int)Math.Round(b.X * s), (int)Math.Round(b.Y * s),
-            (int)Math.Round(b.Width * s), (int)Math.Round(b.Height * s));
+            (int)Math.Round(bounds.X * scale), (int)Math.Round(bounds.Y * scale),
+            (int)Math.Round(bounds.Width * scale), (int)Math.Round(bounds.Height * scale));
         // An unchanged rect is not handed over again on every resize.
         if (shownPassthrough is { } shown && shown.Equals(rect))
         {

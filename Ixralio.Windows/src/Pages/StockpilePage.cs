@@ -850,17 +850,17 @@ public sealed partial class StockpilePage : Page, IRefreshable
 
         var stats = new Grid { ColumnSpacing = 48 };
         stats.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var on = new StackPanel();
-        on.Children.Add(new TextBlock
+        var onHand = new StackPanel();
+        onHand.Children.Add(new TextBlock
         {
             Text = item.Quantity.ToString("N0", Culture),
             FontSize = 36,
             FontWeight = FontWeights.SemiBold,
             Foreground = Ui.Brush(level == "ok" ? "#047857" : "#C2410C"),
         });
-        on.Children.Add(new TextBlock { Text = Unit(item.UnitType, item.Quantity) + " available", Style = Ui.Style("Muted") });
-        on.Children.Add(Meter(item));
-        stats.Children.Add(on);
+        onHand.Children.Add(new TextBlock { Text = Unit(item.UnitType, item.Quantity) + " available", Style = Ui.Style("Muted") });
+        onHand.Children.Add(Meter(item));
+        stats.Children.Add(onHand);
 
         var details = new[]
         {

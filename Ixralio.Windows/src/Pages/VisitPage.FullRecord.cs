@@ -121,11 +121,11 @@ public sealed partial class VisitPage : Page
         var history = new StackPanel { Spacing = 14 };
         // Medicine allergies plus the unknown-drug flag. The field turns red only when there is at
         // least one.
-        var can = allergies.Select(allergy => allergy.Medication)
+        var allergicTo = allergies.Select(allergy => allergy.Medication)
             .Concat(patient.AllergicToUnknownDrugs ? ["an unknown drug"] : []).ToList();
         history.Children.Add(Field("Allergies",
-            can.Count > 0 ? string.Join(", ", can) : "No medicine allergies recorded",
-            can.Count > 0 ? "#B91C1C" : null));
+            allergicTo.Count > 0 ? string.Join(", ", allergicTo) : "No medicine allergies recorded",
+            allergicTo.Count > 0 ? "#B91C1C" : null));
         List<(string Kind, string Label)> noMedicine = History.OtherAllergies(patient);
         if (noMedicine.Count > 0)
         {

@@ -40,15 +40,15 @@ public sealed partial class VisitPage : Page
             }
             page.ShowLabAdd();
         }
-        public void OnValueChanged(object a, TextChangedEventArgs b)
+        public void OnValueChanged(object sender, TextChangedEventArgs e)
         {
             SaveDraft();
         }
-        public void OnUnitChanged(object a, TextChangedEventArgs b)
+        public void OnUnitChanged(object sender, TextChangedEventArgs e)
         {
             SaveDraft();
         }
-        public void FocusValue(object a, RoutedEventArgs b)
+        public void FocusValue(object sender, RoutedEventArgs e)
         {
             value.Focus(FocusState.Keyboard);
             value.StartBringIntoView();
@@ -66,7 +66,7 @@ public sealed partial class VisitPage : Page
         /// The remove handler gets a function rather than an action. Calling it dims the row and
         /// returns the way to undo the dimming.
         /// </summary>
-        public async void OnRemoveClick(object a, RoutedEventArgs b)
+        public async void OnRemoveClick(object sender, RoutedEventArgs e)
         {
             await onRemove(entry, dimAction ?? (dimAction = Dim));
         }
@@ -124,10 +124,10 @@ public sealed partial class VisitPage : Page
             }
             filter.query = box.Text.Trim();
             // Names matching a recorded allergy by VisitText.Key are never offered.
-            IEnumerable<string> en = page.medicineNames.Where<string>(notAllergic ?? (notAllergic = NotAllergic));
+            IEnumerable<string> allowed = page.medicineNames.Where<string>(notAllergic ?? (notAllergic = NotAllergic));
             // Prefix matches come first, then names that contain the query elsewhere, capped at 40
             // in total. An empty query closes the list.
-            box.ItemsSource = ((filter.query == "") ? null : en.Where<string>(filter.StartsWithQuery).Concat<string>(en.Where<string>(filter.ContainsQuery)).Take<string>(40)
+            box.ItemsSource = ((filter.query == "") ? null : allowed.Where<string>(filter.StartsWithQuery).Concat<string>(allowed.Where<string>(filter.ContainsQuery)).Take<string>(40)
                 .ToList());
         }
         public bool NotAllergic(string known)
@@ -140,7 +140,7 @@ public sealed partial class VisitPage : Page
             box.Text = (args.SelectedItem as string) ?? box.Text;
             page.Settle(row);
         }
-        public void OnNameLeft(object a, RoutedEventArgs b)
+        public void OnNameLeft(object sender, RoutedEventArgs e)
         {
             page.Settle(row);
         }
@@ -152,12 +152,12 @@ public sealed partial class VisitPage : Page
             List<string> list = VisitText.CommonInstructions.Where<string>((string option) => option.Contains(typed, StringComparison.OrdinalIgnoreCase) && !option.Equals(typed, StringComparison.OrdinalIgnoreCase)).ToList();
             advice.ItemsSource = ((list.Count > 0) ? list : VisitText.CommonInstructions.ToList());
         }
-        public void OnAdviceFocused(object a, RoutedEventArgs b)
+        public void OnAdviceFocused(object sender, RoutedEventArgs e)
         {
             advice.ItemsSource = VisitText.CommonInstructions.ToList();
             advice.IsSuggestionListOpen = true;
         }
-        public void OnAdviceChanged(AutoSuggestBox a, AutoSuggestBoxTextChangedEventArgs args)
+        public void OnAdviceChanged(AutoSuggestBox sender, AutoSuggestBoxTextChangedEventArgs args)
         {
             if (args.Reason == AutoSuggestionBoxTextChangeReason.UserInput)
             {
@@ -165,11 +165,11 @@ public sealed partial class VisitPage : Page
             }
             Refresh();
         }
-        public void OnSelectionChanged(object a, SelectionChangedEventArgs b)
+        public void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             Refresh();
         }
-        public void OnRemoveClick(object a, RoutedEventArgs b)
+        public void OnRemoveClick(object sender, RoutedEventArgs e)
         {
             page.RemoveMedicine(added);
         }
@@ -224,37 +224,37 @@ public sealed partial class VisitPage : Page
         /// <summary>Colours the picker by the chosen status, or as a warning when none is chosen.</summary>
         private void Paint()
         {
-            string a;
-            string b;
-            string d;
+            string background;
+            string border;
+            string foreground;
             // No selection is painted amber as a warning, "NONE" is painted neutral, and any other
             // status is painted violet.
             if (status.SelectedIndex >= 0)
             {
                 if (!(statuses[status.SelectedIndex].Value == "NONE"))
                 {
-                    a = "#F5F3FF";
-                    b = "#C4B5FD";
-                    d = "#5B21B6";
+                    background = "#F5F3FF";
+                    border = "#C4B5FD";
+                    foreground = "#5B21B6";
                 }
                 else
                 {
-                    a = "#FFFFFF";
-                    b = "#CBD5E1";
-                    d = "#475569";
+                    background = "#FFFFFF";
+                    border = "#CBD5E1";
+                    foreground = "#475569";
                 }
             }
             else
             {
-                a = "#FFFBEB";
-                b = "#FCD34D";
-                d = "#78350F";
+                background = "#FFFBEB";
+                border = "#FCD34D";
+                foreground = "#78350F";
             }
-            status.Background = Ui.Brush(a);
-            status.BorderBrush = Ui.Brush(b);
-            status.Foreground = Ui.Brush(d);
+            status.Background = Ui.Brush(background);
+            status.BorderBrush = Ui.Brush(border);
+            status.Foreground = Ui.Brush(foreground);
         }
-        public async void OnStatusChanged(object a, SelectionChangedEventArgs b)
+        public async void OnStatusChanged(object sender, SelectionChangedEventArgs e)
         {
             // Painting comes before the reverting check so the colours still follow a reverted
             // selection.
@@ -266,7 +266,7 @@ public sealed partial class VisitPage : Page
             // This is the index of the status saved before this change, taken before the save
             // runs. If that status is not in the list it is -1, and a revert then clears the
             // selection.
-            int num = Array.FindIndex(statuses, (option) => option.Value == page.patient.ReproductiveStatus);
+            int savedIndex = Array.FindIndex(statuses, (option) => option.Value == page.patient.ReproductiveStatus);
             StatusSave save = new StatusSave
             {
                 picker = this,
@@ -287,7 +287,7 @@ public sealed partial class VisitPage : Page
                 // The flag makes the handler skip the save that setting SelectedIndex would
                 // otherwise trigger again.
                 reverting = true;
-                status.SelectedIndex = num;
+                status.SelectedIndex = savedIndex;
                 reverting = false;
                 saved.Foreground = Ui.Brush("#DC2626");
                 saved.Text = exception.Message;
@@ -427,7 +427,7 @@ public sealed partial class VisitPage : Page
                 ShowStatus(ex.Message);
             }
         }
-        public void OnBoxTextChanged(AutoSuggestBox a, AutoSuggestBoxTextChangedEventArgs args)
+        public void OnBoxTextChanged(AutoSuggestBox sender, AutoSuggestBoxTextChangedEventArgs args)
         {
             // The add button follows the box text on every change, including programmatic clears.
             add.IsEnabled = box.Text.Trim() != "";
@@ -440,20 +440,20 @@ public sealed partial class VisitPage : Page
                     .ToList());
             }
         }
-        public async void OnQuerySubmitted(AutoSuggestBox a, AutoSuggestBoxQuerySubmittedEventArgs args)
+        public async void OnQuerySubmitted(AutoSuggestBox sender, AutoSuggestBoxQuerySubmittedEventArgs args)
         {
             // A chosen suggestion takes priority over the typed text.
             await SaveAllergy((args.ChosenSuggestion as string) ?? args.QueryText);
         }
-        public async void OnAddClick(object a, RoutedEventArgs b)
+        public async void OnAddClick(object sender, RoutedEventArgs e)
         {
             await SaveAllergy();
         }
-        public async void OnOpened(object a, object b)
+        public async void OnOpened(object sender, object e)
         {
             await ShowAllergies();
         }
-        public void FocusBox(object a, object b)
+        public void FocusBox(object sender, object e)
         {
             box.Focus(FocusState.Programmatic);
         }
@@ -464,7 +464,7 @@ public sealed partial class VisitPage : Page
         public AllergyEditorState editor;
         public Action<ClinicStore> removeAction;
         /// <summary>Removes this allergy and redraws the list.</summary>
-        public async void OnRemoveClick(object a, RoutedEventArgs b)
+        public async void OnRemoveClick(object sender, RoutedEventArgs e)
         {
             try
             {

@@ -16,8 +16,6 @@ using Ixralio.Windows.Services;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.System;
 using Windows.UI;
-using LucideGlyph = Ixralio.Windows.Services.LucideIcon;
-using Sui = Ixralio.Windows.Services.Ui;
 
 namespace Ixralio.Windows.Pages;
 
@@ -86,12 +84,12 @@ public sealed partial class VisitPage
 					Text = entry.Unit,
 					MaxLength = 30,
 					FontSize = 14,
-					Foreground = Sui.Brush("#475569")
+					Foreground = Ui.Brush("#475569")
 				};
 				AutomationProperties.SetName(name, $"Test {i + 1} name");
 				AutomationProperties.SetName(value, $"Test {i + 1} result");
 				AutomationProperties.SetName(unit, $"Test {i + 1} unit");
-				var listedHint = new TextBlock { FontSize = 12, Foreground = Sui.Brush("#475569"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 4, 0, 0) };
+				var listedHint = new TextBlock { FontSize = 12, Foreground = Ui.Brush("#475569"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 4, 0, 0) };
 				void SetListedHint()
 				{
 					// The entry is compared by reference so it never matches itself. Two rows with
@@ -119,8 +117,8 @@ public sealed partial class VisitPage
 
 				var remove = new Button
 				{
-					Content = new LucideGlyph { Glyph = "\uE711", FontSize = 11 },
-					Style = Sui.Style("GhostIconButton"),
+					Content = new LucideIcon { Glyph = "\uE711", FontSize = 11 },
+					Style = Ui.Style("GhostIconButton"),
 					// It keeps its slot when there is nothing to remove, so that discovering it does not move the fields.
 					Opacity = customLabs.Count == 1 ? 0 : 1,
 					IsEnabled = customLabs.Count > 1
@@ -152,7 +150,7 @@ public sealed partial class VisitPage
 				FontSize = 14,
 				FontWeight = FontWeights.SemiBold,
 				Padding = new Thickness(2, 2, 6, 3),
-				Foreground = Sui.Brush("#185791"),
+				Foreground = Ui.Brush("#185791"),
 				IsEnabled = customLabs.Count < 20
 			};
 			add.Click += (_, _) =>
@@ -177,7 +175,7 @@ public sealed partial class VisitPage
 					Text = test.Name,
 					FontSize = 14,
 					FontWeight = FontWeights.Medium,
-					Foreground = Sui.Brush("#334155"),
+					Foreground = Ui.Brush("#334155"),
 					VerticalAlignment = VerticalAlignment.Center,
 					TextWrapping = TextWrapping.Wrap,
 					MaxLines = 2,
@@ -195,7 +193,7 @@ public sealed partial class VisitPage
 					Text = draft.Unit ?? "",
 					MaxLength = 30,
 					FontSize = 14,
-					Foreground = Sui.Brush("#475569")
+					Foreground = Ui.Brush("#475569")
 				};
 				AutomationProperties.SetName(value, test.Name);
 				AutomationProperties.SetName(unit, $"{test.Name} unit, if not {(test.Unit == "" ? "the usual one" : test.Unit)}");
@@ -387,8 +385,8 @@ public sealed partial class VisitPage
 		// The heading says why these rows are here
 
 		var header = new StackPanel { Spacing = 2, Margin = new Thickness(0, 4, 0, 10) };
-		header.Children.Add(new TextBlock { Text = "Values entered for this visit", FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = Sui.Brush("#1E293B") });
-		header.Children.Add(new TextBlock { Text = "These are in this visit's test results and on the patient's record. Use the bin to take one back out.", FontSize = 12, Foreground = Sui.Brush("#64748B"), TextWrapping = TextWrapping.Wrap });
+		header.Children.Add(new TextBlock { Text = "Values entered for this visit", FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("#1E293B") });
+		header.Children.Add(new TextBlock { Text = "These are in this visit's test results and on the patient's record. Use the bin to take one back out.", FontSize = 12, Foreground = Ui.Brush("#64748B"), TextWrapping = TextWrapping.Wrap });
 		host.Children.Add(header);
 
 		// The panel holding the values just entered is animated in below.
@@ -398,14 +396,14 @@ public sealed partial class VisitPage
 		foreach (var (name, rows) in sections)
 		{
 			var body = new StackPanel();
-			body.Children.Add(new TextBlock { Text = name, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Sui.Brush("#0F172A"), TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 0, 0, 4) });
+			body.Children.Add(new TextBlock { Text = name, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("#0F172A"), TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 0, 0, 4) });
 			// A line above each row but the first, which has the heading above it.
 			for (var i = 0; i < rows.Count; i++)
 			{
 				body.Children.Add(new Border
 				{
-					BorderBrush = Sui.Brush("#F1F5F9"),
-					BorderThickness = new Thickness(0, i == 0 ? 0 : Sui.Hair, 0, 0),
+					BorderBrush = Ui.Brush("#F1F5F9"),
+					BorderThickness = new Thickness(0, i == 0 ? 0 : Ui.Hair, 0, 0),
 					Padding = new Thickness(0, 3, 0, 3),
 					Child = LabTestRow(rows[i], remove)
 				});
@@ -413,9 +411,9 @@ public sealed partial class VisitPage
 
 			var panel = new Border
 			{
-				Background = Sui.Brush("#FFFFFF"),
-				BorderBrush = Sui.Brush("#E2E8F0"),
-				BorderThickness = new Thickness(Sui.Hair),
+				Background = Ui.Brush("#FFFFFF"),
+				BorderBrush = Ui.Brush("#E2E8F0"),
+				BorderThickness = new Thickness(Ui.Hair),
 				CornerRadius = new CornerRadius(6),
 				Padding = new Thickness(14, 10, 8, 4),
 				Child = body

@@ -36,10 +36,10 @@ public sealed partial class VisitPage
         {
             // Waits 250 ms so quick changes in a row start only one check.
             await Task.Delay(250, mine.Token);
-            var s = AppServices.Current.Sync;
+            var sync = AppServices.Current.Sync;
             var checkRows = rows.Select(row => (row.CheckId, row.Settled)).Append((UsualSlot, names[0])).ToList();
             // The usual slot goes in with only the first name, after the rows already checked.
-            var results = await SafetyService.AlternativesAsync(patientLocalId, checkRows, UsualSlot, names, s.Api, !s.WorkOffline, patient?.ServerId);
+            var results = await SafetyService.AlternativesAsync(patientLocalId, checkRows, UsualSlot, names, sync.Api, !sync.WorkOffline, patient?.ServerId);
             // A later call has replaced this source and owns the state, so this result is dropped.
             if (mine.IsCancellationRequested) return;
             if (results == null) { usualChecks = null; usualCheckKey = "unchecked"; }

@@ -57,10 +57,10 @@ public static class Greeting
         {
             // Before 17:00 the day is still open to walk-ins. From evening through 04:59 it reads
             // in the past tense.
-            string morning = (part == "morning" || part == "afternoon")
+            string nothingBooked = (part == "morning" || part == "afternoon")
                 ? "Nothing is booked for today, so it is walk-ins only."
                 : "Nothing was booked for today.";
-            return morning + nudge;
+            return nothingBooked + nudge;
         }
 
         // Uses >= rather than ==, so a seen count above total still reads as done.

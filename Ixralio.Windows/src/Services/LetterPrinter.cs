@@ -87,8 +87,8 @@ public static class LetterPrinter
         DateOnly date, double zoom = 1)
     {
         var header = setup.HeaderHtml.Trim();
-        var clinic = string.IsNullOrEmpty(AppServices.Current.DoctorName) ? settings.PractitionerName : AppServices.Current.DoctorName;
-        var banner = $"""<div class="rx-header">{(header == "" ? ClinicStore.StarterHeader(settings.ClinicName, clinic) : header)}</div>""";
+        var doctor = string.IsNullOrEmpty(AppServices.Current.DoctorName) ? settings.PractitionerName : AppServices.Current.DoctorName;
+        var banner = $"""<div class="rx-header">{(header == "" ? ClinicStore.StarterHeader(settings.ClinicName, doctor) : header)}</div>""";
 
         // Same font as the prescription printer.
         var fontFace = header.Length < 1_400_000 && PrescriptionPrinter.FontData() is { } font
@@ -148,7 +148,7 @@ public static class LetterPrinter
                 <div class="letter-body">{{paragraphs}}</div>
                 <div class="rx-signature"><div>
                   <span class="rx-signature-line"></span>
-                  <p class="rx-signature-name">{{Encode(clinic)}}</p>
+                  <p class="rx-signature-name">{{Encode(doctor)}}</p>
                   {{(signatoryRole == "" ? "" : "<p class=\"rx-signature-role\">" + Encode(signatoryRole) + "</p>")}}
                   <p class="rx-label" style="margin:0">Signature and stamp</p>
                 </div></div>

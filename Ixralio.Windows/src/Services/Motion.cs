@@ -474,28 +474,28 @@ public static class Motion
         if (!(Enabled && !Still))
             return;
 
-        if (card.BorderBrush is not SolidColorBrush { Color: var brge }
-          ||card.Background is not SolidColorBrush { Color: var backg })
+        if (card.BorderBrush is not SolidColorBrush { Color: var borderColour }
+          ||card.Background is not SolidColorBrush { Color: var backgroundColour })
         {
             return;
         }
 
         // New brushes, so only this card changes and not a brush it may share with others.
-        var borderBrush   = new SolidColorBrush(brge);
-        var backgBrush    = new SolidColorBrush(backg);
+        var borderBrush   = new SolidColorBrush(borderColour);
+        var backgroundBrush    = new SolidColorBrush(backgroundColour);
 
         card.BorderBrush = borderBrush;
-        card.Background    = backgBrush;
+        card.Background    = backgroundBrush;
 
         var story = new Storyboard();
 
-        AddMilliseconds(borderBrush, edge);
-        AddMilliseconds(backgBrush, surface);
+        AddFade(borderBrush, edge);
+        AddFade(backgroundBrush, surface);
 
         story.Begin();
         return;
 
-        void AddMilliseconds(SolidColorBrush brush, global::Windows.UI.Color from)
+        void AddFade(SolidColorBrush brush, global::Windows.UI.Color from)
         {
             // Runs from the given highlight colour back to the card's own colour.
             var fade = new ColorAnimation

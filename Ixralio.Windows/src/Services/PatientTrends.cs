@@ -198,8 +198,8 @@ public sealed record PatientTrends(
             // Twelve months ending with the current one, oldest first: a March today gives April
             // of the previous year through March. Visits count by the "yyyy-MM" prefix of their
             // date string.
-            var month0 = new DateOnly(today.Year, today.Month, 1).AddMonths(-back);
-            var month = month0.ToString("yyyy-MM", CultureInfo.InvariantCulture);
+            var monthStart = new DateOnly(today.Year, today.Month, 1).AddMonths(-back);
+            var month = monthStart.ToString("yyyy-MM", CultureInfo.InvariantCulture);
             byMonth.Add((month, visits.Count(visit => visit.VisitDate.StartsWith(month, StringComparison.Ordinal))));
         }
 
@@ -293,9 +293,9 @@ public sealed record PatientTrends(
                     rest = item.Trim()[test.Label.Length..].Trim();
                 }
                 if (Number(rest) is not { } value) continue;
-                var stamp = name.ToLowerInvariant();
-                if (!labs.TryGetValue(stamp, out var lab))
-                    labs[stamp] = lab = new LabTrend(name, isOther ? "Other tests" : group!.Label, []);
+                var labKey = name.ToLowerInvariant();
+                if (!labs.TryGetValue(labKey, out var lab))
+                    labs[labKey] = lab = new LabTrend(name, isOther ? "Other tests" : group!.Label, []);
                 // A repeat of the same day and value under the same test is not added again.
                 if (!lab.Points.Any(point => point.Date == date && point.Value == value))
                     lab.Points.Add(new TrendPoint(date, value, rest, ""));
@@ -318,8 +318,8 @@ public sealed record PatientTrends(
         // An empty unit falls back to the catalogue unit for the test.
         if (unit == "") unit = test?.Unit ?? "";
         var point = new TrendPoint(date, value, unit == "" ? raw.Trim() : raw.Trim() + " " + unit, flag);
-        var stamp = name.ToLowerInvariant();
-        if (!labs.TryGetValue(stamp, out var lab)) labs[stamp] = lab = new LabTrend(name, groupName, []);
+        var labKey = name.ToLowerInvariant();
+        if (!labs.TryGetValue(labKey, out var lab)) labs[labKey] = lab = new LabTrend(name, groupName, []);
         // Only text that reads as a range is kept, and a same-day or newer one replaces the held
         // range.
         if (ReadsAsRange(range) && string.CompareOrdinal(date, lab.RangeDate) >= 0)

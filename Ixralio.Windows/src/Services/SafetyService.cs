@@ -143,7 +143,7 @@ public static class SafetyService
         var node = new JsonObject { ["id"] = medication.Id, ["name"] = medication.Name };
         // The value is trimmed first. Blank values and values over 80 characters, such as an
         // 81-character dosage, are not sent.
-        void Add(string key, string value) { if (value.Trim() is { Length: > 0 and <= 80 } gone) node[key] = gone; }
+        void Add(string key, string value) { if (value.Trim() is { Length: > 0 and <= 80 } trimmed) node[key] = trimmed; }
         Add("dosage", medication.Dosage);
         Add("frequency", medication.Frequency);
         Add("route", medication.Route);

@@ -150,25 +150,25 @@ public static class SafetyView
     public static Border Card(SafetyItem item, Func<SafetyItem, UIElement?>? extra = null)
     {
         // Any level other than high or medium takes the low colours and word.
-        var c = LevelLook(item.Level);
+        var look = LevelLook(item.Level);
         var stack = new StackPanel { Spacing = 4 };
 
-        var title = new TextBlock { FontSize = 15, LineHeight = 20, FontWeight = FontWeights.Bold, Foreground = Ui.Brush(c.text), TextWrapping = TextWrapping.Wrap };
+        var title = new TextBlock { FontSize = 15, LineHeight = 20, FontWeight = FontWeights.Bold, Foreground = Ui.Brush(look.text), TextWrapping = TextWrapping.Wrap };
         title.Inlines.Add(new Run { Text = item.Badge + ": " });
         title.Inlines.Add(new Run { Text = item.Title, FontWeight = FontWeights.SemiBold });
         stack.Children.Add(title);
 
         if (item.Subtitle is not null)
-            stack.Children.Add(new TextBlock { Text = item.Subtitle, FontSize = 12, Opacity = 0.75, Foreground = Ui.Brush(c.text), TextWrapping = TextWrapping.Wrap });
+            stack.Children.Add(new TextBlock { Text = item.Subtitle, FontSize = 12, Opacity = 0.75, Foreground = Ui.Brush(look.text), TextWrapping = TextWrapping.Wrap });
 
         foreach (var effect in item.Effects)
-            stack.Children.Add(Labelled("Adverse effects:", effect, c.text));
+            stack.Children.Add(Labelled("Adverse effects:", effect, look.text));
 
         foreach (var action in item.Actions)
-            stack.Children.Add(Labelled("Action:", action, c.text));
+            stack.Children.Add(Labelled("Action:", action, look.text));
 
         if (item.Detail is not null)
-            stack.Children.Add(new TextBlock { Text = item.Detail, FontSize = 14, LineHeight = 24, Foreground = Ui.Brush(c.text), TextWrapping = TextWrapping.Wrap });
+            stack.Children.Add(new TextBlock { Text = item.Detail, FontSize = 14, LineHeight = 24, Foreground = Ui.Brush(look.text), TextWrapping = TextWrapping.Wrap });
 
         // A null from the screen's Extra adds nothing to the card.
         if (extra?.Invoke(item) is { } added) stack.Children.Add(added);
@@ -184,11 +184,11 @@ public static class SafetyView
                 Text = (several ? "Sources: " : "Source: ") + string.Join("  |  ", item.Sources.Select(
                     source => source.Name + (several && !string.IsNullOrEmpty(source.Note) ? " (" + source.Note + ")" : "") +
                               (source.Date != "" ? " · updated " + ShortDate(source.Date) : ""))),
-                FontSize = 11, LineHeight = 16, Opacity = 0.7, Foreground = Ui.Brush(c.text), TextWrapping = TextWrapping.Wrap,
+                FontSize = 11, LineHeight = 16, Opacity = 0.7, Foreground = Ui.Brush(look.text), TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 2, 0, 0),
             });
 
-        return new Border { Background = Ui.Brush(c.back), CornerRadius = new CornerRadius(4), Padding = new Thickness(16, 12, 16, 12), Child = stack };
+        return new Border { Background = Ui.Brush(look.back), CornerRadius = new CornerRadius(4), Padding = new Thickness(16, 12, 16, 12), Child = stack };
     }
 
     /// <summary>The quiet interactions as one line of severity dots. Clicking a dot
