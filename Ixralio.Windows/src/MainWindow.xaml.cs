@@ -184,8 +184,7 @@ public sealed partial class MainWindow : Window
 
     private bool FirstScreenReady()
     {
-        var current = RootFrame.Content;
-        return current switch
+        return RootFrame.Content switch
         {
             ShellPage shell => shell.IsLoaded && shell.PageReady,
             FrameworkElement element => element.IsLoaded,

@@ -148,7 +148,7 @@ public static class LetterDialog
         {
             Header = "Letter text (check it, and change anything)",
             AcceptsReturn = true, TextWrapping = TextWrapping.Wrap,
-            Height = 210, MaxLength = 20_000, FontSize = 13.5,
+            Height = 210, MaxLength = ClinicLetters.MaxLength, FontSize = 13.5,
         };
         ScrollViewer.SetVerticalScrollBarVisibility(text, ScrollBarVisibility.Auto);
 

@@ -166,7 +166,7 @@ internal sealed class PapersReader
         Button addMore = new()
         {
             Content = Label("plus", preparing ? "Preparing…" : chosen.Count > 0 ? "Add more papers" : "Choose photos or PDFs", "#5B21B6"),
-            IsEnabled = !preparing && chosen.Count < 8,
+            IsEnabled = !preparing && chosen.Count < Papers.MaxFiles,
             Padding = new Thickness(14, 7, 16, 8),
             Background = Ui.Brush("#FFFFFF"), BorderBrush = Ui.Brush("#C4B5FD")
         };
@@ -516,7 +516,7 @@ internal sealed class PapersReader
 
         // The count is checked before any file is opened, so at most 8 papers are ever prepared.
         // For example, 6 chosen plus 3 picked is refused outright.
-        if (chosen.Count + files.Count > 8)
+        if (chosen.Count + files.Count > Papers.MaxFiles)
         {
             error = "Choose up to 8 papers at a time.";
             Changed?.Invoke();
@@ -557,8 +557,8 @@ internal sealed class PapersReader
             // The limit counts prepared sizes (shrunk JPEGs, PDFs as read), not the sizes on disk.
             // 9 × 1024 × 1024 = 9,437,184 bytes across everything chosen. A batch that would pass
             // it is refused whole. The long sum cannot overflow.
-            if (chosen.Concat(added).Sum(item => (long)item.File.Bytes.Length) > 9 * 1024 * 1024)
-                error = "Together these are too large (limit " + ReportScanner.FileSize(9 * 1024 * 1024) + "). Choose fewer, or read them in two goes.";
+            if (chosen.Concat(added).Sum(item => (long)item.File.Bytes.Length) > Papers.MaxTotalBytes)
+                error = "Together these are too large (limit " + ReportScanner.FileSize(Papers.MaxTotalBytes) + "). Choose fewer, or read them in two goes.";
             else
                 chosen.AddRange(added);
         }

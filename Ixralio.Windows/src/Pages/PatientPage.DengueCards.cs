@@ -165,7 +165,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         var start = Dengue.ParseDay(watch.OnsetDay);
         // Only days 1 to 10 get a toggle. A chosen day outside that range is kept in FbcDays but
         // has no button here.
-        for (var day = 1; day <= 10; day++)
+        for (var day = 1; day <= Dengue.FbcDayChoices; day++)
         {
             var chosen = watch.FbcDays.Contains(day);
             var isToday = day == watch.FeverDay;

@@ -24,7 +24,7 @@ public sealed partial class PatientPage : Page, IRefreshable
         direction.Items.Add("I called them");
         direction.SelectedIndex = 0;
 
-        var spokeWith = new TextBox { Header = "Spoke with (if not the patient)", PlaceholderText = "Mother", MaxLength = 60 };
+        var spokeWith = new TextBox { Header = "Spoke with (if not the patient)", PlaceholderText = "Mother", MaxLength = PhoneCall.SpokeWithMax };
 
         // Only today and the previous 14 days can be picked, so a call can't be dated in the
         // future.
@@ -71,7 +71,7 @@ public sealed partial class PatientPage : Page, IRefreshable
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             Height = 86,
-            MaxLength = 2000,
+            MaxLength = PhoneCall.TextMax,
         };
         var advice = new TextBox
         {
@@ -80,7 +80,7 @@ public sealed partial class PatientPage : Page, IRefreshable
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             Height = 106,
-            MaxLength = 2000,
+            MaxLength = PhoneCall.TextMax,
         };
         // The boxes have a fixed height, so longer text scrolls inside them.
         ScrollViewer.SetVerticalScrollBarVisibility(reported, ScrollBarVisibility.Auto);
@@ -195,7 +195,7 @@ public sealed partial class PatientPage : Page, IRefreshable
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             Height = 160,
-            MaxLength = 20000,
+            MaxLength = ClinicStore.MaxNoteLength,
             Text = existing?.Content ?? "",
             PlaceholderText = "Enter the clinical note",
         };

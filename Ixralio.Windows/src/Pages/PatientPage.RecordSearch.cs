@@ -397,6 +397,6 @@ public sealed partial class PatientPage : Page, IRefreshable
         // keeps appointments newest first.
         return [.. KindOrder.SelectMany(kind => found
             .Where(pair => pair.Hit.Candidate.Kind == kind)
-            .OrderBy(pair => pair.Title ? 0 : 1).Take(6).Select(pair => pair.Hit))];
+            .OrderBy(pair => pair.Title ? 0 : 1).Take(PerKind).Select(pair => pair.Hit))];
     }
 }

@@ -21,7 +21,7 @@ namespace Ixralio.Windows.Pages
         /// </summary>
         private void Empty(string glyph, string title, string text, bool loading = false)
         {
-            // Appended to Body, which must be a StackPanel or the cast throws.
+            // Appended to Body.
             var inset = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14 };
             inset.Children.Add(new Border
             {
@@ -37,7 +37,7 @@ namespace Ixralio.Windows.Pages
             words.Children.Add(new TextBlock { Text = title, Style = Ui.Style("RowTitle") });
             words.Children.Add(Ui.Text(text, "Muted"));
             inset.Children.Add(words);
-            ((StackPanel)Body).Children.Add(new Border { Style = Ui.Style("Inset"), Padding = new Thickness(18, 16, 18, 16), Child = inset });
+            Body.Children.Add(new Border { Style = Ui.Style("Inset"), Padding = new Thickness(18, 16, 18, 16), Child = inset });
         }
 
         private void RenderOverview(Record data)
@@ -222,11 +222,11 @@ namespace Ixralio.Windows.Pages
                 // has a parent is added again, so it is taken out of its old panel before going
                 // into this one.
                 if (scannerFrame is FrameworkElement held && held.Parent is Panel holder) { holder.Children.Remove(scannerFrame); }
-                ((StackPanel)Body).Children.Add(scannerFrame);
+                Body.Children.Add(scannerFrame);
             }
             if (profileReportsSaid is { } said)
             {
-                ((StackPanel)Body).Children.Add(new TextBlock
+                Body.Children.Add(new TextBlock
                 {
                     Text = said,
                     FontSize = 13.5,
@@ -244,7 +244,7 @@ namespace Ixralio.Windows.Pages
             }
             var draft = newReport;
             // A new report's editor sits above the list, even when the list is empty.
-            if (draft != null) { ((StackPanel)Body).Children.Add(ReportEditor(null, draft)); }
+            if (draft != null) { Body.Children.Add(ReportEditor(null, draft)); }
             if (profileReports.Count == 0)
             {
                 // The hint names the read button only when it is actually shown.
@@ -263,9 +263,9 @@ namespace Ixralio.Windows.Pages
                         ? Mark($"report-{report.Id}", ReportEditor(report, form))
                         : ReportCard(report));
                 }
-                ((StackPanel)Body).Children.Add(list);
+                Body.Children.Add(list);
             }
-            if (profileLabValues is not null) { ((StackPanel)Body).Children.Add(LabValuesCard()); }
+            if (profileLabValues is not null) { Body.Children.Add(LabValuesCard()); }
         }
 
         /// <summary>One saved report: what it is, the values flagged, and the things to do with it.</summary>

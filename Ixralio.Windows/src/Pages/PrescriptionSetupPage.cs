@@ -295,7 +295,7 @@ public sealed partial class PrescriptionSetupPage : Page
 
         var size = (await file.GetBasicPropertiesAsync()).Size;
         // 2 MB here is 2,097,152 bytes.
-        if (size > 2 * 1024 * 1024)
+        if (size > LetterheadImporter.MaxBytes)
         {
             Say(false, "That file is too large (2 MB at most). Use a smaller picture in the header.");
             return;

@@ -451,7 +451,7 @@ public sealed partial class ShellPage
     /// </summary>
     private SearchResults.Entry Found(ClinicSearchHit hit)
     {
-        var entry = hit.Kind switch
+        return hit.Kind switch
         {
             "patient" => new SearchResults.Entry(
                 "Patients", "users", hit.Title, hit.Subtitle, null,
@@ -480,7 +480,6 @@ public sealed partial class ShellPage
                 "Medicines", "pill", hit.Title, hit.Subtitle, null, Open: () => Go(typeof(StockpilePage)),
                 Tone: "blue")
         };
-        return entry;
     }
 
     private enum ActionStart { None, Consult }

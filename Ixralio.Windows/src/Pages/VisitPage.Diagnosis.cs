@@ -301,7 +301,7 @@ public sealed partial class VisitPage : Page
         DiagnosisQuick.Children.Clear();
         // The quick picks show the first four names unless expanded. With 12 common names, the
         // link reads "8 more".
-        foreach (var name in allDiagnosisPicks ? VisitText.CommonDiagnoses : VisitText.CommonDiagnoses.Take(4))
+        foreach (var name in allDiagnosisPicks ? VisitText.CommonDiagnoses : VisitText.CommonDiagnoses.Take(QuickPicksShown))
         {
             DiagnosisQuick.Children.Add(VisitUi.PickChip(name, HasDiagnosis(name), () =>
             {
@@ -317,7 +317,7 @@ public sealed partial class VisitPage : Page
         }
         var more = new HyperlinkButton
         {
-            Content = allDiagnosisPicks ? "Fewer" : $"{VisitText.CommonDiagnoses.Length - 4} more",
+            Content = allDiagnosisPicks ? "Fewer" : $"{VisitText.CommonDiagnoses.Length - QuickPicksShown} more",
             FontSize = 12, FontWeight = FontWeights.SemiBold, Padding = new Thickness(8, 3, 8, 4),
             Foreground = Ui.Brush("#185791"),
         };

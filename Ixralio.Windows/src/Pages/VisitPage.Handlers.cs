@@ -414,7 +414,7 @@ public sealed partial class VisitPage : Page
                     store.AddAllergy(page.patientLocalId, name);
                 });
                 box.Text = "";
-                ((ItemsControl)box).ItemsSource = null;
+                box.ItemsSource = null;
                 ShowStatus();
                 ShellPage.Current?.Changed();
                 // Reloading refreshes page.allergies, which the medicine name suggestions filter
@@ -436,7 +436,7 @@ public sealed partial class VisitPage : Page
                 // Offers all medicine names, prefix matches first, then other matches, capped at
                 // 40. Recorded allergies are not filtered out here.
                 string query = box.Text.Trim();
-                ((ItemsControl)box).ItemsSource = ((query == "") ? null : page.medicineNames.Where<string>((string known) => known.StartsWith(query, StringComparison.OrdinalIgnoreCase)).Concat<string>(page.medicineNames.Where<string>((string known) => !known.StartsWith(query, StringComparison.OrdinalIgnoreCase) && known.Contains(query, StringComparison.OrdinalIgnoreCase))).Take<string>(40)
+                box.ItemsSource = ((query == "") ? null : page.medicineNames.Where<string>((string known) => known.StartsWith(query, StringComparison.OrdinalIgnoreCase)).Concat<string>(page.medicineNames.Where<string>((string known) => !known.StartsWith(query, StringComparison.OrdinalIgnoreCase) && known.Contains(query, StringComparison.OrdinalIgnoreCase))).Take<string>(40)
                     .ToList());
             }
         }

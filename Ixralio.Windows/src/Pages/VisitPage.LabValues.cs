@@ -74,7 +74,7 @@ public sealed partial class VisitPage
 				{
 					PlaceholderText = "Test name, e.g. Serum amylase",
 					Text = entry.Name,
-					MaxLength = 50,
+					MaxLength = LabCatalogue.CustomNameMax,
 					FontSize = 14
 				};
 				var value = new TextBox { PlaceholderText = "Result", Text = entry.Value, MaxLength = 40, FontSize = 14 };

@@ -259,7 +259,7 @@ public sealed partial class VisitPage : Page
         // When an existing visit is being edited, the web page returns to that visit. Otherwise it
         // returns to the patient. patientLocalId is assumed to be set.
         object returnSelection = editing is not null
-            ? (object)new EditVisit(patientLocalId!, editing.LocalId)
+            ? new EditVisit(patientLocalId!, editing.LocalId)
             : patientLocalId!;
 
         ShellPage.Current?.Open(typeof(WebPage), new WebArea(path, title, typeof(VisitPage), returnSelection, patient.FullName + "'s visit"));

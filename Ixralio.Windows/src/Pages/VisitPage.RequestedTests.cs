@@ -59,7 +59,7 @@ public sealed partial class VisitPage
     /// <summary>
     /// The placeholder shown at the cap also says 20. Keep the two in step.
     /// </summary>
-    private bool RequestsFull => requestedTests.Count >= 20;
+    private bool RequestsFull => requestedTests.Count >= RequestedTests.Max;
     private bool Requested(string key)
     {
         // Keys match regardless of case.

@@ -92,8 +92,7 @@ public static class AiKit
 
     private static global::Windows.UI.Color Hex(string hex)
     {
-        var brush = Ui.Brush(hex);
-        return brush.Color;
+        return Ui.Brush(hex).Color;
     }
 
     // ---------------------------------------------------------------- chrome

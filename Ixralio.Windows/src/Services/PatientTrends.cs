@@ -242,11 +242,10 @@ public sealed record PatientTrends(
         // With the default 5, six names are shown whole rather than five plus an "Other" holding
         // one. Seven or more become the top five plus "Other" summing the rest.
         if (all.Count <= limit + 1) return all;
-        var kept = new List<Share>(all.Take(limit))
+        return new List<Share>(all.Take(limit))
         {
             new("Other", all.Skip(limit).Sum(e => e.Count), "other"),
         };
-        return kept;
     }
 
     /// <summary>
