@@ -181,12 +181,12 @@ public sealed partial class PatientPage : Page, IRefreshable
             DateFormat = "{dayofweek.abbreviated} {day.integer} {month.abbreviated} {year.full}",
         };
 
-        var then = new TextBlock { Style = Ui.Style("Muted") };
-        ShowFeverDayPreview(then, picker, today);
+        var preview = new TextBlock { Style = Ui.Style("Muted") };
+        ShowFeverDayPreview(preview, picker, today);
 
         var panel = new StackPanel { Spacing = 8, Width = 320 };
         panel.Children.Add(picker);
-        panel.Children.Add(then);
+        panel.Children.Add(preview);
 
         var answer = await new AppDialog
         {
