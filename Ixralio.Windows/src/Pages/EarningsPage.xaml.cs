@@ -586,15 +586,15 @@ public sealed partial class EarningsPage : Page, IRefreshable
     // practice is paid by.
 
     /// <summary>One column of the chart, and the visits behind it.</summary>
-    sealed record Bucket(string Label, string Title, List<EarningVisit> Visits, bool Current = false)
+    internal sealed record Bucket(string Label, string Title, List<EarningVisit> Visits, bool Current = false)
     {
         /// <summary>
         /// Booking entries carry their fee in SessionFeeCents, so the chart counts them as session
         /// fees.
         /// </summary>
-        public int Session => Visits.Sum(visit => visit.SessionFeeCents);
-        public int Medicine => Visits.Sum(visit => visit.MedicineFeeCents);
-        public int Total => Session + Medicine;
+        public long Session => Visits.Sum(visit => (long)visit.SessionFeeCents);
+        public long Medicine => Visits.Sum(visit => (long)visit.MedicineFeeCents);
+        public long Total => Session + Medicine;
     }
 
     // Drawn with no chart library, which would turn six columns and two

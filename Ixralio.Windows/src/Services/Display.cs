@@ -64,7 +64,7 @@ public static class Display
     }
 
     /// <summary>"NPR 1,500.00" — money stored in cents, shown with the clinic's own currency.</summary>
-    public static string Money(int cents, string currency) =>
+    public static string Money(long cents, string currency) =>
         currency + " " + ((decimal)cents / 100).ToString("#,##0.00", Culture);
 
     /// <summary>"3 years" — bare form, for lines that already say "years old" another way.</summary>

@@ -3,7 +3,7 @@ using Ixralio.Windows.Pages;
 
 namespace Ixralio.Tests;
 
-/// <summary>The stockpile's levels and filters, and where the earnings page's three-month range starts.</summary>
+/// <summary>The stockpile's levels and filters, and where the earnings page's three-month range starts, and what a chart column adds up.</summary>
 public sealed class StockAndEarningsPageTests
 {
     private static StockItem Item(int quantity, int warnAt) =>
@@ -35,4 +35,15 @@ public sealed class StockAndEarningsPageTests
     [InlineData("2026-03-04", "2026-03-02")]
     public void ThreeMonthColumnsAreWeeksStartingOnMonday(string day, string monday) =>
         Assert.Equal(DateOnly.Parse(monday), EarningsPage.WeekStart(DateOnly.Parse(day)));
+
+    [Fact]
+    public void AYearColumnAddsFeesPastTheIntRange()
+    {
+        var visit = new EarningVisit("v", "p", "Nimal", "Fever", "2026-03-02", 2_000_000_000, 500_000_000, false, false);
+
+        var year = new EarningsPage.Bucket("2026", "2026", [visit, visit]);
+
+        Assert.Equal(4_000_000_000L, year.Session);
+        Assert.Equal(5_000_000_000L, year.Total);
+    }
 }
